@@ -1,0 +1,25 @@
+using DrareTor.ProjectModel;
+using System.Windows;
+using System.Windows.Controls.Primitives;
+using System.Windows.Threading;
+using DrareTor.ProjectCompiler;
+using System.Windows.Media.Animation;
+
+
+namespace DrareTor.Studio;
+
+/// <summary>
+/// Lightweight record describing a navigation target option combining the screen
+/// identifier with a human friendly name and the screen kind.
+/// </summary>
+/// <param name="Id">The logical identifier of the target screen.</param>
+/// <param name="Name">The friendly display name of the screen.</param>
+/// <param name="Kind">The kind of screen the target represents.</param>
+public sealed record NavigationTargetOption(string Id, string Name, ScreenKind Kind);
+
+/// <summary>
+/// Record describing navigation action targets.
+/// </summary>
+/// <param name="Id">The target identifier.</param>
+/// <param name="Name">The human friendly display name of the target.</param>
+public sealed record NavigationActionTargetOption(string Id, string Name);

@@ -1,0 +1,3 @@
+namespace DrareTor.Studio.Services.Agent;
+
+public sealed record ProjectReference(string ReferenceType, string Owner, string Detail);

@@ -1,0 +1,3 @@
+namespace DrareTor.Studio.Services.Agent;
+
+public enum StableConnectorRefresh { UpToDate, Created, Updated, Failed }

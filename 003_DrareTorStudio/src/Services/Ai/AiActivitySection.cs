@@ -1,0 +1,3 @@
+namespace DrareTor.Studio.Services.Ai;
+
+public enum AiActivitySection { Default, Active, Pending, History }

@@ -1,0 +1,3 @@
+namespace DrareTor.Rendering.Core;
+
+public sealed record NodeGeometryBatchChange(IReadOnlyList<NodeGeometryChange> Changes);

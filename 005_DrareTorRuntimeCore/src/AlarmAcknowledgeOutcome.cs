@@ -1,0 +1,9 @@
+namespace DrareTor.Runtime.Core;
+
+public enum AlarmAcknowledgeOutcome
+{
+    NotRecorded,
+    NotFound,
+    AlreadyAcknowledged,
+    Acknowledged,
+}

@@ -1,0 +1,9 @@
+namespace DrareTor.Runtime.Core;
+
+public enum ModbusDataArea
+{
+    Coil,
+    DiscreteInput,
+    HoldingRegister,
+    InputRegister,
+}

@@ -1,0 +1,13 @@
+namespace DrareTor.Runtime.Core;
+
+public enum StorageLevel
+{
+    Healthy,
+    Warning,
+    Critical,
+}
+
+public interface IStorageProbe
+{
+    StorageVolume Read(string path);
+}

@@ -1,0 +1,7 @@
+namespace DrareTor.Runtime.Agent;
+
+public sealed record AgentCredentialBootstrap(
+    AgentCredentialStoreState State,
+    string? CredentialName,
+    string? Secret,
+    string? Error);

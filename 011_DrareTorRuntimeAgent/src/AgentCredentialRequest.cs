@@ -1,0 +1,4 @@
+public sealed record AgentCredentialRequest(
+    string Name,
+    string Capabilities,
+    int? LifetimeDays);

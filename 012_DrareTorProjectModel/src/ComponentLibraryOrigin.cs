@@ -1,0 +1,8 @@
+namespace DrareTor.ProjectModel;
+
+public enum ComponentLibraryOrigin
+{
+	Project = 0,
+	System = 1,
+	Imported = 2
+}

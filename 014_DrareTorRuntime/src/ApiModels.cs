@@ -1,0 +1,10 @@
+namespace DrareTor.Runtime;
+public sealed record ForceRequest(System.Text.Json.JsonElement Value, int? DurationSeconds = null);
+public sealed record LoginRequest(string UserName, string Password);
+public sealed record ConsoleLinkRequest(string Permissions);
+public sealed record CreateUserRequest(string UserName,string Password,IReadOnlyList<string> Roles,IReadOnlyList<string>? Resources=null,string? Permissions=null);
+public sealed record SetEnabledRequest(bool Enabled);
+public sealed record SetRolesRequest(IReadOnlyList<string> Roles);
+public sealed record SetPasswordRequest(string Password);
+public sealed record RuntimeInstance(DateTimeOffset StartedUtc,string Version,string InstanceId);
+public sealed record StorageProbeOverride(string ProbeType);
