@@ -18,7 +18,7 @@ public sealed record RenderScene(
     double BorderWidth = 0,
     double CornerRadius = 0,
     IReadOnlyList<HmiEventHandlerDefinition>? EventHandlers = null,
-    ScreenKind Kind = ScreenKind.Base,
+    ScreenKind Kind = ScreenKind.Standard,
     RenderPopupOptions? PopupOptions = null,
     IReadOnlyList<RenderScreenParameter>? Parameters = null,
     RenderFaceplateContext? FaceplateContext = null);

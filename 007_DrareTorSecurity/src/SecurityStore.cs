@@ -134,7 +134,7 @@ public sealed class SecurityStore
     {
         if (State == SecurityStoreState.Corrupt)
         {
-            return new AuthenticationResult(AuthenticationOutcome.UnknownUser, null,
+            return new AuthenticationResult(AuthenticationOutcome.Rejected, null,
                 "The security configuration could not be read, so no account can be authenticated.");
         }
 
@@ -144,7 +144,7 @@ public sealed class SecurityStore
             await _audit.RecordAsync(new SecurityAuditEvent(
                 DateTimeOffset.UtcNow, name ?? string.Empty, "SecurityLoginFailed", name ?? string.Empty, "Unknown user name."),
                 cancellationToken);
-            return new AuthenticationResult(AuthenticationOutcome.UnknownUser, null, "Invalid user name or password.");
+            return new AuthenticationResult(AuthenticationOutcome.Rejected, null, "Invalid user name or password.");
         }
 
         var now = DateTimeOffset.UtcNow;
@@ -153,7 +153,7 @@ public sealed class SecurityStore
             await _audit.RecordAsync(new SecurityAuditEvent(
                 DateTimeOffset.UtcNow, user.Name, "SecurityLoginLockedOut", user.Name,
                 $"Account is locked until {lockedUntil:O}."), cancellationToken);
-            return new AuthenticationResult(AuthenticationOutcome.LockedOut, user,
+            return new AuthenticationResult(AuthenticationOutcome.Locked, user,
                 $"The account is locked until {lockedUntil.ToLocalTime():HH:mm:ss}.");
         }
 
@@ -171,7 +171,7 @@ public sealed class SecurityStore
                 user.LockedUntilUtc is { } locked && locked > now
                     ? $"Wrong password; account locked until {locked:O}."
                     : "Wrong password."), cancellationToken);
-            return new AuthenticationResult(AuthenticationOutcome.WrongPassword, user, "Invalid user name or password.");
+            return new AuthenticationResult(AuthenticationOutcome.Rejected, user, "Invalid user name or password.");
         }
 
         user.FailedAttempts = 0;
@@ -188,13 +188,13 @@ public sealed class SecurityStore
             await _audit.RecordAsync(new SecurityAuditEvent(
                 DateTimeOffset.UtcNow, user.Name, "SecurityLoginFailed", user.Name, "The account is disabled."),
                 cancellationToken);
-            return new AuthenticationResult(AuthenticationOutcome.Disabled, user, "The account is disabled.");
+            return new AuthenticationResult(AuthenticationOutcome.Rejected, user, "The account is disabled.");
         }
 
         await _audit.RecordAsync(new SecurityAuditEvent(
             DateTimeOffset.UtcNow, user.Name, "SecurityLoginSucceeded", user.Name,
             $"Roles: {string.Join(", ", user.Roles)}."), cancellationToken);
-        return new AuthenticationResult(AuthenticationOutcome.Success, user, "Authenticated.");
+        return new AuthenticationResult(AuthenticationOutcome.Succeeded, user, "Authenticated.");
     }
 
     // SST-OP-019: every change to a user is audited, and the last enabled administrator cannot

@@ -101,6 +101,9 @@ public static class IndustrialComponentLibrary
             Instrument(style),
         };
 
+    /// <summary>A system primitive in the default style, or null.</summary>
+    public static ComponentDefinition? Find(string? id) => Find(id, new ProjectStyleProfile());
+
     public static ComponentDefinition? Find(string? id, ProjectStyleProfile style)
     {
         if (string.IsNullOrWhiteSpace(id))

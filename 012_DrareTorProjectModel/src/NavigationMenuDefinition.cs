@@ -14,9 +14,9 @@ public sealed class NavigationMenuDefinition
     public string Id { get; set; }
     public string Name { get; set; }
     public string Description { get; set; } = string.Empty;
-    public NavigationPresentation Presentation { get; set; } = NavigationPresentation.Rail;
+    public NavigationPresentation Presentation { get; set; } = NavigationPresentation.Compact;
     public NavigationOrientation Orientation { get; set; } = NavigationOrientation.Vertical;
-    public NavigationSubmenuMode SubmenuMode { get; set; } = NavigationSubmenuMode.Auto;
+    public NavigationSubmenuMode SubmenuMode { get; set; } = NavigationSubmenuMode.Flyout;
     public bool ShowSearch { get; set; }
     public bool ShowBackButton { get; set; }
     public bool ShowForwardButton { get; set; }

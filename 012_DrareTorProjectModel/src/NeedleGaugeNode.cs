@@ -25,8 +25,8 @@ public sealed class NeedleGaugeNode : SceneNode
         WarningThreshold = 70;
         AlarmThreshold = 90;
         ThresholdDisplay = gaugeStyle == NeedleGaugeStyle.Alarm
-            ? NeedleGaugeThresholdDisplay.Level
-            : NeedleGaugeThresholdDisplay.Arc;
+            ? NeedleGaugeThresholdDisplay.Sectors
+            : NeedleGaugeThresholdDisplay.Band;
         DampingMilliseconds = 180;
         AlarmZones = "70:#35C77A;90:#E6B93A;100:#F06A6A";
     }

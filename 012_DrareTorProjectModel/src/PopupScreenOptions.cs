@@ -11,7 +11,7 @@ public sealed class PopupScreenOptions
     public bool CloseOnOutsideClick { get; set; }
     public bool CloseOnNavigate { get; set; } = true;
     public bool AllowMultipleInstances { get; set; }
-    public PopupPosition Position { get; set; } = PopupPosition.CenterOwner;
+    public PopupPosition Position { get; set; } = PopupPosition.Center;
     public double? InitialX { get; set; }
     public double? InitialY { get; set; }
     public double MinWidth { get; set; } = 120d;

@@ -48,7 +48,7 @@ public static class ProcessPortResolver
         var scaleY = instance.Height / viewHeight;
         double offsetX = 0;
         double offsetY = 0;
-        if (definition.ResizeMode == GraphicResizeMode.Uniform)
+        if (definition.ResizeMode == ComponentResizeMode.Uniform)
         {
             var uniformScale = Math.Min(scaleX, scaleY);
             scaleX = uniformScale;
@@ -110,7 +110,7 @@ public static class ProcessPortResolver
 
     public static ComponentPortAnchor Rotate(ComponentPortAnchor anchor, double degrees)
     {
-        if (anchor == ComponentPortAnchor.Auto)
+        if (anchor == ComponentPortAnchor.Bidirectional)
             return anchor;
         var steps = (int)Math.Round(degrees / 90.0) % 4;
         if (steps < 0)

@@ -16,7 +16,7 @@ public static class ProjectModelValidator
             new HmiEventHandlerDefinition
             {
                 EventType = HmiEventType.Click,
-                Groups = new()
+                Groups = new List<HmiActionGroupDefinition>
                 {
                     new()
                     {
@@ -271,7 +271,7 @@ public static class ProjectModelValidator
                     node.Id));
             (double? Minimum, double? Maximum, double Step)? numericRange = node switch
             {
-                InputNode { InputKind: InputControlKind.Numeric } input =>
+                InputNode { InputKind: InputKind.NumericInput } input =>
                     (input.Minimum, input.Maximum, input.Step),
                 SliderNode slider => (slider.Minimum,
                     slider.Maximum, slider.Step),
@@ -507,7 +507,7 @@ public static class ProjectModelValidator
         foreach (var variable in project.HmiVariables.Where(variable =>
             string.IsNullOrWhiteSpace(variable.Id)
             || string.IsNullOrWhiteSpace(variable.Name)
-            || variable.Scope != HmiVariableScope.Application
+            || variable.Scope != HmiVariableScope.Project
             || !string.IsNullOrWhiteSpace(variable.ScreenId)))
             diagnostics.Add(new(
                 "MODEL062",
@@ -997,7 +997,7 @@ public static class ProjectModelValidator
             if (tag.PollIntervalMs is < 100 or > 60000)
                 diagnostics.Add(new("MODEL019", DiagnosticSeverity.Error,
                     "Tag '" + tag.Id + "' polling interval must be between 100 and 60000 ms.", tag.Id));
-            if (tag.DeviceId is not null || tag.Protocol != TagProtocol.Simulated)
+            if (tag.DeviceId is not null || tag.Protocol != TagProtocol.Simulator)
             {
                 if (string.IsNullOrWhiteSpace(tag.Address))
                     diagnostics.Add(new(
@@ -1298,7 +1298,7 @@ public static class ProjectModelValidator
         foreach (var handler in handlers)
         {
             if (ownerIsScreen != (handler.EventType is
-                HmiEventType.PopupOpened or HmiEventType.PopupClosed))
+                HmiEventType.ScreenOpened or HmiEventType.ScreenClosed))
                 diagnostics.Add(new(
                     "MODEL060",
                     DiagnosticSeverity.Error,

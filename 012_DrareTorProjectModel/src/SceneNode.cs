@@ -100,7 +100,7 @@ public abstract class SceneNode
     public string EnabledBinding { get; set; } = string.Empty;
     public string BlinkBinding { get; set; } = string.Empty;
     public bool Blink { get; set; }
-    public NodeBlinkScope BlinkScope { get; set; } = NodeBlinkScope.Node;
+    public NodeBlinkScope BlinkScope { get; set; } = NodeBlinkScope.WholeElement;
     public string BlinkColor { get; set; } = "#F06A6A";
     public int BlinkDurationMs { get; set; } = 1000;
 
@@ -110,7 +110,7 @@ public abstract class SceneNode
 
     public string ShadowColor { get; set; } = "#000000";
 
-    public NodeCursor Cursor { get; set; } = NodeCursor.Arrow;
+    public NodeCursor Cursor { get; set; } = NodeCursor.Default;
 
     public int TabIndex { get; set; }
 
@@ -144,7 +144,7 @@ public static class SceneNodeGeometryConstraints
             ButtonNode => (Math.Max(32, controlLine), Math.Max(24, textLine)),
             TextNode => (Math.Max(18, glyph + 8), Math.Max(18, textLine)),
             InputNode => (Math.Max(48, controlLine), Math.Max(28, textLine + 4)),
-            ChoiceNode { ChoiceKind: ChoiceKind.Combo or ChoiceKind.Checkbox } =>
+            ChoiceNode { ChoiceKind: ChoiceKind.ComboBox or ChoiceKind.CheckBox } =>
                 (Math.Max(42, controlLine), Math.Max(24, textLine)),
             ChoiceNode => (Math.Max(48, controlLine), Math.Max(28, textLine + 4)),
             TemporalNode => (Math.Max(56, controlLine * 1.5), Math.Max(28, textLine + 4)),

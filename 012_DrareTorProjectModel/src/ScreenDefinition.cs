@@ -22,7 +22,7 @@ public sealed class ScreenDefinition
 
     public string? FolderId { get; set; }
 
-    public ScreenKind Kind { get; set; } = ScreenKind.Display;
+    public ScreenKind Kind { get; set; } = ScreenKind.Standard;
 
     public double DesignWidth { get; set; }
 
