@@ -64,7 +64,7 @@ public sealed class AlarmEngine : IDisposable
         {
             _authorizer.Require(
                 context.Actor,
-                RuntimePermission.AlarmAcknowledge,
+                RuntimePermission.AcknowledgeAlarm,
                 SecurityResource.Tag(snapshot.TagId));
         }
         catch (SecurityDeniedException denial)
@@ -110,12 +110,12 @@ public sealed class AlarmEngine : IDisposable
             acknowledged.AcknowledgedAtUtc!.Value));
         await context.Sink.ConfirmedAsync(
             context,
-            summary: $"Alarm '{alarmId}' on tag '{acknowledged.TagId}' ({acknowledged.Condition}) was acknowledged; " +
+            result: $"Alarm '{alarmId}' on tag '{acknowledged.TagId}' ({acknowledged.Condition}) was acknowledged; " +
                      $"it activated at {acknowledged.ActivatedAtUtc:O} and is " +
                      (acknowledged.IsActive ? "still active." : $"cleared at {acknowledged.ClearedAtUtc:O}."),
-            result: acknowledged.AcknowledgedBy,
-            qualityAfter: null,
-            occurredUtc: null,
+            confirmedValue: acknowledged.AcknowledgedBy,
+            quality: null,
+            deviceTimestampUtc: null,
             cancellationToken: cancellationToken);
         return AlarmAcknowledgeOutcome.Acknowledged;
     }
@@ -179,7 +179,7 @@ public sealed class AlarmEngine : IDisposable
         try
         {
             number = Convert.ToDouble(value, CultureInfo.InvariantCulture);
-            return double.IsFinite(number);
+            return value is not null && double.IsFinite(number);
         }
         catch (Exception exception) when (exception is FormatException or InvalidCastException or OverflowException)
         {

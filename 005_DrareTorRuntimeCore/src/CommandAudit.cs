@@ -32,6 +32,7 @@ public enum CommandFailureKind
     Timeout,
     ReadbackMismatch,
     DeviceRefused,
+    Cancelled,
 }
 
 public interface ICommandAuditSink

@@ -48,11 +48,11 @@ public sealed class CommandAuditService : ICommandAuditSink
         CancellationToken cancellationToken = default)
     {
         ArgumentNullException.ThrowIfNull(context);
-        bool recorded = await AppendAsync(context, CommandStatus.Received, requestedValue, detail: detail, cancellationToken: cancellationToken);
+        bool recorded = await AppendAsync(context, CommandStatus.Requested, requestedValue, detail: detail, cancellationToken: cancellationToken);
         if (!recorded)
             return new CommandAuditHandle(context.OperationId, false, "The operation could not be recorded, so it was not performed. Check the Runtime data directory.");
 
-        await AppendAsync(context, CommandStatus.Validated, requestedValue, cancellationToken: cancellationToken);
+        await AppendAsync(context, CommandStatus.Authorized, requestedValue, cancellationToken: cancellationToken);
         return new CommandAuditHandle(context.OperationId, true);
     }
 
@@ -77,20 +77,20 @@ public sealed class CommandAuditService : ICommandAuditSink
         string? engineeringValue = null, string? writtenRaw = null, string? rawValue = null, string? rawHex = null,
         string? confirmedValue = null, TagQuality? quality = null, DateTimeOffset? deviceTimestampUtc = null,
         CancellationToken cancellationToken = default) =>
-        AppendAsync(context, failureKind == CommandFailureKind.Timeout ? CommandStatus.Timeout : CommandStatus.Failed,
+        AppendAsync(context, failureKind == CommandFailureKind.Timeout ? CommandStatus.TimedOut : CommandStatus.Failed,
             requestedValue: requestedValue, engineeringValue: engineeringValue, writtenRaw: writtenRaw, rawValue: rawValue,
             rawHex: rawHex, confirmedValue: confirmedValue, quality: quality, deviceTimestampUtc: deviceTimestampUtc,
             error: error, detail: failureKind == CommandFailureKind.None ? null : failureKind.ToString(), cancellationToken: cancellationToken);
 
     /// <summary>
-    /// A <c>Received</c>/<c>Validated</c> record with no terminal status means the process died inside that operation. The new
+    /// A <c>Requested</c>/<c>Authorized</c>/<c>Dispatched</c> record with no terminal status means the process died inside that operation. The new
     /// instance marks it <c>Interrupted</c> with the prior status, so the window is never silent.
     /// </summary>
     public Task InterruptedAsync(CommandAuditRecord unfinished, RuntimeAuditIdentity current, CancellationToken cancellationToken = default)
     {
         ArgumentNullException.ThrowIfNull(unfinished);
         var record = new CommandAuditRecord(
-            Id: 0, OperationId: unfinished.OperationId, TimestampUtc: DateTimeOffset.UtcNow,
+            Sequence: 0, OperationId: unfinished.OperationId, TimestampUtc: DateTimeOffset.UtcNow,
             Status: CommandStatus.Interrupted, Kind: unfinished.Kind,
             ActorId: unfinished.ActorId, ActorName: unfinished.ActorName, ActorSessionId: unfinished.ActorSessionId,
             Client: unfinished.Client,
@@ -130,7 +130,7 @@ public sealed class CommandAuditService : ICommandAuditSink
         string? result = null, string? error = null, string? detail = null, CancellationToken cancellationToken = default)
     {
         var record = new CommandAuditRecord(
-            Id: 0, OperationId: context.OperationId, TimestampUtc: DateTimeOffset.UtcNow,
+            Sequence: 0, OperationId: context.OperationId, TimestampUtc: DateTimeOffset.UtcNow,
             Status: status, Kind: context.Kind,
             ActorId: context.Actor.UserId, ActorName: context.Actor.AuditName, ActorSessionId: context.ActorSessionId,
             Client: context.Client,
@@ -169,7 +169,7 @@ public sealed class CommandAuditService : ICommandAuditSink
 
     public static bool IsTerminal(CommandStatus status) =>
         status is CommandStatus.Confirmed or CommandStatus.Rejected or CommandStatus.Failed
-            or CommandStatus.Timeout or CommandStatus.Interrupted;
+            or CommandStatus.TimedOut or CommandStatus.Interrupted;
 
     private async Task RecordLegacyIndexEntryAsync(CommandAuditRecord record, CancellationToken cancellationToken)
     {

@@ -92,7 +92,7 @@ public sealed class HmiVariableStore
         var handle = await context.Sink.BeginAsync(context, summary, cancellationToken: cancellationToken);
         if (!handle.WriteAheadRecorded)
             return HmiVariableWriteResult.Unrecorded(handle.WriteAheadFailure!);
-        try { _authorizer.Require(context.Actor, RuntimePermission.RuntimeWrite, SecurityResource.Tag(requestedName)); }
+        try { _authorizer.Require(context.Actor, RuntimePermission.Control, SecurityResource.Tag(requestedName)); }
         catch (SecurityDeniedException denied)
         {
             await context.Sink.AuthorizationDeniedAsync(context, denied.Message, summary, cancellationToken);
@@ -122,7 +122,7 @@ public sealed class HmiVariableStore
         foreach (var subscription in subscriptions)
             subscription.Writer.TryWrite(value!);
         ValueChanged?.Invoke(this, value!);
-        await context.Sink.ConfirmedAsync(context, summary, persistedValue: value!.DisplayValue, committedValue: value.DisplayValue, message: value.Persistent ? $"HMI variable '{requestedName}' changed from {previous.DisplayValue} to {value.DisplayValue} and persisted." : $"HMI variable '{requestedName}' changed from {previous.DisplayValue} to {value.DisplayValue}.", cancellationToken: cancellationToken);
+        await context.Sink.ConfirmedAsync(context, summary, writtenRaw: value!.DisplayValue, confirmedValue: value.DisplayValue, result: value.Persistent ? $"HMI variable '{requestedName}' changed from {previous.DisplayValue} to {value.DisplayValue} and persisted." : $"HMI variable '{requestedName}' changed from {previous.DisplayValue} to {value.DisplayValue}.", cancellationToken: cancellationToken);
         return HmiVariableWriteResult.Accepted(value);
     }
 

@@ -126,10 +126,10 @@ public sealed record CommandContext(
     {
         return actor.Method switch
         {
-            SecurityAuthenticationMethod.BrowserSession => "hmi-session-cookie",
-            SecurityAuthenticationMethod.ApiToken => "api-session-token",
-            SecurityAuthenticationMethod.LocalIntegrator => "local-console",
-            SecurityAuthenticationMethod.LocalConsoleLink => "local-console-link",
+            SecurityAuthenticationMethod.Cookie => "hmi-session-cookie",
+            SecurityAuthenticationMethod.Token => "api-session-token",
+            SecurityAuthenticationMethod.LocalConsole => "local-console",
+            SecurityAuthenticationMethod.ConsoleLink => "local-console-link",
             _ => "unknown",
         };
     }

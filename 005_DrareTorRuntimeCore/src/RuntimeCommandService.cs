@@ -26,7 +26,7 @@ public sealed class RuntimeCommandService
             return TagWriteResult.Rejected(audit.WriteAheadFailure!, failureKind: CommandFailureKind.None);
         }
         try
-        { _authorizer.Require(context.Actor, RuntimePermission.RuntimeIo, SecurityResource.Tag(tagId)); }
+        { _authorizer.Require(context.Actor, RuntimePermission.Control, SecurityResource.Tag(tagId)); }
         catch (SecurityDeniedException denied)
         {
             await context.Sink.AuthorizationDeniedAsync(context, denied.Message, Describe(value), cancellationToken);

@@ -137,7 +137,7 @@ public sealed partial class ComponentMetaMlSerializer
                     true,
                     out var openMode)
                         ? openMode
-                        : FaceplateOpenMode.EmbeddedWindow
+                        : FaceplateOpenMode.Embedded
             }
             : new ComponentDefinition(id, name, viewBoxWidth.Value, viewBoxHeight.Value);
         definition.ResizeMode = resizeMode;
@@ -150,7 +150,7 @@ public sealed partial class ComponentMetaMlSerializer
             true,
             out var origin)
                 ? origin
-                : ComponentLibraryOrigin.Local;
+                : ComponentLibraryOrigin.Project;
         definition.FolderId = (string?)root.Attribute("folderId");
         definition.IsBackgroundTransparent = ReadOptionalBoolean(
             root,
@@ -234,7 +234,7 @@ public sealed partial class ComponentMetaMlSerializer
                         true,
                         out var direction))
                 {
-                    direction = ComponentParameterDirection.In;
+                    direction = ComponentParameterDirection.Input;
                 }
                 var parameter = new ComponentParameterDefinition(
                     parameterName,
@@ -284,7 +284,7 @@ public sealed partial class ComponentMetaMlSerializer
                 if (!Enum.TryParse<ComponentCommandKind>(
                         (string?)element.Attribute("kind"), true, out var kind))
                 {
-                    kind = ComponentCommandKind.Write;
+                    kind = ComponentCommandKind.Action;
                 }
                 if (!Enum.TryParse<ComponentCommandConfirmation>(
                         (string?)element.Attribute("confirmation"), true, out var confirmation))
@@ -391,19 +391,19 @@ public sealed partial class ComponentMetaMlSerializer
                         true,
                         out var portKind)
                             ? portKind
-                            : ComponentPortKind.Terminal,
+                            : ComponentPortKind.Electrical,
                     Direction = Enum.TryParse<ComponentPortDirection>(
                         (string?)portElement.Attribute("direction"),
                         true,
                         out var portDirection)
                             ? portDirection
-                            : ComponentPortDirection.InOut,
+                            : ComponentPortDirection.Bidirectional,
                     Anchor = Enum.TryParse<ComponentPortAnchor>(
                         (string?)portElement.Attribute("anchor"),
                         true,
                         out var anchor)
                             ? anchor
-                            : ComponentPortAnchor.Manual,
+                            : ComponentPortAnchor.Bidirectional,
                     MaxConnections = ReadOptionalInt(
                         portElement,
                         "maxConnections",

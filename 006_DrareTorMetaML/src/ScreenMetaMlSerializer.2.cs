@@ -77,7 +77,7 @@ public sealed partial class ScreenMetaMlSerializer
                 Text = ReadOptionalString(element, "text") ?? string.Empty,
                 Binding = ReadOptionalString(element, "binding") ?? string.Empty,
                 Command = ReadOptionalString(element, "command") ?? string.Empty,
-                ActionType = Enum.TryParse<ButtonActionType>(ReadOptionalString(element, "action"), true, out var actionType) ? actionType : ButtonActionType.Command,
+                ActionType = Enum.TryParse<ButtonActionType>(ReadOptionalString(element, "action"), true, out var actionType) ? actionType : ButtonActionType.WriteTag,
                 ActionTarget = ReadOptionalString(element, "target") ?? string.Empty,
                 NormalImageAssetId = ReadOptionalString(element, "normalImage") ?? string.Empty,
                 PressedImageAssetId = ReadOptionalString(element, "pressedImage") ?? string.Empty,
@@ -99,7 +99,7 @@ public sealed partial class ScreenMetaMlSerializer
                 TextOverflow = ReadEnum<TextOverflowMode>(element, "textOverflow", TextOverflowMode.Clip, diagnostics),
                 MarqueeSpeed = ReadOptionalDouble(element, "marqueeSpeed", diagnostics) ?? 40.0,
                 MarqueeDelay = ReadOptionalDouble(element, "marqueeDelay", diagnostics) ?? 1.0,
-                MarqueeDirection = ReadEnum<MarqueeDirection>(element, "marqueeDirection", MarqueeDirection.Scroll, diagnostics)
+                MarqueeDirection = ReadEnum<MarqueeDirection>(element, "marqueeDirection", MarqueeDirection.Left, diagnostics)
             },
             "DiscreteIndicator" => new DiscreteIndicatorNode(id)
             {
@@ -141,8 +141,8 @@ public sealed partial class ScreenMetaMlSerializer
             {
                 MenuId = ReadOptionalString(element, "menuId") ?? string.Empty,
                 Orientation = ReadEnum<NavigationOrientation>(element, "orientation", NavigationOrientation.Vertical, diagnostics),
-                Presentation = ReadEnum<NavigationPresentation>(element, "presentation", NavigationPresentation.InlineExpansion, diagnostics),
-                SubmenuMode = ReadEnum<NavigationSubmenuMode>(element, "submenuMode", NavigationSubmenuMode.MultipleExpanded, diagnostics),
+                Presentation = ReadEnum<NavigationPresentation>(element, "presentation", NavigationPresentation.Sidebar, diagnostics),
+                SubmenuMode = ReadEnum<NavigationSubmenuMode>(element, "submenuMode", NavigationSubmenuMode.Accordion, diagnostics),
                 ShowIcons = ReadOptionalBool(element, "showIcons", diagnostics) ?? true,
                 ShowBadges = ReadOptionalBool(element, "showBadges", diagnostics) ?? true,
                 ShowSearch = ReadOptionalBool(element, "showSearch", diagnostics) ?? false,
@@ -168,13 +168,13 @@ public sealed partial class ScreenMetaMlSerializer
             "Triangle" => ParseVector(element, id, VectorGraphicKind.Triangle, diagnostics)!,
             "Cross" => ParseVector(element, id, VectorGraphicKind.Cross, diagnostics)!,
             "Arrow" => ParseVector(element, id, VectorGraphicKind.Arrow, diagnostics)!,
-            "NumericInput" => ParseInput(element, id, InputKind.Numeric, diagnostics),
-            "TextInput" => ParseInput(element, id, InputKind.Text, diagnostics),
-            "PasswordInput" => ParseInput(element, id, InputKind.Password, diagnostics),
-            "ToggleButton" => ParseChoice(element, id, ChoiceKind.Toggle, diagnostics),
-            "RadioButton" => ParseChoice(element, id, ChoiceKind.Radio, diagnostics),
-            "CheckBox" => ParseChoice(element, id, ChoiceKind.Check, diagnostics),
-            "ComboBox" => ParseChoice(element, id, ChoiceKind.Combo, diagnostics),
+            "NumericInput" => ParseInput(element, id, InputKind.NumericInput, diagnostics),
+            "TextInput" => ParseInput(element, id, InputKind.TextInput, diagnostics),
+            "PasswordInput" => ParseInput(element, id, InputKind.PasswordInput, diagnostics),
+            "ToggleButton" => ParseChoice(element, id, ChoiceKind.ToggleButton, diagnostics),
+            "RadioButton" => ParseChoice(element, id, ChoiceKind.RadioButton, diagnostics),
+            "CheckBox" => ParseChoice(element, id, ChoiceKind.CheckBox, diagnostics),
+            "ComboBox" => ParseChoice(element, id, ChoiceKind.ComboBox, diagnostics),
             "Clock" => ParseTemporal(element, id, TemporalKind.Clock, diagnostics),
             "DateTime" => ParseTemporal(element, id, TemporalKind.DateTime, diagnostics),
             "Time" => ParseTemporal(element, id, TemporalKind.Time, diagnostics),
@@ -185,8 +185,8 @@ public sealed partial class ScreenMetaMlSerializer
             "VerticalRangeSlider" => ParseRangeSlider(element, id, ComponentOrientation.Vertical, diagnostics),
             "HorizontalProgress" => ParseProgress(element, id, ComponentOrientation.Horizontal, diagnostics),
             "VerticalProgress" => ParseProgress(element, id, ComponentOrientation.Vertical, diagnostics),
-            "NeedleGauge" => ParseNeedleGauge(element, id, NeedleGaugeStyle.Needle, diagnostics),
-            "AnalogGauge" => ParseNeedleGauge(element, id, NeedleGaugeStyle.Analog, diagnostics),
+            "NeedleGauge" => ParseNeedleGauge(element, id, NeedleGaugeStyle.Arc, diagnostics),
+            "AnalogGauge" => ParseNeedleGauge(element, id, NeedleGaugeStyle.Circular, diagnostics),
             "AlarmGauge" => ParseNeedleGauge(element, id, NeedleGaugeStyle.Alarm, diagnostics),
             "ColorPicker" => ParseColorPicker(element, id, diagnostics),
             "EventIndicator" => ParseEventIndicator(element, id, diagnostics),
@@ -205,11 +205,11 @@ public sealed partial class ScreenMetaMlSerializer
 
         if (node is ButtonNode buttonForReference)
         {
-            if (buttonForReference.ActionType == ButtonActionType.Command)
+            if (buttonForReference.ActionType == ButtonActionType.WriteTag)
             {
                 ValidateSymbolicReference(element, "command", true, diagnostics);
             }
-            else if (buttonForReference is { ActionType: ButtonActionType.MenuNavigation or ButtonActionType.ScreenNavigation })
+            else if (buttonForReference is { ActionType: ButtonActionType.NavigateScreen })
             {
                 ValidateSymbolicReference(element, "target", true, diagnostics);
             }

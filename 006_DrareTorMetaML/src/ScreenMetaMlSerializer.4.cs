@@ -48,9 +48,9 @@ public sealed partial class ScreenMetaMlSerializer
 
             string? target = ReadRequiredString(bindingElement, "target", diagnostics);
             string? source = ReadRequiredString(bindingElement, "source", diagnostics);
-            var mode = ReadEnum(bindingElement, "mode", PropertyBindingMode.DirectValue, diagnostics);
+            var mode = ReadEnum(bindingElement, "mode", PropertyBindingMode.Direct, diagnostics);
             var badQuality = ReadEnum(bindingElement, "badQuality", BadQualityPolicy.UseFallback, diagnostics);
-            ValidateSymbolicReference(bindingElement, "source", allowTagPath: true, diagnostics);
+            ValidateSymbolicReference(bindingElement, "source", required: true, diagnostics);
 
             if (target is null || source is null)
             {
@@ -105,7 +105,7 @@ public sealed partial class ScreenMetaMlSerializer
                     ValidateAttributes(ruleElement, new[] { "mask", "match", "priority", "value" }, diagnostics);
                     string? maskText = ReadRequiredString(ruleElement, "mask", diagnostics);
                     string? value = ReadRequiredString(ruleElement, "value", diagnostics);
-                    var matchMode = ReadEnum(ruleElement, "match", BitMaskMatchMode.ExactMatch, diagnostics);
+                    var matchMode = ReadEnum(ruleElement, "match", BitMaskMatchMode.Exact, diagnostics);
                     int priority = ReadOptionalInt(ruleElement, "priority", diagnostics) ?? 0;
                     if (maskText is not null && value is not null)
                     {
@@ -146,7 +146,7 @@ public sealed partial class ScreenMetaMlSerializer
                 AddOptional(element, "fallback", binding.FallbackValue);
                 AddOptional(element, "trueValue", binding.TrueValue);
                 AddOptional(element, "falseValue", binding.FalseValue);
-                if (binding.Mode == PropertyBindingMode.ScaledRange)
+                if (binding.Mode == PropertyBindingMode.Gradient)
                 {
                     element.Add(
                         new XAttribute("gradientMinimum", FormatNumber(binding.GradientMinimum)),
@@ -319,7 +319,7 @@ public sealed partial class ScreenMetaMlSerializer
             {
                 Id = id, Name = name,
                 Description = ReadOptionalString(variableElement, "description") ?? string.Empty,
-                DataType = ReadEnum(variableElement, "type", HmiVariableType.Number, diagnostics),
+                DataType = ReadEnum(variableElement, "type", HmiVariableType.Double, diagnostics),
                 InitialValue = ReadOptionalString(variableElement, "initial") ?? string.Empty,
                 Persistent = ReadOptionalBool(variableElement, "persistent", diagnostics) ?? false,
                 Scope = HmiVariableScope.Screen, ScreenId = screenId

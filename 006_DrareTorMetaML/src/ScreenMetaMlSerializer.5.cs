@@ -193,7 +193,7 @@ public sealed partial class ScreenMetaMlSerializer
                     HmiActionDefinition action = new()
                     {
                         Id = ReadOptionalString(actionElement, "id") ?? "action",
-                        ActionType = ReadEnum(actionElement, "type", HmiActionType.SetVariable, diagnostics),
+                        ActionType = ReadEnum(actionElement, "type", HmiActionType.SetValue, diagnostics),
                         Target = ReadOptionalString(actionElement, "target") ?? string.Empty,
                         Value = ReadOptionalString(actionElement, "value") ?? string.Empty,
                         Source = ReadOptionalString(actionElement, "source") ?? string.Empty,
@@ -320,7 +320,7 @@ public sealed partial class ScreenMetaMlSerializer
                     node.EnabledBinding = ReadOptionalString(element, "enabledBinding") ?? string.Empty;
                     node.Blink = ReadOptionalBool(element, "blink", diagnostics) ?? false;
                     node.BlinkBinding = ReadOptionalString(element, "blinkBinding") ?? string.Empty;
-                    node.BlinkScope = ReadEnum(element, "blinkScope", NodeBlinkScope.WholeObject, diagnostics);
+                    node.BlinkScope = ReadEnum(element, "blinkScope", NodeBlinkScope.WholeElement, diagnostics);
                     node.BlinkColor = ReadOptionalString(element, "blinkColor") ?? node.BlinkColor;
                     node.BlinkDurationMs = ReadOptionalInt(element, "blinkDurationMs", diagnostics) ?? node.BlinkDurationMs;
                     node.DisabledOpacity = ReadOptionalDouble(element, "disabledOpacity", diagnostics) ?? node.DisabledOpacity;
@@ -351,10 +351,8 @@ public sealed partial class ScreenMetaMlSerializer
                         || node is VectorGraphicNode
                         {
                             GraphicKind:
-                                VectorGraphicKind.CrossMark or
-                                VectorGraphicKind.XMark or
-                                VectorGraphicKind.Arrow or
-                                VectorGraphicKind.Tag
+                                VectorGraphicKind.Cross or
+                                VectorGraphicKind.Arrow
                         }
                         || node is VectorGraphicNode { Closed: true };
                 }
@@ -365,9 +363,7 @@ public sealed partial class ScreenMetaMlSerializer
                         && node is not VectorGraphicNode
                         {
                             GraphicKind:
-                                VectorGraphicKind.UserControl or
                                 VectorGraphicKind.Path or
-                                VectorGraphicKind.Image or
                                 VectorGraphicKind.Polyline,
                             Closed: false
                         };

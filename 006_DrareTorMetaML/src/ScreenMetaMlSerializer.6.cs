@@ -29,8 +29,8 @@ public sealed partial class ScreenMetaMlSerializer
         vector.EndEndpointShape = ReadEnum(e, "endEndpointShape", LineEndpointShape.None, d);
         vector.StartEndpointSize = ReadOptionalDouble(e, "startEndpointSize", d) ?? 14;
         vector.EndEndpointSize = ReadOptionalDouble(e, "endEndpointSize", d) ?? 14;
-        vector.StartEndpointDirection = ReadEnum(e, "startEndpointDirection", LineEndpointDirection.Auto, d);
-        vector.EndEndpointDirection = ReadEnum(e, "endEndpointDirection", LineEndpointDirection.Auto, d);
+        vector.StartEndpointDirection = ReadEnum(e, "startEndpointDirection", LineEndpointDirection.Outward, d);
+        vector.EndEndpointDirection = ReadEnum(e, "endEndpointDirection", LineEndpointDirection.Outward, d);
         return vector;
     }
 
@@ -55,7 +55,7 @@ public sealed partial class ScreenMetaMlSerializer
         ShowButtons = ReadOptionalBool(e, "showButtons", d) ?? true,
         DisableManualInput = ReadOptionalBool(e, "disableManualInput", d) ?? false,
         DisableMouseWheel = ReadOptionalBool(e, "disableMouseWheel", d) ?? false,
-        WriteTrigger = ReadEnum(e, "writeTrigger", ValueWriteTrigger.OnFocusLost, d),
+        WriteTrigger = ReadEnum(e, "writeTrigger", ValueWriteTrigger.LostFocus, d),
         ConfirmWrite = ReadOptionalBool(e, "confirmWrite", d) ?? false
     };
 
@@ -83,7 +83,7 @@ public sealed partial class ScreenMetaMlSerializer
     {
         Binding = ReadOptionalString(e, "binding") ?? string.Empty,
         Command = ReadOptionalString(e, "command") ?? string.Empty,
-        Source = ReadEnum(e, "source", TemporalSource.WriteTimestamp, d),
+        Source = ReadEnum(e, "source", TemporalSource.SystemLocal, d),
         Editable = ReadOptionalBool(e, "editable", d) ?? false,
         ClockDisplayMode = ReadEnum(e, "clockDisplayMode", ClockDisplayMode.DateTime, d),
         DateFormat = ReadOptionalString(e, "dateFormat") ?? "yyyy-MM-dd",
@@ -154,7 +154,7 @@ public sealed partial class ScreenMetaMlSerializer
         ShowValue = ReadOptionalBool(e, "showValue", d) ?? true,
         ShowPercent = ReadOptionalBool(e, "showPercent", d) ?? false,
         Unit = ReadOptionalString(e, "unit") ?? string.Empty,
-        ThresholdMode = ReadEnum(e, "thresholdMode", ProgressThresholdMode.None, d),
+        ThresholdMode = ReadEnum(e, "thresholdMode", ProgressThresholdMode.Rising, d),
         WarningThreshold = ReadOptionalDouble(e, "warningThreshold", d) ?? 70,
         AlarmThreshold = ReadOptionalDouble(e, "alarmThreshold", d) ?? 90,
         NormalColor = ReadOptionalString(e, "normalColor") ?? "#35C77A",
@@ -165,7 +165,7 @@ public sealed partial class ScreenMetaMlSerializer
         MinorDivisions = ReadOptionalInt(e, "minorDivisions", d) ?? 4,
         ShowScaleLabels = ReadOptionalBool(e, "showScaleLabels", d) ?? true,
         ScaleColor = ReadOptionalString(e, "scaleColor") ?? "#EEF1F8",
-        ScalePlacement = ReadEnum(e, "scalePlacement", ProgressScalePlacement.Inside, d)
+        ScalePlacement = ReadEnum(e, "scalePlacement", ProgressScalePlacement.End, d)
     };
 
     private static NeedleGaugeNode ParseNeedleGauge(XElement e, string id, NeedleGaugeStyle style, ICollection<MetaMlDiagnostic> d) => new(id, style)
@@ -174,8 +174,8 @@ public sealed partial class ScreenMetaMlSerializer
         Binding = ReadOptionalString(e, "binding") ?? string.Empty,
         Minimum = ReadOptionalDouble(e, "minimum", d) ?? 0,
         Maximum = ReadOptionalDouble(e, "maximum", d) ?? 100,
-        StartAngle = ReadOptionalDouble(e, "startAngle", d) ?? (style == NeedleGaugeStyle.HalfCircle ? -225 : -135),
-        EndAngle = ReadOptionalDouble(e, "endAngle", d) ?? (style == NeedleGaugeStyle.HalfCircle ? 45 : 135),
+        StartAngle = ReadOptionalDouble(e, "startAngle", d) ?? (style == NeedleGaugeStyle.Circular ? -225 : -135),
+        EndAngle = ReadOptionalDouble(e, "endAngle", d) ?? (style == NeedleGaugeStyle.Circular ? 45 : 135),
         MajorDivisions = ReadOptionalInt(e, "majorDivisions", d) ?? 10,
         MinorDivisions = ReadOptionalInt(e, "minorDivisions", d) ?? 5,
         Unit = ReadOptionalString(e, "unit") ?? string.Empty,
@@ -189,7 +189,7 @@ public sealed partial class ScreenMetaMlSerializer
         WarningThreshold = ReadOptionalDouble(e, "warningThreshold", d) ?? 70,
         AlarmThreshold = ReadOptionalDouble(e, "alarmThreshold", d) ?? 90,
         DampingMilliseconds = ReadOptionalDouble(e, "dampingMilliseconds", d) ?? 180,
-        ThresholdDisplay = ReadEnum(e, "thresholdDisplay", style == NeedleGaugeStyle.SevenSegment ? NeedleGaugeThresholdDisplay.MarkersAndNeedle : NeedleGaugeThresholdDisplay.NeedleOnly, d),
+        ThresholdDisplay = ReadEnum(e, "thresholdDisplay", style == NeedleGaugeStyle.Alarm ? NeedleGaugeThresholdDisplay.Markers : NeedleGaugeThresholdDisplay.None, d),
         AlarmZones = ReadOptionalString(e, "alarmZones") ?? "70:#35C77A;90:#E6B93A;100:#F06A6A"
     };
 
@@ -206,7 +206,7 @@ public sealed partial class ScreenMetaMlSerializer
 
     private static EventIndicatorNode ParseEventIndicator(XElement e, string id, ICollection<MetaMlDiagnostic> d) => new(id)
     {
-        Source = ReadEnum(e, "source", EventIndicatorSource.AlarmJournal, d),
+        Source = ReadEnum(e, "source", EventIndicatorSource.Unacknowledged, d),
         Filter = ReadOptionalString(e, "filter") ?? string.Empty,
         JournalId = ReadOptionalString(e, "journalId") ?? string.Empty,
         ObjectFilter = ReadOptionalString(e, "objectFilter") ?? string.Empty,
@@ -217,7 +217,7 @@ public sealed partial class ScreenMetaMlSerializer
         NormalColor = ReadOptionalString(e, "normalColor") ?? "#35C77A",
         WarningColor = ReadOptionalString(e, "warningColor") ?? "#E6B93A",
         AlarmColor = ReadOptionalString(e, "alarmColor") ?? "#F06A6A",
-        ClickAction = ReadEnum(e, "clickAction", ButtonActionType.OpenScreen, d),
+        ClickAction = ReadEnum(e, "clickAction", ButtonActionType.NavigateScreen, d),
         ActionTarget = ReadOptionalString(e, "target") ?? string.Empty
     };
 

@@ -49,7 +49,7 @@ public sealed partial class TagMetaMlSerializer
             if (scale == 0.0) { diagnostics.Add(Diagnostic("TAG018", "Tag 'scale' cannot be zero.", element.Attribute("scale"))); continue; }
             var lowAlarm = ReadOptionalDouble(element, "lowAlarm", diagnostics); var highAlarm = ReadOptionalDouble(element, "highAlarm", diagnostics);
             if ((element.Attribute("lowAlarm") is not null && lowAlarm is null) || (element.Attribute("highAlarm") is not null && highAlarm is null)) continue;
-            if ((lowAlarm is not null || highAlarm is not null) && parsedDataType is not (TagDataType.Int32 or TagDataType.Float64)) { diagnostics.Add(Diagnostic("TAG011", "Alarm limits are supported only for numeric tags.", element)); continue; }
+            if ((lowAlarm is not null || highAlarm is not null) && parsedDataType is not (TagDataType.Integer or TagDataType.Double)) { diagnostics.Add(Diagnostic("TAG011", "Alarm limits are supported only for numeric tags.", element)); continue; }
             if (lowAlarm is not null && highAlarm is not null && lowAlarm.Value >= highAlarm.Value) { diagnostics.Add(Diagnostic("TAG012", "Tag lowAlarm must be less than highAlarm.", element)); continue; }
             Enum.TryParse((string?)element.Attribute("byteOrder"), true, out ModbusByteOrder byteOrder);
             Enum.TryParse((string?)element.Attribute("wordOrder"), true, out ModbusWordOrder wordOrder);
@@ -75,7 +75,7 @@ public sealed partial class TagMetaMlSerializer
                 LowAlarm = lowAlarm,
                 HighAlarm = highAlarm,
                 ByteOrder = element.Attribute("byteOrder") is null ? ModbusByteOrder.BigEndian : byteOrder,
-                WordOrder = element.Attribute("wordOrder") is null ? ModbusWordOrder.BigEndian : wordOrder,
+                WordOrder = element.Attribute("wordOrder") is null ? ModbusWordOrder.HighWordFirst : wordOrder,
                 OpcNamespaceUri = (string?)element.Attribute("opcNamespaceUri"),
                 OpcBrowsePath = (string?)element.Attribute("opcBrowsePath"),
                 OpcSourceName = (string?)element.Attribute("opcSourceName"),

@@ -15,4 +15,4 @@ public sealed record ProjectSchemaMigrationResult(
     string SourceVersion,
     string EffectiveVersion,
     IReadOnlyList<string> AppliedSteps,
-    string Error);
+    string? Error);

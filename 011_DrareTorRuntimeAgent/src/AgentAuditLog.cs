@@ -59,6 +59,42 @@ public sealed class AgentAuditLog
         await ValueTask.CompletedTask;
     }
 
+    /// <summary>Reads the newest audit records (at most 1000), oldest first; unreadable lines are skipped.</summary>
+    public IReadOnlyList<AgentAuditRecord> Read(int limit)
+    {
+        limit = Math.Clamp(limit, 1, 1000);
+        string[] lines;
+        lock (_sync)
+        {
+            if (!File.Exists(FilePath))
+            {
+                return [];
+            }
+
+            using var stream = new FileStream(FilePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+            using var reader = new StreamReader(stream);
+            lines = reader.ReadToEnd().Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+        }
+
+        var records = new List<AgentAuditRecord>(Math.Min(limit, lines.Length));
+        foreach (var line in lines.TakeLast(limit))
+        {
+            try
+            {
+                if (JsonSerializer.Deserialize<AgentAuditRecord>(line, AgentSecretHasher.LineJsonOptions) is { } record)
+                {
+                    records.Add(record);
+                }
+            }
+            catch (JsonException)
+            {
+                // A torn last line (crash during append) is not a reason to hide the rest.
+            }
+        }
+
+        return records;
+    }
+
     private void Rotate()
     {
         var current = new FileInfo(FilePath);

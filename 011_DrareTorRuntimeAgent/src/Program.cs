@@ -134,7 +134,7 @@ static async Task<int> Run(string[] args)
         var identity = EngineIdentity.Current;
         return Results.Ok(new
         {
-            engine.Snapshot,
+            engine = engine.Snapshot,
             currentReleaseId = state.CurrentReleaseId,
             previousReleaseId = state.PreviousReleaseId,
             autoStart = state.AutoStart,
@@ -240,7 +240,7 @@ static async Task<int> Run(string[] args)
         var elevated = principal.Capabilities & (AgentCapability.Deploy | AgentCapability.ControlRuntime | AgentCapability.Administer);
         var scope = elevated != 0 ? null : "Runtime.View, Runtime.ViewHistory";
 
-        using var content = new StringContent(JsonSerializer.Serialize(new { scope }), Encoding.UTF8, "application/json");
+        using var content = new StringContent(JsonSerializer.Serialize(new { permissions = scope }), Encoding.UTF8, "application/json");
         var call = await engine.CallRuntimeAsync(HttpMethod.Post, "api/auth/console-link", content, cancellationToken);
         if (!call.Success)
         {
@@ -250,8 +250,8 @@ static async Task<int> Run(string[] args)
         }
 
         using var document = JsonDocument.Parse(call.Body);
-        var code = document.RootElement.TryGetProperty("code", out var codeElement) ? codeElement.GetString() : null;
-        var lifetimeSeconds = document.RootElement.TryGetProperty("lifetimeSeconds", out var lifetimeElement) ? lifetimeElement.GetDouble() : 0;
+        var code = document.RootElement.TryGetProperty("token", out var codeElement) ? codeElement.GetString() : null;
+        var lifetimeSeconds = document.RootElement.TryGetProperty("expiresInSeconds", out var lifetimeElement) ? lifetimeElement.GetDouble() : 0;
         var granted = document.RootElement.TryGetProperty("permissions", out var permissions) && permissions.ValueKind == JsonValueKind.Array
             ? string.Join(", ", permissions.EnumerateArray().Select(item => item.GetString()))
             : scope ?? "the full local console";
@@ -262,8 +262,8 @@ static async Task<int> Run(string[] args)
             code,
             lifetimeSeconds,
             permissions = granted,
-            path = "/api/auth/console?console=" + Uri.EscapeDataString(code ?? string.Empty),
-            note = "The Runtime only accepts a console session from its own loopback interface."
+            redeemPath = "/api/auth/console?console=" + Uri.EscapeDataString(code ?? string.Empty),
+            limitation = "The Runtime only accepts a console session from its own loopback interface."
         });
     }).RequireCapability(AgentCapability.IssueConsoleLink);
 

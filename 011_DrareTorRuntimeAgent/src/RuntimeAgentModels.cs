@@ -1,5 +1,3 @@
-using DrareTor.Runtime.Releases;
-
 namespace DrareTor.Runtime.Agent;
 
 public sealed record RuntimeAgentStatus(

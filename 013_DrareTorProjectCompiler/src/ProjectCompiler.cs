@@ -50,7 +50,7 @@ public sealed class ProjectCompiler
                 $"Default screen '{project.DefaultScreenId}' does not exist.");
         }
 
-        if (defaultScreen.Kind is ScreenKind.Header or ScreenKind.Footer or ScreenKind.Menu or ScreenKind.Common)
+        if (defaultScreen.Kind is ScreenKind.Template or ScreenKind.Common)
         {
             return ProjectCompileResult.Failure(
                 "BUILD003",
@@ -155,10 +155,10 @@ public sealed class ProjectCompiler
                 FaceplateContextProblem first = problems[0];
                 string reason = first.Issue switch
                 {
-                    FaceplateContextSemantics.FaceplateContextIssue.NoContextComponent =>
+                    FaceplateContextSemantics.FaceplateContextIssue.NoAssociation =>
                         $"refers to '{first.Reference.Expression}' but no component presents it. Set FaceplateId on " +
                         "the component whose interface it shows.",
-                    FaceplateContextSemantics.FaceplateContextIssue.UnknownMember =>
+                    FaceplateContextSemantics.FaceplateContextIssue.MemberNotFound =>
                         $"refers to '{first.Reference.Expression}' at '{first.Reference.NodeId}' {first.Reference.Property}, but component '{first.Component.Id}' " +
                         $"publishes no member '{first.Reference.Member}'. It publishes: {FaceplateContextSemantics.Describe(FaceplateContextSemantics.Members(first.Component))}.",
                     _ =>
@@ -375,10 +375,23 @@ public sealed class ProjectCompiler
         var assetDescriptors = new List<RuntimeAssetDescriptor>();
         foreach (ProjectAssetDefinition asset in project.Assets.OrderBy(item => item.Id, StringComparer.Ordinal))
         {
-            string assetSourcePath = workspace.GetAssetSourcePath(asset);
             string extension = Path.GetExtension(asset.RelativePath).ToLowerInvariant();
             string relative = "assets/" + asset.Id + extension;
-            content.Add(relative, await File.ReadAllBytesAsync(assetSourcePath, cancellationToken));
+            try
+            {
+                // The runtime serves assets under a policy that admits inline script, so an SVG
+                // goes into the package only as the sanitizer's allow-listed copy.
+                string assetSourcePath = workspace.GetAssetSourcePath(asset);
+                content.Add(relative, asset.Kind == ProjectAssetKind.Svg
+                    ? System.Text.Encoding.UTF8.GetBytes(SvgAssetSanitizer.Sanitize(assetSourcePath).Content)
+                    : await File.ReadAllBytesAsync(assetSourcePath, cancellationToken));
+            }
+            catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or ArgumentException or InvalidOperationException or InvalidDataException or System.Xml.XmlException)
+            {
+                return ProjectCompileResult.Failure(
+                    "BUILD011",
+                    $"Asset '{asset.Id}' ('{asset.RelativePath}') cannot be packaged: {exception.Message}");
+            }
             string mimeType = asset.Kind switch
             {
                 ProjectAssetKind.Png => "image/png",
@@ -386,7 +399,7 @@ public sealed class ProjectCompiler
                 ProjectAssetKind.Svg => "image/svg+xml",
                 ProjectAssetKind.Bmp => "image/bmp",
                 ProjectAssetKind.Gif => "image/gif",
-                ProjectAssetKind.Webp => "image/webp",
+                ProjectAssetKind.WebP => "image/webp",
                 _ => "application/octet-stream",
             };
             assetDescriptors.Add(new RuntimeAssetDescriptor(asset.Id, asset.Name, relative, mimeType));
@@ -470,14 +483,14 @@ public sealed class ProjectCompiler
     }
 
     private static bool IsValueParameter(ComponentParameterType type) =>
-        type is not (ComponentParameterType.Tag or ComponentParameterType.Asset or ComponentParameterType.Screen);
+        type is not (ComponentParameterType.Tag or ComponentParameterType.Screen or ComponentParameterType.Faceplate);
 
     private static HmiVariableType ParameterVariableType(ComponentParameterType type) => type switch
     {
         ComponentParameterType.Boolean => HmiVariableType.Boolean,
-        ComponentParameterType.Number => HmiVariableType.Number,
-        ComponentParameterType.Text => HmiVariableType.Text,
-        _ => HmiVariableType.Color,
+        ComponentParameterType.Number => HmiVariableType.Double,
+        ComponentParameterType.Integer => HmiVariableType.Integer,
+        _ => HmiVariableType.String,
     };
 
     private static RuntimeTagDescriptor CreateRuntimeTag(MetaProject project, TagDefinition tag)
@@ -559,6 +572,6 @@ public sealed class ProjectCompiler
         }
 
         char separator = relativeAddress.Contains('?', StringComparison.Ordinal) ? '&' : '?';
-        return $"{relativeAddress}{separator}byteOrder={(tag.ByteOrder is ModbusByteOrder.LittleEndian ? "little" : "big")}&wordOrder={(tag.WordOrder is ModbusWordOrder.Low ? "low" : "high")}";
+        return $"{relativeAddress}{separator}byteOrder={(tag.ByteOrder is ModbusByteOrder.LittleEndian ? "little" : "big")}&wordOrder={(tag.WordOrder is ModbusWordOrder.LowWordFirst ? "low" : "high")}";
     }
 }

@@ -52,7 +52,7 @@ public static class RuntimeEndpoints
         }).AllowAnonymous();
 
         app.MapGet("/api/manifest", (RuntimePackage runtimePackage) => runtimePackage.Manifest)
-            .RequirePermission(RuntimePermission.Observe);
+            .RequirePermission(RuntimePermission.View);
 
         app.MapGet("/api/assets/{assetId}", (string assetId, RuntimePackage runtimePackage) =>
         {
@@ -63,13 +63,13 @@ public static class RuntimeEndpoints
             }
 
             return Results.File(bytes, asset.ContentType);
-        }).RequirePermission(RuntimePermission.Observe);
+        }).RequirePermission(RuntimePermission.View);
 
         app.MapGet("/api/tags", (
             HttpContext context,
             TagEngine tags,
             SecurityAuthorizer authorizer) => VisibleTags(context, authorizer, tags.Snapshot()))
-            .RequirePermission(RuntimePermission.Observe);
+            .RequirePermission(RuntimePermission.View);
         app.MapGet("/api/online", (
             RuntimePackage runtimePackage,
             TagEngine tags,
@@ -87,14 +87,14 @@ public static class RuntimeEndpoints
                 states.Count(state => state.Quality == TagQuality.Good),
                 states.Count(state => state.Quality == TagQuality.Bad),
                 states.Count(state => state.IsForced)));
-        }).RequirePermission(RuntimePermission.Observe);
+        }).RequirePermission(RuntimePermission.View);
         app.MapGet("/api/online/tags", (
             HttpContext context,
             TagEngine tags,
             SecurityAuthorizer authorizer) => VisibleTags(context, authorizer, tags.SnapshotStates()))
-            .RequirePermission(RuntimePermission.Observe);
+            .RequirePermission(RuntimePermission.View);
         app.MapGet("/api/online/variables", (HmiVariableStore variables) => variables.Snapshot())
-            .RequirePermission(RuntimePermission.Observe);
+            .RequirePermission(RuntimePermission.View);
         app.MapGet("/api/online/values", async (
             HttpContext context,
             RuntimeValueHub values,
@@ -105,9 +105,9 @@ public static class RuntimeEndpoints
                 System.Globalization.CultureInfo.InvariantCulture);
             return Results.Ok(VisibleValues(context, authorizer, snapshot.Values));
         })
-            .RequirePermission(RuntimePermission.Observe);
+            .RequirePermission(RuntimePermission.View);
         app.MapGet("/api/hmi/variables", (HmiVariableStore variables) => variables.Snapshot())
-            .RequirePermission(RuntimePermission.Observe);
+            .RequirePermission(RuntimePermission.View);
         // Internal protocol diagnostics can expose addresses and fault details, so they
         // require the protocol management permission.
         app.MapGet("/api/diagnostics/protocols", (IEnumerable<IRuntimeProtocolDriver> protocols) =>
@@ -127,7 +127,7 @@ public static class RuntimeEndpoints
             CancellationToken cancellationToken) =>
         {
             using var process = System.Diagnostics.Process.GetCurrentProcess();
-            await storage.RunPassAsync(forceAudit: false, cancellationToken, report: true);
+            await storage.RunPassAsync(runRetention: false, cancellationToken, refreshTableMetrics: true);
             var current = values.Snapshot();
             var protocolDiagnostics = protocols.OfType<IRuntimeProtocolSchedulerDiagnostics>()
                 .Select(driver => driver.GetSchedulerDiagnostics())
@@ -151,9 +151,9 @@ public static class RuntimeEndpoints
                 threadCount = process.Threads.Count,
                 commandQueueLength = commands.QueueLength,
                 activeValueCount = current.Count,
-                tagValueCount = current.Count(item => item.Kind == RuntimeValueKind.Tag),
-                hmiValueCount = current.Count(item => item.Kind == RuntimeValueKind.Hmi),
-                protocolDiagnosticsCount = current.Count(item => item.Kind == RuntimeValueKind.Protocol),
+                tagValueCount = current.Count(item => item.Kind == RuntimeValueKind.DeviceTag),
+                hmiValueCount = current.Count(item => item.Kind == RuntimeValueKind.LocalVariable),
+                protocolDiagnosticsCount = current.Count(item => item.Kind == RuntimeValueKind.SystemVariable),
                 valuePublicationSequence = values.Sequence,
                 liveValueSubscribers = values.ActiveSubscriptions,
                 coalescedLiveValues = values.CoalescedValues,
@@ -224,7 +224,7 @@ public static class RuntimeEndpoints
                     principal,
                     SecurityResource.Tag(alarm.TagId)))
                 .ToArray());
-        }).RequirePermission(RuntimePermission.Observe);
+        }).RequirePermission(RuntimePermission.View);
         app.MapPost("/api/alarms/{alarmId}/ack", async (
             string alarmId,
             HttpContext context,
@@ -235,7 +235,7 @@ public static class RuntimeEndpoints
         {
             var principal = context.RequireSecurityPrincipal();
             var ackContext = operations.For(
-                CommandKind.AlarmAck,
+                CommandKind.AlarmAcknowledge,
                 principal,
                 alarmId,
                 AddressOf(tags, alarmId));
@@ -244,7 +244,7 @@ public static class RuntimeEndpoints
                 var outcome = await alarms.AcknowledgeAsync(ackContext, alarmId, cancellationToken);
                 return outcome switch
                 {
-                    AlarmAcknowledgeOutcome.Applied => Results.Ok(
+                    AlarmAcknowledgeOutcome.Acknowledged => Results.Ok(
                         new CommandAccepted(ackContext.OperationId, null)),
                     AlarmAcknowledgeOutcome.AlreadyAcknowledged => Results.Json(
                         new { error = $"Alarm '{alarmId}' was already acknowledged.", alarmId, operationId = ackContext.OperationId },
@@ -266,7 +266,7 @@ public static class RuntimeEndpoints
             {
                 return Results.Json(new { error = exception.Message, alarmId, operationId = ackContext.OperationId }, statusCode: 403);
             }
-        }).RequirePermission(RuntimePermission.AcknowledgeAlarms);
+        }).RequirePermission(RuntimePermission.AcknowledgeAlarm);
 
         app.MapGet("/api/audit", (
             SqliteRuntimeStore store,
@@ -325,7 +325,7 @@ public static class RuntimeEndpoints
             CancellationToken cancellationToken) => !CanSeeTag(context, authorizer, tagId)
                 ? Results.NotFound()
                 : Results.Ok(await store.ReadHistoryAsync(tagId, fromUtc, limit ?? 1000, cancellationToken)))
-            .RequirePermission(RuntimePermission.RequestHistory);
+            .RequirePermission(RuntimePermission.ViewHistory);
 
         // Screen and faceplate live queries return a render-ready scene.
         app.MapGet("/api/screens/{screenId}", (
@@ -339,7 +339,7 @@ public static class RuntimeEndpoints
                 runtimePackage.Screens.TryGetValue(screenId, out var scene)
                     ? SceneResponse(context, scene, tags, variables, values, authorizer)
                     : Results.NotFound())
-            .RequirePermission(RuntimePermission.Observe);
+            .RequirePermission(RuntimePermission.View);
 
         app.MapGet("/api/faceplates/{faceplateId}", (
             string faceplateId,
@@ -352,7 +352,7 @@ public static class RuntimeEndpoints
                 runtimePackage.Faceplates.TryGetValue(faceplateId, out var scene)
                     ? SceneResponse(context, scene, tags, variables, values, authorizer)
                     : Results.NotFound())
-            .RequirePermission(RuntimePermission.Observe);
+            .RequirePermission(RuntimePermission.View);
 
         app.MapPost("/api/actions/execute", async (
             RuntimeActionRequest request,
@@ -364,7 +364,7 @@ public static class RuntimeEndpoints
         {
             var principal = context.RequireSecurityPrincipal();
             var action = operations.For(
-                CommandKind.ScreenAction,
+                CommandKind.HmiAction,
                 principal,
                 request.EventId,
                 AddressOf(tags, request.ScreenId));
@@ -383,7 +383,7 @@ public static class RuntimeEndpoints
             return result.Code == "ScreenRequired"
                 ? Results.Json(new { result.Error, result.Code, operationId = action.OperationId }, statusCode: 400)
                 : Results.BadRequest(result);
-        }).RequirePermission(RuntimePermission.WriteTags);
+        }).RequirePermission(RuntimePermission.Control);
 
         app.MapGet("/api/tags/stream", async (
             HttpContext context,
@@ -406,7 +406,7 @@ public static class RuntimeEndpoints
                     continue;
                 await WriteServerEventAsync(context.Response, sample, context.RequestAborted);
             }
-        }).RequirePermission(RuntimePermission.Observe);
+        }).RequirePermission(RuntimePermission.View);
 
         app.MapGet("/api/online/stream", async (
             HttpContext context,
@@ -433,7 +433,7 @@ public static class RuntimeEndpoints
 
                 await WriteServerEventAsync(context.Response, state, context.RequestAborted);
             }
-        }).RequirePermission(RuntimePermission.Observe);
+        }).RequirePermission(RuntimePermission.View);
 
         app.MapGet("/api/online/variables/stream", async (
             HttpContext context,
@@ -452,7 +452,7 @@ public static class RuntimeEndpoints
             {
                 await WriteServerEventAsync(context.Response, value, context.RequestAborted);
             }
-        }).RequirePermission(RuntimePermission.Observe);
+        }).RequirePermission(RuntimePermission.View);
 
         app.MapGet("/api/online/values/stream", async (
             HttpContext context,
@@ -493,7 +493,7 @@ public static class RuntimeEndpoints
                     context.RequestAborted);
                 await context.Response.Body.FlushAsync(context.RequestAborted);
             }
-        }).RequirePermission(RuntimePermission.Observe);
+        }).RequirePermission(RuntimePermission.View);
 
         app.MapPost("/api/commands/{tagId}", async (
             string tagId,
@@ -572,7 +572,7 @@ public static class RuntimeEndpoints
                     new { exception.Message, tagId, operationId = command.OperationId },
                     statusCode: 403);
             }
-        }).RequirePermission(RuntimePermission.WriteTags);
+        }).RequirePermission(RuntimePermission.Control);
 
         // Force overrides the current driver-reported or calculated value with a
         // supervisory replacement until it is released or its duration expires.
@@ -613,7 +613,7 @@ public static class RuntimeEndpoints
                     new { exception.Message, tagId, operationId = command.OperationId },
                     statusCode: 403);
             }
-        }).RequirePermission(RuntimePermission.WriteTags);
+        }).RequirePermission(RuntimePermission.Control);
 
         app.MapDelete("/api/forces/{tagId}", async (
             string tagId,
@@ -624,7 +624,7 @@ public static class RuntimeEndpoints
         {
             var principal = context.RequireSecurityPrincipal();
             var releaseContext = operations.For(
-                CommandKind.ForceRelease,
+                CommandKind.ReleaseForce,
                 principal,
                 tagId,
                 AddressOf(tags, tagId));
@@ -643,7 +643,7 @@ public static class RuntimeEndpoints
                     new { exception.Message, tagId, operationId = releaseContext.OperationId },
                     statusCode: 403);
             }
-        }).RequirePermission(RuntimePermission.WriteTags);
+        }).RequirePermission(RuntimePermission.Control);
         MapSecurityAdministrationEndpoints(app);
         return app;
     }
@@ -687,7 +687,7 @@ public static class RuntimeEndpoints
             {
                 var result = await security.Users.AuthenticateAsync(
                     request.UserName, request.Password, cancellationToken);
-                if (result.Outcome != AuthenticationOutcome.Success || result.User is null)
+                if (result.Outcome != AuthenticationOutcome.Succeeded || result.User is null)
                 {
                     return Results.Json(new
                     {
@@ -756,17 +756,17 @@ public static class RuntimeEndpoints
             CancellationToken cancellationToken) =>
         {
             var principal = context.RequireSecurityPrincipal();
-            if (principal.Method != SecurityAuthenticationMethod.LocalPipe)
+            if (principal.Method != SecurityAuthenticationMethod.LocalConsole)
             {
                 return Results.Json(
                     new { code = "Forbidden", error = "The console link requires the local console credential." },
                     statusCode: StatusCodes.Status403Forbidden);
             }
 
-            RuntimePermission permissions = RuntimePermission.Observe
-                | RuntimePermission.WriteTags
-                | RuntimePermission.AcknowledgeAlarms
-                | RuntimePermission.RequestHistory
+            RuntimePermission permissions = RuntimePermission.View
+                | RuntimePermission.Control
+                | RuntimePermission.AcknowledgeAlarm
+                | RuntimePermission.ViewHistory
                 | RuntimePermission.ManageProtocols
                 | RuntimePermission.ManageUsers
                 | RuntimePermission.ManageTags;
@@ -1010,7 +1010,7 @@ public static class RuntimeEndpoints
         SecurityAuthorizer authorizer,
         RuntimeValueKind kind,
         string? id) =>
-        kind != RuntimeValueKind.Tag || authorizer.Covers(principal, SecurityResource.Tag(id));
+        kind != RuntimeValueKind.DeviceTag || authorizer.Covers(principal, SecurityResource.Tag(id));
 
     private static bool CanSeeTag(
         HttpContext context,
@@ -1019,7 +1019,7 @@ public static class RuntimeEndpoints
         CanSee(
             context.GetSecurityPrincipal() ?? SecurityPrincipal.LocalConsoleLink(),
             authorizer,
-            RuntimeValueKind.Tag,
+            RuntimeValueKind.DeviceTag,
             tagId);
 
     private static IReadOnlyList<TagSample> VisibleTags(
@@ -1064,8 +1064,8 @@ public static class RuntimeEndpoints
             tags,
             variables,
             values,
-            applyVisualState: true,
-            canSeeTag: tagId => CanSeeTag(context, authorizer, tagId));
+            keepHiddenNodes: false,
+            canReadTag: tagId => CanSeeTag(context, authorizer, tagId));
         return Results.Json(enriched, RuntimePackage.JsonOptions);
     }
 
@@ -1079,8 +1079,8 @@ public static class RuntimeEndpoints
             tags,
             variables,
             values,
-            applyVisualState: false,
-            canSeeTag: null);
+            keepHiddenNodes: true,
+            canReadTag: null);
 
     private static async Task WriteStreamReadyAsync(HttpContext context, string stream)
     {

@@ -91,7 +91,7 @@ public sealed class RuntimeAuthenticationHandler : AuthenticationHandler<Authent
             && _security.Sessions.TryResolve(
                 cookie,
                 now,
-                SecurityAuthenticationMethod.KioskSession,
+                SecurityAuthenticationMethod.Cookie,
                 loopback,
                 out var principal,
                 out var session))
@@ -151,7 +151,7 @@ public static class HttpContextSecurityExtensions
 
     public static SecurityPrincipal RequireSecurityPrincipal(this HttpContext context)
         => context.GetSecurityPrincipal()
-           ?? throw new SecurityDeniedException(null, RuntimePermission.RuntimeConnect, SecurityResource.Runtime, "The request carried no valid identity.");
+           ?? throw new SecurityDeniedException(null, RuntimePermission.View, SecurityResource.Runtime, "The request carried no valid identity.");
 }
 
 public sealed class RuntimePermissionFilter : IEndpointFilter
