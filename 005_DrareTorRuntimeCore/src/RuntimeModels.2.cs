@@ -10,6 +10,7 @@ public enum RuntimeValueKind
     SystemVariable = 2,
 }
 
+[JsonConverter(typeof(JsonStringEnumConverter<TagQuality>))]
 public enum TagQuality
 {
     Unknown,

@@ -43,7 +43,10 @@ RuntimeApplication runtime = await RuntimeHost.CreateApplicationAsync(
             StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries));
         if (options.HttpsCertificatePath is not null)
         {
-            X509Certificate2 certificate = X509CertificateLoader.LoadPkcs12FromFile(options.HttpsCertificatePath, null);
+            string? password = options.HttpsCertificatePasswordFile is null
+                ? null
+                : File.ReadAllText(options.HttpsCertificatePasswordFile).TrimEnd('\r', '\n');
+            X509Certificate2 certificate = X509CertificateLoader.LoadPkcs12FromFile(options.HttpsCertificatePath, password);
             builder.WebHost.ConfigureKestrel(kestrel =>
                 kestrel.ConfigureHttpsDefaults(https => https.ServerCertificate = certificate));
         }

@@ -11,7 +11,8 @@ public sealed record RuntimeOptions
 
     public const string Usage =
         "Usage: DrareTor.Runtime --package project.metapkg [--urls http://127.0.0.1:5080] [--data directory] " +
-        "[--security-directory directory] [--https-certificate file.pfx] [--security-allow-insecure-login] " +
+        "[--security-directory directory] [--https-certificate file.pfx [--https-certificate-password-file path]] " +
+        "[--security-allow-insecure-login] " +
         "[--storage-historian-days 30]";
 
     /// <summary>The <c>.metapkg</c> the runtime serves.</summary>
@@ -36,6 +37,9 @@ public sealed record RuntimeOptions
 
     /// <summary>A PKCS#12 certificate file; when set, the https listeners use it.</summary>
     public string? HttpsCertificatePath { get; init; }
+
+    /// <summary>A file whose first line is the certificate's password (the Runtime Agent writes one beside its PFX).</summary>
+    public string? HttpsCertificatePasswordFile { get; init; }
 
     /// <summary>Accept a password over cleartext from a non-loopback address.</summary>
     public bool AllowInsecureRemoteLogin { get; init; }
@@ -67,7 +71,8 @@ public sealed record RuntimeOptions
             values[name[2..]] = args[++index];
         }
 
-        string[] known = ["package", "urls", "data", "security-directory", "https-certificate", "storage-historian-days"];
+        string[] known = ["package", "urls", "data", "security-directory", "https-certificate", "https-certificate-password-file",
+            "storage-historian-days"];
         string? unknown = values.Keys.FirstOrDefault(key => !known.Contains(key, StringComparer.OrdinalIgnoreCase));
         if (unknown is not null)
         {
@@ -102,6 +107,9 @@ public sealed record RuntimeOptions
             Storage = storage,
             HttpsCertificatePath = values.TryGetValue("https-certificate", out string? certificate)
                 ? Path.GetFullPath(certificate)
+                : null,
+            HttpsCertificatePasswordFile = values.TryGetValue("https-certificate-password-file", out string? passwordFile)
+                ? Path.GetFullPath(passwordFile)
                 : null,
             AllowInsecureRemoteLogin = allowInsecure
         };

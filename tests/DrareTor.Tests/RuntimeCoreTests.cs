@@ -203,4 +203,24 @@ public sealed class RuntimeCoreTests
         Assert.False(File.Exists(audit.FallbackPath));
         Assert.Equal(0, await audit.ReconcileAsync(env.Identity));
     }
+
+    [Fact]
+    public async Task StorageRetentionRemovesHistoryOlderThanTheConfiguredDays()
+    {
+        using var env = new RuntimeCoreEnvironment();
+        DateTimeOffset now = DateTimeOffset.UtcNow;
+        await env.Store.AppendHistoryAsync(
+        [
+            new HistoryRecord(now.AddDays(-3), "Pump.Speed", "10", TagQuality.Good, null),
+            new HistoryRecord(now.AddMinutes(-1), "Pump.Speed", "20", TagQuality.Good, null),
+        ]);
+        var options = new DrareTor.Runtime.StorageOptions { HistorianDays = 2, DataDirectory = env.Directory, DeleteBatchPauseMs = 0 };
+        var monitor = new DrareTor.Runtime.StorageMonitor(options, env.Store, new FileSystemStorageProbe(),
+            Microsoft.Extensions.Logging.Abstractions.NullLogger<DrareTor.Runtime.StorageMonitor>.Instance);
+
+        await monitor.RunPassAsync(runRetention: true);
+
+        Assert.Equal(["20"], (await env.Store.ReadHistoryAsync("Pump.Speed", null, 10)).Select(item => item.Value));
+        Assert.Equal(1, monitor.DeletedRows);
+    }
 }
