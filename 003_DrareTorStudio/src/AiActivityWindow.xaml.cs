@@ -1,7 +1,7 @@
 using System.Windows;
 using DrareTor.Studio.Services.Agent;
 using DrareTor.Studio.ViewModels;
-using ReviewSection = DrareTor.Studio.Services.Ai.AiActivitySection;
+using DrareTor.Studio.Services.Ai;
 
 namespace DrareTor.Studio;
 
@@ -23,21 +23,21 @@ public partial class AiActivityWindow : Window
     public event Action<ChangeSetReview>? ReviewRequested;
     public event Action? OpenAttentionAction;
 
-    public void SelectSection(ReviewSection section)
+    public void SelectSection(AiActivitySection section)
     {
         Sections.SelectedIndex = section switch
         {
-            ReviewSection.Pending => 1,
-            ReviewSection.History => 2,
+            AiActivitySection.Pending => 1,
+            AiActivitySection.History => 2,
             _ => 0
         };
     }
 
-    public ReviewSection SelectedSection => Sections.SelectedIndex switch
+    public AiActivitySection SelectedSection => Sections.SelectedIndex switch
     {
-        1 => ReviewSection.Pending,
-        2 => ReviewSection.History,
-        _ => ReviewSection.Active
+        1 => AiActivitySection.Pending,
+        2 => AiActivitySection.History,
+        _ => AiActivitySection.Active
     };
 
     void WorkList_MouseDoubleClick(object sender, System.Windows.Input.MouseButtonEventArgs eventArgs)

@@ -1,6 +1,8 @@
 using System;
 using System.Diagnostics;
 using System.Windows;
+using DrareTor.ProjectModel;
+using DrareTor.Studio.Services;
 using DrareTor.Studio.ViewModels;
 
 namespace DrareTor.Studio;
@@ -24,6 +26,62 @@ public partial class ControlCenterWindow : Window
             ViewModel.AddNodeRequested -= OnAddNodeRequested;
             ViewModel.PrepareNodeRequested -= OnPrepareNodeRequested;
         };
+    }
+
+    /// <summary>
+    /// Opens the Control Center over the project's runtime targets and hosts its dialogs: Add Node and
+    /// Prepare Node open the <see cref="AddNodeWindow"/>, Diagnostics shows the node's diagnostics and Agent log.
+    /// </summary>
+    /// <param name="addTarget">Adds a new target to the project; returns an error text, or null when it was added.</param>
+    public static ControlCenterWindow Open(
+        Window? owner,
+        IControlCenterActions actions,
+        IRuntimeManagementClient client,
+        IRuntimeSecretStore secrets,
+        Func<IReadOnlyList<RuntimeTargetDefinition>> targets,
+        Func<RuntimeTargetDefinition, string?> addTarget,
+        Func<string?>? projectId = null)
+    {
+        var observations = NodeObservationStore.Default();
+        var bootstrap = new NodeBootstrapService(new RuntimeSshBootstrapService(secrets), secrets);
+        var window = new ControlCenterWindow(new ControlCenterViewModel(new ControlCenterService(client, observations, projectId), actions, targets))
+        {
+            Owner = owner
+        };
+        string? AddOrKeep(RuntimeTargetDefinition target) => targets().Contains(target) ? null : addTarget(target);
+
+        async void ShowAddNode(RuntimeTargetDefinition? existing)
+        {
+            var dialog = new AddNodeWindow(new AddNodeViewModel(bootstrap, AddOrKeep, observations, existing)) { Owner = window };
+            dialog.ShowDialog();
+            await window.ViewModel.RefreshAfterNodeChangeAsync();
+        }
+
+        window.AddNodeRequested += (_, _) => ShowAddNode(null);
+        window.PrepareNodeRequested += (_, target) => ShowAddNode(target);
+        window.DiagnosticsRequested += async (_, target) =>
+        {
+            var node = window.ViewModel.SelectedNode;
+            IReadOnlyList<string> log;
+            try
+            {
+                log = await client.GetLogsAsync(target, 40);
+            }
+            catch (Exception exception) when (exception is HttpRequestException or InvalidOperationException or InvalidDataException or TaskCanceledException)
+            {
+                log = ["The Agent log could not be read: " + exception.Message];
+            }
+
+            var text = node is null
+                ? string.Join(Environment.NewLine, log)
+                : string.Join(Environment.NewLine + Environment.NewLine,
+                    node.ProcessSummary, node.DiagnosticsSummary, node.StorageSummary, node.RetentionSummary,
+                    string.Join(Environment.NewLine, node.WarningLines.DefaultIfEmpty(node.WarningsText)),
+                    "Agent log:" + Environment.NewLine + string.Join(Environment.NewLine, log));
+            MessageBox.Show(window, text, "Diagnostics · " + target.Name, MessageBoxButton.OK, MessageBoxImage.Information);
+        };
+        window.Show();
+        return window;
     }
 
     public event EventHandler<DrareTor.ProjectModel.RuntimeTargetDefinition>? DiagnosticsRequested;

@@ -84,7 +84,10 @@ public partial class HmiVariableEditorWindow : Window, INotifyPropertyChanged
         }
 
         if (string.IsNullOrWhiteSpace(Item.ScreenId) && ScreenOptions.Count > 0)
+        {
             Item.ScreenId = ScreenOptions[0].Id;
+            ScreenBox.SelectedValue = Item.ScreenId;
+        }
     }
 
     private void Apply_Click(object sender, RoutedEventArgs e)

@@ -19,7 +19,6 @@ using DrareTor.ProjectSystem;
 using DrareTor.MetaML;
 using DrareTor.Studio.Services;
 using DrareTor.Studio.ViewModels;
-using DrareTor.Studio.Services.Backend;
 using DrareTor.Studio.Services.Ai;
 
 namespace DrareTor.Studio;

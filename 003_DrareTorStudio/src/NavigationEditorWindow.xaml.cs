@@ -17,6 +17,35 @@ public partial class NavigationEditorWindow : Window, INotifyPropertyChanged
     private NavigationItemRow? _selectedItem;
     private string _statusText = string.Empty;
 
+    /// <summary>Edits a copy of <paramref name="menu"/>; <see cref="ResultMenu"/> holds the edited menu after OK.</summary>
+    public NavigationEditorWindow(
+        NavigationMenuDefinition menu,
+        IEnumerable<NavigationTargetOption> targets,
+        IEnumerable<NavigationActionTargetOption> actionTargets)
+    {
+        ArgumentNullException.ThrowIfNull(menu);
+        _source = CloneMenu(menu);
+        Targets = targets.OrderBy(target => target.Name, StringComparer.CurrentCultureIgnoreCase).ToArray();
+        ActionTargets = actionTargets.OrderBy(target => target.Name, StringComparer.CurrentCultureIgnoreCase).ToArray();
+        InitializeComponent();
+        IdBox.Text = _source.Id;
+        NameBox.Text = _source.Name;
+        DescriptionBox.Text = _source.Description;
+        PresentationBox.ItemsSource = Enum.GetValues<NavigationPresentation>();
+        PresentationBox.SelectedItem = _source.Presentation;
+        OrientationBox.ItemsSource = Enum.GetValues<NavigationOrientation>();
+        OrientationBox.SelectedItem = _source.Orientation;
+        SubmenuModeBox.ItemsSource = Enum.GetValues<NavigationSubmenuMode>();
+        SubmenuModeBox.SelectedItem = _source.SubmenuMode;
+        ShowIconsBox.IsChecked = _source.ShowIcons;
+        ShowBadgesBox.IsChecked = _source.ShowBadges;
+        ShowSearchBox.IsChecked = _source.ShowSearch;
+        ShowBackBox.IsChecked = _source.ShowBackButton;
+        ShowForwardBox.IsChecked = _source.ShowForwardButton;
+        ShowBreadcrumbsBox.IsChecked = _source.ShowBreadcrumbs;
+        RebuildTree();
+    }
+
     public ObservableCollection<NavigationItemRow> RootItems { get; } = [];
     public IReadOnlyList<NavigationTargetOption> Targets { get; }
     public IReadOnlyList<NavigationActionTargetOption> ActionTargets { get; }
@@ -34,8 +63,8 @@ public partial class NavigationEditorWindow : Window, INotifyPropertyChanged
     public IReadOnlyList<NavigationTargetOption> AvailableTargets =>
         SelectedItem?.Kind switch
         {
-            NavigationItemKind.NavigateToScreen => Targets.Where(target => target.Kind == ScreenKind.Screen).ToArray(),
-            NavigationItemKind.NavigateToTemplate => Targets.Where(target => target.Kind is ScreenKind.PageTemplate or ScreenKind.RepeaterTemplate).ToArray(),
+            NavigationItemKind.Screen => Targets.Where(target => target.Kind == ScreenKind.Standard).ToArray(),
+            NavigationItemKind.Popup => Targets.Where(target => target.Kind is ScreenKind.Popup or ScreenKind.Common).ToArray(),
             _ => Array.Empty<NavigationTargetOption>()
         };
 
@@ -68,11 +97,11 @@ public partial class NavigationEditorWindow : Window, INotifyPropertyChanged
 
     private void AddItem_Click(object sender, RoutedEventArgs eventArgs)
     {
-        var parent = SelectedItem?.Kind == NavigationItemKind.Group ? SelectedItem : SelectedItem?.Parent;
+        var parent = SelectedItem?.Kind == NavigationItemKind.Section ? SelectedItem : SelectedItem?.Parent;
         var item = new NavigationItemDefinition(
-            StableIdAllocator.NextOpaque("nav_item", Flatten(RootItems).Select(item => item.Model.Id)),
+            StableId.New("nav_item", Flatten(RootItems).Select(item => item.Model.Id)),
             LocalizationService.Get("NewNavigationItemName"),
-            NavigationItemKind.Group) { ParentId = parent?.Model.Id };
+            NavigationItemKind.Section) { ParentId = parent?.Model.Id };
         var row = new NavigationItemRow(this, item) { Parent = parent };
         (parent?.Children ?? RootItems).Add(row);
         if (parent is not null) parent.IsExpanded = true;
@@ -102,7 +131,7 @@ public partial class NavigationEditorWindow : Window, INotifyPropertyChanged
         if (SelectedItem is not { } selected) return;
         var siblings = selected.Parent?.Children ?? RootItems;
         var oldIndex = siblings.IndexOf(selected);
-        if (oldIndex <= 0 || siblings[oldIndex - 1] is not { Kind: NavigationItemKind.Group } newParent) return;
+        if (oldIndex <= 0 || siblings[oldIndex - 1] is not { Kind: NavigationItemKind.Section } newParent) return;
         siblings.Remove(selected);
         selected.Parent = newParent; selected.Model.ParentId = newParent.Model.Id;
         newParent.Children.Add(selected); newParent.IsExpanded = true;
@@ -120,7 +149,7 @@ public partial class NavigationEditorWindow : Window, INotifyPropertyChanged
     private void Kind_Changed(object sender, SelectionChangedEventArgs eventArgs)
     {
         if (SelectedItem is not { } selected) return;
-        if (selected.Kind != NavigationItemKind.Group && selected.Children.Count > 0)
+        if (selected.Kind != NavigationItemKind.Section && selected.Children.Count > 0)
         {
             var siblings = selected.Parent?.Children ?? RootItems;
             var insertAt = siblings.IndexOf(selected) + 1;
@@ -143,16 +172,16 @@ public partial class NavigationEditorWindow : Window, INotifyPropertyChanged
         { StatusText = LocalizationService.Get("NavigationEditorInvalid"); return; }
         foreach (var row in rows)
         {
-            if (row.Kind is NavigationItemKind.NavigateToScreen or NavigationItemKind.NavigateToTemplate or NavigationItemKind.RunAction or NavigationItemKind.OpenExternalLink && string.IsNullOrWhiteSpace(row.Target))
+            if (row.Kind is NavigationItemKind.Screen or NavigationItemKind.Popup or NavigationItemKind.Action or NavigationItemKind.ExternalLink && string.IsNullOrWhiteSpace(row.Target))
             { StatusText = LocalizationService.Get("NavigationTargetRequired", row.Name); SelectRow(row); return; }
-            if (row.Kind == NavigationItemKind.NavigateToScreen && Targets.FirstOrDefault(target => target.Id == row.Target) is { } screenTarget && screenTarget.Kind != ScreenKind.Screen
-                || row.Kind == NavigationItemKind.NavigateToTemplate && Targets.FirstOrDefault(target => target.Id == row.Target) is { Kind: not (ScreenKind.PageTemplate or ScreenKind.RepeaterTemplate) })
+            if (row.Kind == NavigationItemKind.Screen && Targets.FirstOrDefault(target => target.Id == row.Target) is { } screenTarget && screenTarget.Kind != ScreenKind.Standard
+                || row.Kind == NavigationItemKind.Popup && Targets.FirstOrDefault(target => target.Id == row.Target) is { Kind: not (ScreenKind.Popup or ScreenKind.Common) })
             { StatusText = LocalizationService.Get("NavigationTargetTypeMismatch", row.Name); SelectRow(row); return; }
-            if (row.Kind == NavigationItemKind.RunAction && ActionTargets.All(target => !target.Id.Equals(row.Target, StringComparison.Ordinal))
-                || row.Kind == NavigationItemKind.OpenExternalLink && !Uri.TryCreate(row.Target, UriKind.Absolute, out _))
+            if (row.Kind == NavigationItemKind.Action && ActionTargets.All(target => !target.Id.Equals(row.Target, StringComparison.Ordinal))
+                || row.Kind == NavigationItemKind.ExternalLink && !Uri.TryCreate(row.Target, UriKind.Absolute, out _))
             { StatusText = LocalizationService.Get("NavigationTargetTypeMismatch", row.Name); SelectRow(row); return; }
         }
-        var result = new NavigationMenuDefinition(IdBox.Text.Trim(), NameBox.Text.Trim()) { Description = DescriptionBox.Text.Trim(), Orientation = OrientationBox.SelectedItem as NavigationOrientation? ?? NavigationOrientation.Vertical, Presentation = PresentationBox.SelectedItem as NavigationPresentation? ?? NavigationPresentation.Classic, SubmenuMode = SubmenuModeBox.SelectedItem as NavigationSubmenuMode? ?? NavigationSubmenuMode.Hover, ShowIcons = ShowIconsBox.IsChecked == true, ShowBadges = ShowBadgesBox.IsChecked == true, ShowSearch = ShowSearchBox.IsChecked == true, ShowBackButton = ShowBackBox.IsChecked == true, ShowForwardButton = ShowForwardBox.IsChecked == true, ShowBreadcrumbs = ShowBreadcrumbsBox.IsChecked == true, BackgroundColor = _source.BackgroundColor, ItemColor = _source.ItemColor, HoverColor = _source.HoverColor, ActiveColor = _source.ActiveColor, TextColor = _source.TextColor, BorderColor = _source.BorderColor, BorderWidth = _source.BorderWidth, CornerRadius = _source.CornerRadius, ItemSpacing = _source.ItemSpacing, Indent = _source.Indent };
+        var result = new NavigationMenuDefinition(IdBox.Text.Trim(), NameBox.Text.Trim()) { Description = DescriptionBox.Text.Trim(), Orientation = OrientationBox.SelectedItem as NavigationOrientation? ?? NavigationOrientation.Vertical, Presentation = PresentationBox.SelectedItem as NavigationPresentation? ?? NavigationPresentation.Compact, SubmenuMode = SubmenuModeBox.SelectedItem as NavigationSubmenuMode? ?? NavigationSubmenuMode.Flyout, ShowIcons = ShowIconsBox.IsChecked == true, ShowBadges = ShowBadgesBox.IsChecked == true, ShowSearch = ShowSearchBox.IsChecked == true, ShowBackButton = ShowBackBox.IsChecked == true, ShowForwardButton = ShowForwardBox.IsChecked == true, ShowBreadcrumbs = ShowBreadcrumbsBox.IsChecked == true, BackgroundColor = _source.BackgroundColor, ItemColor = _source.ItemColor, HoverColor = _source.HoverColor, ActiveColor = _source.ActiveColor, TextColor = _source.TextColor, BorderColor = _source.BorderColor, BorderWidth = _source.BorderWidth, CornerRadius = _source.CornerRadius, ItemSpacing = _source.ItemSpacing, Indent = _source.Indent };
         AppendModels(result.Items, RootItems, null);
         ResultMenu = result; DialogResult = true;
     }
@@ -173,7 +202,7 @@ public partial class NavigationEditorWindow : Window, INotifyPropertyChanged
     private void SelectRow(NavigationItemRow row)
     { SelectedItem = row; row.IsSelected = true; }
     private bool IsTargetCompatible(NavigationItemKind kind, string target)
-        => kind switch { NavigationItemKind.Group or NavigationItemKind.Separator => string.IsNullOrWhiteSpace(target), NavigationItemKind.NavigateToScreen or NavigationItemKind.NavigateToTemplate => AvailableTargets.Any(option => option.Id.Equals(target, StringComparison.Ordinal)), NavigationItemKind.RunAction => ActionTargets.Any(option => option.Id.Equals(target, StringComparison.Ordinal)), NavigationItemKind.OpenExternalLink => Uri.TryCreate(target, UriKind.Absolute, out _), _ => false };
+        => kind switch { NavigationItemKind.Section or NavigationItemKind.Separator => string.IsNullOrWhiteSpace(target), NavigationItemKind.Screen or NavigationItemKind.Popup => AvailableTargets.Any(option => option.Id.Equals(target, StringComparison.Ordinal)), NavigationItemKind.Action => ActionTargets.Any(option => option.Id.Equals(target, StringComparison.Ordinal)), NavigationItemKind.ExternalLink => Uri.TryCreate(target, UriKind.Absolute, out _), _ => false };
 
     private static IEnumerable<NavigationItemRow> Flatten(IEnumerable<NavigationItemRow> rows)
     { foreach (var row in rows) { yield return row; foreach (var child in Flatten(row.Children)) yield return child; } }
@@ -228,13 +257,13 @@ public partial class NavigationEditorWindow : Window, INotifyPropertyChanged
 
         public string DisplayName => Kind == NavigationItemKind.Separator ? "────────" : Name;
 
-        public Visibility TargetVisibility => Kind is NavigationItemKind.NavigateToScreen or NavigationItemKind.NavigateToTemplate or NavigationItemKind.RunAction or NavigationItemKind.OpenExternalLink ? Visibility.Visible : Visibility.Collapsed;
+        public Visibility TargetVisibility => Kind is NavigationItemKind.Screen or NavigationItemKind.Popup or NavigationItemKind.Action or NavigationItemKind.ExternalLink ? Visibility.Visible : Visibility.Collapsed;
 
-        public Visibility ScreenTargetVisibility => Kind is NavigationItemKind.NavigateToScreen or NavigationItemKind.NavigateToTemplate ? Visibility.Visible : Visibility.Collapsed;
+        public Visibility ScreenTargetVisibility => Kind is NavigationItemKind.Screen or NavigationItemKind.Popup ? Visibility.Visible : Visibility.Collapsed;
 
-        public Visibility ActionTargetVisibility => Kind == NavigationItemKind.RunAction ? Visibility.Visible : Visibility.Collapsed;
+        public Visibility ActionTargetVisibility => Kind == NavigationItemKind.Action ? Visibility.Visible : Visibility.Collapsed;
 
-        public Visibility ExternalLinkTargetVisibility => Kind == NavigationItemKind.OpenExternalLink ? Visibility.Visible : Visibility.Collapsed;
+        public Visibility ExternalLinkTargetVisibility => Kind == NavigationItemKind.ExternalLink ? Visibility.Visible : Visibility.Collapsed;
 
         public bool IsExpanded { get => _isExpanded; set { _isExpanded = value; Changed(); } }
 

@@ -19,13 +19,13 @@ public partial class OpcUaTagEditorWindow : Window
         _device = device ?? throw new ArgumentNullException(nameof(device));
         _channel = channel ?? throw new ArgumentNullException(nameof(channel));
         _existing = existing;
-        _tagId = existing?.Id ?? StableIdAllocator.NextOpaque("tag", viewModel.ProjectTags.Select(tag => tag.Id));
+        _tagId = existing?.Id ?? StableId.New("tag", viewModel.ProjectTags.Select(tag => tag.Id));
 
         InitializeComponent();
         NameBox.Text = existing?.Name ?? string.Empty;
         CommentBox.Text = existing?.Description ?? string.Empty;
         NodeIdBox.Text = existing?.Address ?? string.Empty;
-        DataTypeBox.SelectedValue = (existing?.DataType ?? TagDataType.Float).ToString();
+        DataTypeBox.SelectedValue = (existing?.DataType ?? TagDataType.Double).ToString();
         ChannelSummaryText.Text = device.Name + " / " + channel.Name;
     }
 
@@ -61,7 +61,7 @@ public partial class OpcUaTagEditorWindow : Window
             OpcSourceName = _existing?.OpcSourceName ?? NameBox.Text.Trim(),
             OpcSourceDataType = _existing?.OpcSourceDataType ?? dataType.ToString(),
             OpcSourceWritable = _existing?.OpcSourceWritable,
-            SourceStatus = _existing?.SourceStatus ?? TagSourceStatus.None,
+            SourceStatus = _existing?.SourceStatus ?? TagSourceStatus.Unknown,
             LastSourceCheckUtc = _existing?.LastSourceCheckUtc
         };
         DialogResult = true;

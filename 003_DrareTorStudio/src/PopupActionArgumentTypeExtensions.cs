@@ -6,9 +6,9 @@ internal static class PopupActionArgumentTypeExtensions
 {
     public static HmiActionArgumentType ToArgumentType(this HmiVariableType type) => type switch
     {
-        HmiVariableType.Number => HmiActionArgumentType.Number,
+        HmiVariableType.Integer => HmiActionArgumentType.Integer,
+        HmiVariableType.Double => HmiActionArgumentType.Double,
         HmiVariableType.Boolean => HmiActionArgumentType.Boolean,
-        HmiVariableType.String => HmiActionArgumentType.String,
-        _ => HmiActionArgumentType.Source,
+        _ => HmiActionArgumentType.String,
     };
 }

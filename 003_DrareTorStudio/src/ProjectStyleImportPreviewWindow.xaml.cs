@@ -27,6 +27,7 @@ public partial class ProjectStyleImportPreviewWindow : Window
     {
         if (SelectedKeys.Count == 0)
         {
+            MessageBox.Show(LocalizationService.Get("StyleImportNothingSelected"), Title, MessageBoxButton.OK, MessageBoxImage.Information);
             return;
         }
 

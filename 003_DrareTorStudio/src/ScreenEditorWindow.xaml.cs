@@ -18,6 +18,65 @@ public partial class ScreenEditorWindow : Window
 
     public ObservableCollection<ScreenParameterDefinition> Parameters { get; }
 
+    /// <summary>
+    /// Edits the properties of <paramref name="screen"/>, or of a new screen built from the project style when it is null;
+    /// <see cref="ResultScreen"/> holds the edited properties (no nodes) after OK.
+    /// </summary>
+    public ScreenEditorWindow(ScreenDefinition? screen, ProjectStyleProfile? projectStyle, string? folderId = null, string? generatedId = null)
+    {
+        _projectStyle = projectStyle;
+        var source = screen ?? CreateDefaultScreen(generatedId, projectStyle);
+        _folderId = screen is null ? folderId : screen.FolderId;
+        Parameters = new ObservableCollection<ScreenParameterDefinition>(source.Parameters.Select(parameter => CloneParameter(parameter)));
+        InitializeComponent();
+
+        KindBox.ItemsSource = Enum.GetValues<ScreenKind>().Select(kind => new ScreenKindOption(kind, kind.ToString())).ToArray();
+        PopupPositionBox.ItemsSource = Enum.GetValues<PopupPosition>().Select(position => new PopupPositionOption(position, position.ToString())).ToArray();
+        ParameterTypeColumn.ItemsSource = Enum.GetValues<HmiVariableType>();
+        ParameterDirectionColumn.ItemsSource = Enum.GetValues<ScreenParameterDirection>();
+        ParametersGrid.ItemsSource = Parameters;
+
+        IdBox.Text = source.Id;
+        IdBox.IsReadOnly = screen is not null;
+        NameBox.Text = source.Name;
+        DescriptionBox.Text = source.Description;
+        KindBox.SelectedValue = source.Kind;
+        WidthBox.Text = NullableNumber(source.DesignWidth);
+        HeightBox.Text = NullableNumber(source.DesignHeight);
+        GridBox.Text = NullableNumber(source.GridSize);
+        BackgroundBox.Text = source.BackgroundColor;
+        UseGradientBox.IsChecked = !string.IsNullOrWhiteSpace(source.GradientStart) && !string.IsNullOrWhiteSpace(source.GradientEnd);
+        GradientStartBox.Text = source.GradientStart ?? string.Empty;
+        GradientEndBox.Text = source.GradientEnd ?? string.Empty;
+        GradientAngleBox.Text = NullableNumber(source.GradientAngle);
+        BorderColorBox.Text = source.BorderColor;
+        BorderWidthBox.Text = NullableNumber(source.BorderWidth);
+        CornerRadiusBox.Text = NullableNumber(source.CornerRadius);
+
+        var options = source.PopupOptions;
+        PopupTitleBox.Text = options.Title;
+        PopupPositionBox.SelectedValue = options.Position;
+        PopupXBox.Text = NullableNumber(options.InitialX);
+        PopupYBox.Text = NullableNumber(options.InitialY);
+        PopupMinWidthBox.Text = NullableNumber(options.MinWidth);
+        PopupMinHeightBox.Text = NullableNumber(options.MinHeight);
+        PopupMaxWidthBox.Text = NullableNumber(options.MaxWidth);
+        PopupMaxHeightBox.Text = NullableNumber(options.MaxHeight);
+        PopupOverlayColorBox.Text = options.OverlayColor;
+        PopupOverlayOpacityBox.Text = NullableNumber(options.OverlayOpacity);
+        PopupModalBox.IsChecked = options.Modal;
+        PopupDraggableBox.IsChecked = options.Draggable;
+        PopupResizableBox.IsChecked = options.Resizable;
+        PopupCloseButtonBox.IsChecked = options.ShowCloseButton;
+        PopupEscapeBox.IsChecked = options.CloseOnEscape;
+        PopupOutsideBox.IsChecked = options.CloseOnOutsideClick;
+        PopupCloseOnNavigateBox.IsChecked = options.CloseOnNavigate;
+        PopupMultipleBox.IsChecked = options.AllowMultipleInstances;
+
+        UpdateGradientMode();
+        UpdateScreenKindMode();
+    }
+
     private void GradientMode_Changed(object sender, RoutedEventArgs eventArgs) => UpdateGradientMode();
 
     private void Kind_Changed(object sender, SelectionChangedEventArgs eventArgs) => UpdateScreenKindMode();
@@ -45,15 +104,15 @@ public partial class ScreenEditorWindow : Window
     {
         if (PopupSettingsPanel is null)
             return;
-        var kind = KindBox.SelectedValue is ScreenKind selectedKind ? selectedKind : ScreenKind.Screen;
-        PopupSettingsPanel.Visibility = kind is ScreenKind.Popup or ScreenKind.Overlay
+        var kind = KindBox.SelectedValue is ScreenKind selectedKind ? selectedKind : ScreenKind.Standard;
+        PopupSettingsPanel.Visibility = kind is ScreenKind.Popup or ScreenKind.Common
             ? Visibility.Visible : Visibility.Collapsed;
     }
 
     private void Accept_Click(object sender, RoutedEventArgs eventArgs)
     {
-        var kind = KindBox.SelectedValue is ScreenKind selectedKind ? selectedKind : ScreenKind.Screen;
-        var floatingPopup = kind is ScreenKind.Popup or ScreenKind.Overlay;
+        var kind = KindBox.SelectedValue is ScreenKind selectedKind ? selectedKind : ScreenKind.Standard;
+        var floatingPopup = kind is ScreenKind.Popup or ScreenKind.Common;
         if (string.IsNullOrWhiteSpace(IdBox.Text) || string.IsNullOrWhiteSpace(NameBox.Text)
             || string.IsNullOrWhiteSpace(BackgroundBox.Text) || string.IsNullOrWhiteSpace(BorderColorBox.Text)
             || !TryPositive(WidthBox.Text, out var width) || !TryPositive(HeightBox.Text, out var height)
@@ -178,7 +237,7 @@ public partial class ScreenEditorWindow : Window
     {
         style ??= new ProjectStyleProfile();
         return new ScreenDefinition(
-            generatedId ?? StableIdAllocator.NextOpaque("screen"),
+            generatedId ?? StableId.New("screen"),
             LocalizationService.Get("NewScreenName"), style.ScreenWidth,
             style.ScreenHeight)
         {

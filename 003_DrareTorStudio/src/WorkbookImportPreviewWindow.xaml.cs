@@ -15,7 +15,7 @@ public partial class WorkbookImportPreviewWindow : Window
         ChangeGrid.ItemsSource = preview.Changes.Select(change => new ChangeRow(change.Kind, change.TagId, change.Summary, string.Join("; ", change.Usages))).ToArray();
         SummaryText.Text = LocalizationService.Get(
             "ImportPreviewSummary",
-            preview.Count(WorkbookChangeKind.Added), preview.Count(WorkbookChangeKind.Changed), preview.Count(WorkbookChangeKind.Missing), preview.Count(WorkbookChangeKind.Conflict));
+            preview.Count(WorkbookChangeKind.Add), preview.Count(WorkbookChangeKind.Edit), preview.Count(WorkbookChangeKind.Remove), preview.Count(WorkbookChangeKind.Reference));
     }
 
     public WorkbookImportMode SelectedMode => AddOnlyBox.IsChecked == true
@@ -28,7 +28,13 @@ public partial class WorkbookImportPreviewWindow : Window
 
     private void Accept_Click(object sender, RoutedEventArgs eventArgs)
     {
-        if (_preview.Count(WorkbookChangeKind.Conflict) > 0 && SelectedMode != WorkbookImportMode.AddOnly)
+        if (!_preview.IsValid)
+        {
+            MessageBox.Show(string.Join(Environment.NewLine, _preview.Errors), Title, MessageBoxButton.OK, MessageBoxImage.Warning);
+            return;
+        }
+
+        if (_preview.Count(WorkbookChangeKind.Reference) > 0 && SelectedMode != WorkbookImportMode.AddOnly)
         {
             MessageBox.Show(LocalizationService.Get("ImportConflictsBlocked"), Title, MessageBoxButton.OK, MessageBoxImage.Warning);
             return;

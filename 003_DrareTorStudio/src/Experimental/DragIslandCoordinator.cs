@@ -32,7 +32,7 @@ internal sealed class DragIslandCoordinator : IDisposable
             return;
         }
         var eligible = panels
-            .Where(p => p.State == WorkspacePanelState.Floating || p.State == WorkspacePanelState.AutoHide)
+            .Where(p => p.State == WorkspacePanelState.Floating || p.State == WorkspacePanelState.AutohideFloating)
             .Where(p => p.Bounds.IntersectsWith(objectPixels))
             .ToArray();
         var keys = eligible.Select(p => p.Key).ToHashSet();

@@ -36,7 +36,7 @@ internal sealed class EngineeringGuidesWindow : IslandWindow
         var actions = new WrapPanel { HorizontalAlignment = HorizontalAlignment.Right };
         var add = new Button { Content = LocalizationService.Get("EngineeringAddGuide") };
         add.Click += (_, _) => Add(new ScreenGuideDefinition($"guide_{Guid.NewGuid():N}",
-            ScreenGuideAxis.Vertical, 0, false, true));
+            ScreenGuideAxis.Y, 0, false, true));
         var save = new Button { Content = LocalizationService.Get("Apply") };
         save.Click += (_, _) =>
         {

@@ -198,7 +198,7 @@ internal sealed class NativeInputProofWindow : Window
                     dpi.DpiScaleY);
                 _coordinator.Update(_context, drag, _panels.Select(p => (
                     (object)p,
-                    p.IsToolPinned ? WorkspacePanelState.Pinned : WorkspacePanelState.Floating,
+                    p.IsToolPinned ? WorkspacePanelState.PinnedFloating : WorkspacePanelState.Floating,
                     WorkspacePlacement.WindowRect(p),
                     new Func<IDisposable>(() => new DragIslandLease(p, _mode.SelectedIndex == 2)))));
             }

@@ -1,6 +1,4 @@
 using System.Collections.Generic;
-using DrareTor.ProjectCompiler.Sandbox;
-using DrareTor.ProjectModel.Deployment;
 using DrareTor.ProjectPackaging;
 
 namespace DrareTor.Studio.Services;

@@ -92,7 +92,7 @@ public sealed class EngineBundleLocator
                 ? new EngineBundle(path, id, runtime, new FileInfo(path).Length)
                 : null;
         }
-        catch (Exception exception) when (exception is IOException or InvalidDataException or UnauthorizedAccessException) { return null; }
+        catch (Exception exception) when (exception is IOException or InvalidDataException or UnauthorizedAccessException or JsonException) { return null; }
     }
 
     private sealed record EngineManifestIdentity(string ReleaseId, string RuntimeIdentifier);

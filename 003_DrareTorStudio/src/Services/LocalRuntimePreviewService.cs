@@ -1,6 +1,5 @@
 using System.Security.Cryptography;
 using DrareTor.ProjectModel;
-using DrareTor.Rendering.Abstractions;
 using DrareTor.Runtime.Core;
 
 namespace DrareTor.Studio.Services;

@@ -266,7 +266,7 @@ public sealed class NodeBootstrapService : INodeBootstrapService
                 probe: probe,
                 bundle: bundle,
                 outcome: exception.Outcome,
-                action: exception.Action,
+                failedAction: exception.Action,
                 exitStatus: exception.ExitStatus,
                 standardOutput: exception.StandardOutput,
                 standardError: exception.StandardError,

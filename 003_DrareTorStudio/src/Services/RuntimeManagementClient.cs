@@ -147,12 +147,11 @@ public sealed class RuntimeManagementClient : IRuntimeManagementClient
         using var request = new HttpRequestMessage(HttpMethod.Post, "api/management/projects/stage") { Content = content };
         request.Headers.Add("X-Package-Sha256", sha256);
         using var response = await client.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, cancellationToken);
+        if (!response.IsSuccessStatusCode)
+            return new RuntimeManagementStageResult(false, null, await ErrorMessageAsync(response, cancellationToken));
         var result = await ReadJsonAsync<RuntimeManagementStageResult>(response, cancellationToken);
-        if (!response.IsSuccessStatusCode || !string.IsNullOrWhiteSpace(result.Error))
-        {
-            var error = result with { Error = await ErrorMessageAsync(response, cancellationToken) };
-            return error;
-        }
+        if (!string.IsNullOrWhiteSpace(result.Error))
+            return result;
         progress?.Report(1);
         return result;
     }
@@ -194,6 +193,30 @@ public sealed class RuntimeManagementClient : IRuntimeManagementClient
         using var response = await client.GetAsync($"api/management/logs?limit={Math.Clamp(limit, 1, 500)}", cancellationToken);
         await EnsureSuccessAsync(response, cancellationToken);
         return await ReadJsonAsync<string[]>(response, cancellationToken);
+    }
+
+    /// <summary>The Runtime's process and protocol diagnostics through the Agent; a refused half is reported, not thrown.</summary>
+    public async Task<RuntimeDiagnosticsSnapshot> GetDiagnosticsAsync(RuntimeTargetDefinition target, CancellationToken cancellationToken = default)
+    {
+        using var client = await CreateAuthenticatedClientAsync(target, cancellationToken);
+        var (runtime, runtimeError) = await TryGetAsync<RuntimeProcessDiagnostics>(client, "api/management/runtime/diagnostics", cancellationToken);
+        var (protocols, protocolsError) = await TryGetAsync<RuntimeProtocolDiagnostics[]>(client, "api/management/runtime/diagnostics/protocols", cancellationToken);
+        return new RuntimeDiagnosticsSnapshot(runtime, protocols ?? runtime?.Protocols ?? [], runtimeError, protocolsError, DateTimeOffset.UtcNow);
+    }
+
+    private static async Task<(T? Value, string? Error)> TryGetAsync<T>(HttpClient client, string path, CancellationToken cancellationToken) where T : class
+    {
+        try
+        {
+            using var response = await client.GetAsync(path, cancellationToken);
+            if (!response.IsSuccessStatusCode)
+                return (null, await ErrorMessageAsync(response, cancellationToken));
+            return (await ReadJsonAsync<T>(response, cancellationToken), null);
+        }
+        catch (Exception ex) when (ex is HttpRequestException or InvalidDataException or TaskCanceledException && !cancellationToken.IsCancellationRequested)
+        {
+            return (null, ex.Message);
+        }
     }
 
     public Task<RuntimeManagementConsoleLink> CreateConsoleLinkAsync(RuntimeTargetDefinition target, CancellationToken cancellationToken = default)

@@ -96,20 +96,23 @@ public sealed class RuntimeSshHostKeyRequiredException : InvalidOperationExcepti
     }
 }
 
-public sealed class RuntimeSshHostKeyMismatchException : InvalidOperationException
+public sealed class RuntimeSshHostKeyMismatchException(string expected, string actual) : InvalidOperationException(
+    $"The SSH host key of the node ({actual}) does not match the pinned fingerprint ({expected}).")
 {
-    public string Expected { get; }
-    public string Actual { get; }
+    public string Expected { get; } = expected;
+    public string Actual { get; } = actual;
 }
 
-public sealed class RuntimeSshCommandException : InvalidOperationException
+public sealed class RuntimeSshCommandException(RuntimeBootstrapAction action, RuntimeSshCommandResult result) : InvalidOperationException(
+    $"The remote step '{action}' ended with exit code {result.ExitStatus?.ToString() ?? "unknown"}"
+    + (string.IsNullOrWhiteSpace(result.StandardError) ? "." : ": " + result.StandardError.Trim()))
 {
-    public RuntimeBootstrapAction Action { get; }
-    public int? ExitStatus { get; }
-    public RuntimeBootstrapOutcome Outcome { get; }
-    public string StandardOutput { get; }
-    public string StandardError { get; }
-    public string RawStandardError { get; }
+    public RuntimeBootstrapAction Action { get; } = action;
+    public int? ExitStatus { get; } = result.ExitStatus;
+    public RuntimeBootstrapOutcome Outcome { get; } = result.Outcome;
+    public string StandardOutput { get; } = result.StandardOutput;
+    public string StandardError { get; } = result.StandardError;
+    public string RawStandardError { get; } = result.RawStandardError;
 }
 
 public sealed class RuntimeEngineInstallException(

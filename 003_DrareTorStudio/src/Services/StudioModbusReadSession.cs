@@ -12,7 +12,7 @@ internal sealed class StudioModbusReadSession : IAsyncDisposable
     internal Task<DrareTor.Runtime.Core.RuntimeTagProbeResult> ReadAsync(RuntimeTagDescriptor descriptor, CancellationToken cancellationToken)
     {
         cancellationToken.ThrowIfCancellationRequested();
-        return descriptor.Protocol == DrareTor.ProjectModel.TagProtocol.Modbus
+        return descriptor.Protocol == DrareTor.ProjectModel.TagProtocol.ModbusTcp
             ? _reader.ProbeAsync(descriptor, cancellationToken)
             : Task.FromResult(RuntimeTagProbeResult.Rejected(LocalizationService.Get("TagPreviewNoModbus")));
     }
@@ -29,7 +29,7 @@ internal sealed class StudioModbusReadSession : IAsyncDisposable
                 : channels.FirstOrDefault(item => item.Id == device.ConnectionId) ??
                   channels.FirstOrDefault(item => item.DeviceId == device.Id && item.Protocol == tag.Protocol)
             : channels.FirstOrDefault(item => item.Id == tag.ConnectionId);
-        if (device is not null && connection?.Protocol == DrareTor.ProjectModel.TagProtocol.Modbus)
+        if (device is not null && connection?.Protocol == DrareTor.ProjectModel.TagProtocol.ModbusTcp)
         {
             return RuntimeTagDiagnosticService.CreateModbusProbeDescriptor(device, connection, tag);
         }

@@ -39,11 +39,19 @@ public static class TagCsvService
     public static TagCsvImportResult Parse(string source)
     {
         ArgumentNullException.ThrowIfNull(source);
-        var rows = ReadRows(source).ToArray();
-        if (rows.Length == 0) return new TagCsvImportResult([], ["CSV file is empty."]);
+        return ParseRows(ReadRows(source).ToArray());
+    }
+
+    /// <summary>Reads tags from a table whose first row names the columns (the rows of a CSV file or of a workbook sheet).</summary>
+    internal static TagCsvImportResult ParseRows(IReadOnlyList<string[]> rows)
+    {
+        if (rows.Count == 0) return new TagCsvImportResult([], ["CSV file is empty."]);
 
         var columns = rows[0].Select(value => value.Trim()).ToArray();
-        var indices = columns.Select((name, index) => (name, index)).ToDictionary(
+        if (columns.Where(name => name.Length > 0).GroupBy(name => name, StringComparer.OrdinalIgnoreCase)
+            .FirstOrDefault(group => group.Count() > 1) is { } repeated)
+            return new TagCsvImportResult([], [$"Column '{repeated.Key}' appears more than once."]);
+        var indices = columns.Select((name, index) => (name, index)).Where(item => item.name.Length > 0).ToDictionary(
             item => item.name,
             item => item.index,
             StringComparer.OrdinalIgnoreCase);
@@ -60,7 +68,7 @@ public static class TagCsvService
         if (issues.Count > 0) return new TagCsvImportResult([], issues);
 
         var tags = new List<TagDefinition>();
-        for (var rowIndex = 1; rowIndex < rows.Length; rowIndex++)
+        for (var rowIndex = 1; rowIndex < rows.Count; rowIndex++)
         {
             var row = rows[rowIndex];
             if (row.All(string.IsNullOrWhiteSpace)) continue;

@@ -11,5 +11,5 @@ public sealed class WorkspacePanelLayout
     public double Height { get; set; } = 570;
 
     public static bool ShouldAutoHide(bool enabled, WorkspacePanelState state, bool insertionSucceeded, bool nativeDragActive) =>
-        enabled && state == WorkspacePanelState.Floating && insertionSucceeded && !nativeDragActive;
+        enabled && state is (WorkspacePanelState.Floating or WorkspacePanelState.AutohideFloating) && insertionSucceeded && !nativeDragActive;
 }

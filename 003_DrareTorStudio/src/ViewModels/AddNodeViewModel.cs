@@ -562,6 +562,7 @@ public sealed class AddNodeViewModel : ObservableObject
             }
 
             IsPrepared = true;
+            _detected = result.Probe;
             ProbeLines = result.Probe.SummaryLines;
             RaiseProbeChanged();
             Detection = Describe(result.Probe);
@@ -648,9 +649,9 @@ public sealed class AddNodeViewModel : ObservableObject
         var items = new List<NodePhaseItem>(order.Length);
         for (var i = 0; i < order.Length; i++)
         {
-            var state = completed ? NodePhaseState.Completed : i == failedIndex ? NodePhaseState.Failed
-                : failedIndex < 0 && i == activeIndex ? NodePhaseState.Active
-                : i < current && current > 0 ? NodePhaseState.Completed : NodePhaseState.Pending;
+            var state = completed ? NodePhaseState.Done : i == failedIndex ? NodePhaseState.Failed
+                : failedIndex < 0 && i == activeIndex ? NodePhaseState.Current
+                : i < current && current > 0 ? NodePhaseState.Done : NodePhaseState.Pending;
             items.Add(new NodePhaseItem(L(PhaseKey(order[i])), state, i == failedIndex ? detail : null));
         }
 
@@ -702,7 +703,7 @@ public sealed class AddNodeViewModel : ObservableObject
         target.SshPort = port;
         target.SshUser = Username.Trim();
         target.AutoStart = AutoStart;
-        target.Mode = RuntimeTargetMode.Standalone;
+        target.Mode = RuntimeTargetMode.ManagedSsh;
         target.OperatingSystem = OperatingSystemIndex switch
         {
             1 => RuntimeTargetOperatingSystem.Windows,
@@ -712,7 +713,7 @@ public sealed class AddNodeViewModel : ObservableObject
         target.Architecture = ArchitectureIndex == 1 ? RuntimeTargetArchitecture.X64 : RuntimeTargetArchitecture.Auto;
         if (!string.IsNullOrWhiteSpace(InstallDirectory)) target.InstallDirectory = InstallDirectory.Trim();
         if (!string.IsNullOrWhiteSpace(ServiceName)) target.ServiceName = ServiceName.Trim();
-        if (existing is null && target.InstallDirectory.Length == 0)
+        if (existing is null && target.InstallDirectory.Length == 0 && target.OperatingSystem != RuntimeTargetOperatingSystem.Auto)
             target.InstallDirectory = target.OperatingSystem == RuntimeTargetOperatingSystem.Linux
                 ? "/opt/draretor-runtime-agent" : @"C:\Program Files\DrareTor Runtime Agent";
         Target = target;

@@ -47,7 +47,7 @@ internal sealed class BulkBindingAssistantViewModel : ObservableObject, IDisposa
             // A selection may contain mixed values. Show the first exposed value
             // (or contract default) instead of blanking the whole square field.
             var tag = group.FirstOrDefault(ObjectEditSession.IsProjectTagField);
-            var current = contract.Binding ?? (contract.Type == ComponentParameterType.Expression ? group.First().Value : "");
+            var current = contract.Binding ?? (contract.Type == ComponentParameterType.String ? group.First().Value : "");
             var row = new BulkBindingRow(contract.Name, tag?.Key ?? group.First().Key, current, tag != null,
                 Document.IsNonProjectSource(current), contract);
             row.PropertyChanged += RowChanged;

@@ -49,6 +49,7 @@ public sealed class ControlCenterViewModel : ObservableObject
             if (SetProperty(ref _isBusy, value))
             {
                 OnPropertyChanged(nameof(IsIdle));
+                foreach (var node in Nodes) node.RaiseAvailability();
             }
         }
     }

@@ -1,4 +1,3 @@
-using DrareTor.Designer.Canvas;
 using DrareTor.Studio.Services;
 using System;
 using UiPoint = System.Windows.Point;

@@ -3,6 +3,7 @@ using DrareTor.Studio.Infrastructure;
 using DrareTor.Studio.Services;
 using DrareTor.Studio.Services.Agent;
 using DrareTor.Studio.Services.Ai;
+using DrareTor.Studio.Services.Codex;
 
 namespace DrareTor.Studio.ViewModels;
 

@@ -55,7 +55,7 @@ public sealed class ManagedNodeViewModel : ObservableObject
     public StatusKind StatusKind => Health switch
     {
         ManagedNodeHealth.Healthy => StatusKind.Ok,
-        ManagedNodeHealth.Degraded => StatusKind.Warn,
+        ManagedNodeHealth.Degraded => StatusKind.Warning,
         _ => StatusKind.Error,
     };
 
@@ -211,4 +211,11 @@ public sealed class ManagedNodeViewModel : ObservableObject
     public bool CanOpenHmi => Capabilities.CanOpenHmi && owner.IsIdle;
     public bool CanOpenDiagnostics => Capabilities.CanOpenDiagnostics;
     public bool CanPrepare => !Snapshot.AgentOnline && owner.IsIdle;
+
+    /// <summary>The commands depend on the console being idle: re-read them when it starts or ends work.</summary>
+    internal void RaiseAvailability()
+    {
+        foreach (var name in new[] { nameof(CanDeploy), nameof(CanStart), nameof(CanStop), nameof(CanRestart), nameof(CanRollback), nameof(CanOpenHmi), nameof(CanPrepare) })
+            OnPropertyChanged(name);
+    }
 }

@@ -93,10 +93,10 @@ internal static class NodePropertyCatalog
         D("ArcStartAngle", Geometry, n => n is VectorGraphicNode g && g.GraphicKind == VectorGraphicKind.Arc),
         D("ArcEndAngle", Geometry, n => n is VectorGraphicNode g && g.GraphicKind == VectorGraphicKind.Arc),
         D("Closed", Geometry, n => n is VectorGraphicNode g && g.GraphicKind != VectorGraphicKind.Path),
-        D("Smooth", Geometry, n => n is VectorGraphicNode g && (g.GraphicKind == VectorGraphicKind.Polyline || g.GraphicKind == VectorGraphicKind.Bezier)),
+        D("Smooth", Geometry, n => n is VectorGraphicNode g && (g.GraphicKind == VectorGraphicKind.Polyline || g.GraphicKind == VectorGraphicKind.BezierPath)),
         D("LineCap", BorderLine, n => n is VectorGraphicNode),
         D("LineJoin", BorderLine, n => n is VectorGraphicNode),
-        D("ArmThickness", Geometry, n => n is VectorGraphicNode g && g.GraphicKind == VectorGraphicKind.Crosshair),
+        D("ArmThickness", Geometry, n => n is VectorGraphicNode g && g.GraphicKind == VectorGraphicKind.Cross),
         D("StartEndpointShape", Geometry, HasLineEndpoints),
         D("StartEndpointSize", Geometry, HasLineEndpoints),
         D("StartEndpointDirection", Geometry, HasLineEndpoints),
@@ -117,38 +117,38 @@ internal static class NodePropertyCatalog
         D("MarqueeDirection", Text, n => n is TextNode text && text.TextOverflow == TextOverflowMode.Marquee),
         D("Placeholder", Behavior, n => n is InputNode),
         D("Minimum", Scale, HasRange), D("Maximum", Scale, HasRange), D("Step", Scale, HasStep),
-        D("Decimals", Scale, n => n is InputNode { InputKind: InputKind.Numeric } or NeedleGaugeNode),
-        D("Unit", Values, n => n is TextNode or GaugeNode or ProgressNode or NeedleGaugeNode or InputNode { InputKind: InputKind.Numeric }),
+        D("Decimals", Scale, n => n is InputNode { InputKind: InputKind.NumericInput } or NeedleGaugeNode),
+        D("Unit", Values, n => n is TextNode or GaugeNode or ProgressNode or NeedleGaugeNode or InputNode { InputKind: InputKind.NumericInput }),
         D("InitialValue", Values, n => n is InputNode),
-        D("MaxLength", Behavior, n => n is InputNode { InputKind: InputKind.Text or InputKind.Mask }),
-        D("Multiline", Behavior, n => n is InputNode { InputKind: InputKind.Text }),
-        D("Pattern", Behavior, n => n is InputNode { InputKind: InputKind.Text }),
-        D("MaskCharacter", Behavior, n => n is InputNode { InputKind: InputKind.Mask }),
-        D("ShowRevealButton", Behavior, n => n is InputNode { InputKind: InputKind.Mask }),
-        D("ClearAfterWrite", Behavior, n => n is InputNode { InputKind: InputKind.Mask }),
-        D("AllowInput", Behavior, n => n is InputNode { InputKind: InputKind.Numeric }),
-        D("ReadOnly", Behavior, n => n is InputNode { InputKind: not InputKind.Numeric } or ChoiceNode or SliderNode or RangeSliderNode),
-        D("ShowButtons", Appearance, n => n is InputNode { InputKind: InputKind.Numeric, AllowInput: true }),
-        D("DisableManualInput", Behavior, n => n is InputNode { InputKind: InputKind.Numeric, AllowInput: true }),
-        D("DisableMouseWheel", Behavior, n => n is InputNode { InputKind: InputKind.Numeric, AllowInput: true }),
-        D("WriteTrigger", Behavior, n => n is InputNode input && (input.InputKind != InputKind.Numeric || input.AllowInput)),
+        D("MaxLength", Behavior, n => n is InputNode { InputKind: InputKind.TextInput or InputKind.PasswordInput }),
+        D("Multiline", Behavior, n => n is InputNode { InputKind: InputKind.TextInput }),
+        D("Pattern", Behavior, n => n is InputNode { InputKind: InputKind.TextInput }),
+        D("MaskCharacter", Behavior, n => n is InputNode { InputKind: InputKind.PasswordInput }),
+        D("ShowRevealButton", Behavior, n => n is InputNode { InputKind: InputKind.PasswordInput }),
+        D("ClearAfterWrite", Behavior, n => n is InputNode { InputKind: InputKind.PasswordInput }),
+        D("AllowInput", Behavior, n => n is InputNode { InputKind: InputKind.NumericInput }),
+        D("ReadOnly", Behavior, n => n is InputNode { InputKind: not InputKind.NumericInput } or ChoiceNode or SliderNode or RangeSliderNode),
+        D("ShowButtons", Appearance, n => n is InputNode { InputKind: InputKind.NumericInput, AllowInput: true }),
+        D("DisableManualInput", Behavior, n => n is InputNode { InputKind: InputKind.NumericInput, AllowInput: true }),
+        D("DisableMouseWheel", Behavior, n => n is InputNode { InputKind: InputKind.NumericInput, AllowInput: true }),
+        D("WriteTrigger", Behavior, n => n is InputNode input && (input.InputKind != InputKind.NumericInput || input.AllowInput)),
         D("ConfirmWrite", Behavior, HasConfirmWrite),
         D("Text", General, n => n is LampNode or ButtonNode or TextNode or ChoiceNode { ChoiceKind: not ChoiceKind.ComboBox }),
         D("ActionType", Behavior, n => n is ButtonNode b && HasLegacyButtonAction(b)),
-        D("OnText", States, n => n is ChoiceNode { ChoiceKind: ChoiceKind.Toggle } or DiscreteIndicatorNode),
-        D("OffText", States, n => n is ChoiceNode { ChoiceKind: ChoiceKind.Toggle } or DiscreteIndicatorNode),
+        D("OnText", States, n => n is ChoiceNode { ChoiceKind: ChoiceKind.ToggleButton } or DiscreteIndicatorNode),
+        D("OffText", States, n => n is ChoiceNode { ChoiceKind: ChoiceKind.ToggleButton } or DiscreteIndicatorNode),
         D("NoDataText", States, n => n is DiscreteIndicatorNode or MultiStateIndicatorNode),
         D("OnColor", States, n => n is DiscreteIndicatorNode),
         D("OffColor", States, n => n is DiscreteIndicatorNode),
         D("NoDataColor", States, n => n is DiscreteIndicatorNode or MultiStateIndicatorNode),
         D("States", States, n => n is ButtonNode or MultiStateIndicatorNode),
-        D("OnValue", States, n => n is ChoiceNode { ChoiceKind: ChoiceKind.Toggle or ChoiceKind.CheckBox }),
-        D("OffValue", States, n => n is ChoiceNode { ChoiceKind: ChoiceKind.Toggle or ChoiceKind.CheckBox }),
-        D("SelectedValue", States, n => n is ChoiceNode { ChoiceKind: ChoiceKind.Option }),
-        D("GroupName", Behavior, n => n is ChoiceNode { ChoiceKind: ChoiceKind.Option }),
+        D("OnValue", States, n => n is ChoiceNode { ChoiceKind: ChoiceKind.ToggleButton or ChoiceKind.CheckBox }),
+        D("OffValue", States, n => n is ChoiceNode { ChoiceKind: ChoiceKind.ToggleButton or ChoiceKind.CheckBox }),
+        D("SelectedValue", States, n => n is ChoiceNode { ChoiceKind: ChoiceKind.RadioButton }),
+        D("GroupName", Behavior, n => n is ChoiceNode { ChoiceKind: ChoiceKind.RadioButton }),
         D("Options", Values, n => n is ChoiceNode { ChoiceKind: ChoiceKind.ComboBox }),
         D("AllowIndeterminate", Behavior, n => n is ChoiceNode { ChoiceKind: ChoiceKind.CheckBox }),
-        D("Inverted", Behavior, n => n is ChoiceNode { ChoiceKind: ChoiceKind.Toggle or ChoiceKind.CheckBox } or DiscreteIndicatorNode),
+        D("Inverted", Behavior, n => n is ChoiceNode { ChoiceKind: ChoiceKind.ToggleButton or ChoiceKind.CheckBox } or DiscreteIndicatorNode),
         D("AllowEmpty", Behavior, n => n is ChoiceNode { ChoiceKind: ChoiceKind.ComboBox }),
         D("ActiveFill", States, n => n is ChoiceNode or SliderNode or RangeSliderNode),
         D("TemporalSource", "Source", Relations, n => n is TemporalNode),
@@ -157,12 +157,12 @@ internal static class NodePropertyCatalog
         D("DateFormat", Values, n => n is TemporalNode { TemporalKind: TemporalKind.Clock or TemporalKind.DateTime }),
         D("TimeFormat", Values, n => n is TemporalNode { TemporalKind: TemporalKind.Clock or TemporalKind.DateTime or TemporalKind.Time }),
         D("Format", Values, n => n is TemporalNode),
-        D("TimeZoneId", Relations, n => n is TemporalNode { TemporalKind: not TemporalKind.Duration }),
-        D("ShowSeconds", Behavior, n => n is TemporalNode { TemporalKind: not TemporalKind.Duration }),
+        D("TimeZoneId", Relations, n => n is TemporalNode { TemporalKind: not TemporalKind.Interval }),
+        D("ShowSeconds", Behavior, n => n is TemporalNode { TemporalKind: not TemporalKind.Interval }),
         D("BlinkSeparator", Behavior, n => n is TemporalNode { TemporalKind: TemporalKind.Clock or TemporalKind.Time }),
         D("StepSeconds", Scale, n => n is TemporalNode { TemporalKind: not TemporalKind.Clock }),
-        D("DurationUnit", Values, n => n is TemporalNode { TemporalKind: TemporalKind.Duration }),
-        D("AllowNegative", Behavior, n => n is TemporalNode { TemporalKind: TemporalKind.Duration }),
+        D("DurationUnit", Values, n => n is TemporalNode { TemporalKind: TemporalKind.Interval }),
+        D("AllowNegative", Behavior, n => n is TemporalNode { TemporalKind: TemporalKind.Interval }),
         D("Orientation", Geometry, n => n is SliderNode or RangeSliderNode or ProgressNode),
         D("Reversed", Behavior, n => n is SliderNode or RangeSliderNode or ProgressNode),
         D("ShowTicks", Appearance, n => n is SliderNode),
@@ -351,31 +351,31 @@ internal static class NodePropertyCatalog
         => node.GetType().GetProperty(name) != null || typeof(SceneNode).GetProperty(name) != null;
 
     private static bool HasBinding(SceneNode node) => node is GaugeNode or LampNode or ButtonNode or TextNode or DiscreteIndicatorNode or MultiStateIndicatorNode
-                                                      || node is InputNode { InputKind: not InputKind.Mask } or ChoiceNode or TemporalNode or SliderNode or ProgressNode or NeedleGaugeNode or ColorPickerNode;
+                                                      || node is InputNode { InputKind: not InputKind.PasswordInput } or ChoiceNode or TemporalNode or SliderNode or ProgressNode or NeedleGaugeNode or ColorPickerNode;
 
     private static bool HasCommand(SceneNode node) => node switch
     {
         ButtonNode b => b.ActionType == ButtonActionType.WriteTag,
-        InputNode i => i.InputKind != InputKind.Numeric || i.AllowInput,
+        InputNode i => i.InputKind != InputKind.NumericInput || i.AllowInput,
         ChoiceNode or TemporalNode or SliderNode or ColorPickerNode => true,
         _ => false
     };
 
-    private static bool HasLegacyButtonAction(ButtonNode button) => button.ActionType != ButtonActionType.Event;
+    private static bool HasLegacyButtonAction(ButtonNode button) => button.ActionType != ButtonActionType.None;
 
-    private static bool HasRange(SceneNode node) => node is GaugeNode or SliderNode or RangeSliderNode or ProgressNode or NeedleGaugeNode or InputNode { InputKind: InputKind.Numeric };
+    private static bool HasRange(SceneNode node) => node is GaugeNode or SliderNode or RangeSliderNode or ProgressNode or NeedleGaugeNode or InputNode { InputKind: InputKind.NumericInput };
 
     private static bool HasLineEndpoints(SceneNode node) => node is VectorGraphicNode
     {
-        GraphicKind: VectorGraphicKind.Line or VectorGraphicKind.Polyline or VectorGraphicKind.Bezier
+        GraphicKind: VectorGraphicKind.Line or VectorGraphicKind.Polyline or VectorGraphicKind.BezierPath
     };
 
-    private static bool HasStep(SceneNode node) => node is SliderNode or RangeSliderNode or InputNode { InputKind: InputKind.Numeric };
+    private static bool HasStep(SceneNode node) => node is SliderNode or RangeSliderNode or InputNode { InputKind: InputKind.NumericInput };
 
     private static bool HasConfirmWrite(SceneNode node) => node switch
     {
         ChoiceNode or TemporalNode or ColorPickerNode => true,
-        InputNode i => i.InputKind != InputKind.Numeric || i.AllowInput,
+        InputNode i => i.InputKind != InputKind.NumericInput || i.AllowInput,
         _ => false
     };
 

@@ -3,7 +3,6 @@ using System.Windows.Media;
 using DrareTor.ProjectModel;
 using DrareTor.Studio.Infrastructure;
 using DrareTor.Studio.Services;
-using DrareTor.Studio.Views;
 
 namespace DrareTor.Studio.ViewModels;
 

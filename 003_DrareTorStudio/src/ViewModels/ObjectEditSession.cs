@@ -30,11 +30,11 @@ internal sealed class ObjectEditSession : IDisposable
 
     // A bound data-source parameter cannot be rewritten from the text editor.
     internal static bool IsPreservedTagSource(ObjectPropertyField field) =>
-        field.Parameter is { Type: ComponentParameterType.DataSource, Binding.Length: > 0 };
+        field.Parameter is { Type: ComponentParameterType.Tag, Binding.Length: > 0 };
 
     internal static bool IsProjectTagField(ObjectPropertyField field) =>
         field.Parameter is { Bindable: true, Direction: not ComponentParameterDirection.Output } parameter &&
-        ((parameter.Type == ComponentParameterType.DataSource &&
+        ((parameter.Type == ComponentParameterType.Tag &&
           !IsPreservedTagSource(field) &&
           field.Key.StartsWith("ComponentParameter:", StringComparison.Ordinal)) ||
          (parameter.Type <= ComponentParameterType.Color &&
@@ -171,7 +171,7 @@ internal sealed class ObjectEditSession : IDisposable
                 error = issue.Message;
                 return false;
             }
-            effective[key] = source.Length == 0 && field.Parameter is { Type: ComponentParameterType.DataSource }
+            effective[key] = source.Length == 0 && field.Parameter is { Type: ComponentParameterType.Tag }
                 ? field.Parameter.DefaultValue
                 : source;
         }
@@ -235,7 +235,7 @@ internal sealed class ObjectEditSession : IDisposable
     internal string InstanceScope { get; private set; } = "";
     internal long Revision { get; private set; }
     internal string RevisionFingerprint { get; private set; } = "";
-    internal bool HasDraft => Fields.Any(field => field.Value != field.InitialValue);
+    internal bool HasDraft => Fields.Any(item => item.Value != item.InitialValue);
     internal IReadOnlyList<ObjectPropertyField> Fields { get; private set; } = [];
     private string _source = "";
     private string _xmlSource = "";
@@ -309,7 +309,7 @@ internal sealed class ObjectEditSession : IDisposable
                 var value = definitionNode.Overrides.TryGetValue(parameter.Name, out var item)
                     ? item
                     : parameter.DefaultValue;
-                if (parameter.ValueType == ComponentParameterType.Bool && bool.TryParse(value, out var boolValue))
+                if (parameter.ValueType == ComponentParameterType.Boolean && bool.TryParse(value, out var boolValue))
                 {
                     value = boolValue.ToString();
                 }
@@ -324,7 +324,7 @@ internal sealed class ObjectEditSession : IDisposable
                         ? overrideValue
                         : null,
                     primaryBinding,
-                    parameter.ValueType == ComponentParameterType.DataSource
+                    parameter.ValueType == ComponentParameterType.Tag
                     || ComponentParameterSemantics.IsBindable(parameter));
                 var popup = new ObjectPropertyField(
                     "ComponentParameter:" + parameter.Name,
@@ -333,7 +333,7 @@ internal sealed class ObjectEditSession : IDisposable
                         : parameter.DisplayName,
                     LocalizationService.Get("ComponentEditorParameters"),
                     value,
-                    parameter.ValueType == ComponentParameterType.Bool ? ["True", "False"] : [])
+                    parameter.ValueType == ComponentParameterType.Boolean ? ["True", "False"] : [])
                 {
                     Parameter = contract,
                     CategoryKey = "Parameters",
@@ -341,7 +341,7 @@ internal sealed class ObjectEditSession : IDisposable
                     IsColor = parameter.ValueType == ComponentParameterType.Color
                 };
                 fields.Add(popup);
-                if (parameter.ValueType != ComponentParameterType.DataSource &&
+                if (parameter.ValueType != ComponentParameterType.Tag &&
                     ComponentParameterSemantics.IsBindable(parameter) &&
                     parameter.Direction != ComponentParameterDirection.Output)
                 {

@@ -1,5 +1,4 @@
 using DrareTor.Studio.Infrastructure;
-using DrareTor.ProjectModel.Workspace;
 
 namespace DrareTor.Studio.ViewModels;
 

@@ -30,7 +30,7 @@ public sealed partial class StudioViewModel : ObservableObject
             {
                 clonedTag.ConnectionId = channelId;
             }
-            else if (string.IsNullOrWhiteSpace(tag.ConnectionId) && channelMap.TryGetValue(isy.isl.ConnectionId, out var primaryChannelId))
+            else if (string.IsNullOrWhiteSpace(tag.ConnectionId) && channelMap.TryGetValue(isy.isl.ConnectionId ?? string.Empty, out var primaryChannelId))
             {
                 clonedTag.ConnectionId = primaryChannelId;
             }
@@ -265,7 +265,7 @@ public sealed partial class StudioViewModel : ObservableObject
         }
         internal bool iux(ButtonNode candidate)
         {
-            return candidate.ActionType == ButtonActionType.InvokeFaceplate
+            return candidate.ActionType == ButtonActionType.OpenFaceplate
                                     && candidate.ActionTarget == iuf.Id;
         }
         internal void iuy()
@@ -528,7 +528,7 @@ public sealed partial class StudioViewModel : ObservableObject
         }
         internal bool izb(NavigationItemDefinition item)
         {
-            return item.Kind is NavigationItemKind.Screen or NavigationItemKind.Faceplate
+            return item.Kind is NavigationItemKind.Screen or NavigationItemKind.Popup
                                         && targets.ScreenIds.Contains(item.Target);
         }
         internal bool izc(NavigationMenuDefinition item)
@@ -735,7 +735,7 @@ public sealed partial class StudioViewModel : ObservableObject
             {
                 endpoint.Host = device.Host;
 
-                if (endpoint.Protocol == TagProtocol.OpcUaClient
+                if (endpoint.Protocol == TagProtocol.OpcUa
                     && Uri.TryCreate(endpoint.EndpointUrl, UriKind.Absolute, out var endpointUri))
                 {
                     var endpointBuilder = new UriBuilder(endpointUri)
@@ -782,7 +782,7 @@ public sealed partial class StudioViewModel : ObservableObject
             {
                 jbm.Documents.Add(document);
             }
-            if (screen.Kind == ScreenKind.CommonScreen && string.IsNullOrWhiteSpace(jbm._workspace.Project.CommonScreenId))
+            if (screen.Kind == ScreenKind.Common && string.IsNullOrWhiteSpace(jbm._workspace.Project.CommonScreenId))
             {
                 jbm._workspace.Project.CommonScreenId = screen.Id;
             }
@@ -858,5 +858,34 @@ public sealed partial class StudioViewModel : ObservableObject
         {
             return jdf(node.Id, node.Kind);
         }
+    }
+    // Declarations of the compiler-generated closure state the classes above use (their other halves were lost).
+    private sealed class zh
+    {
+        public StudioViewModel isi = null!;
+    }
+    private sealed class zi
+    {
+        public zh isn = null!;
+    }
+    private sealed class zk
+    {
+        public DeviceDefinition isl = null!;
+        public zh isn = null!;
+    }
+    private sealed partial class zl
+    {
+        public string[] tagIds = [];
+        public DeviceDefinition clone = null!;
+        public Dictionary<string, string> channelMap = new(StringComparer.Ordinal);
+        public zk isy = null!;
+        public TagDefinition[] clonedTags = [];
+        public ConnectionDefinition[] clonedConnections = [];
+    }
+    private sealed class xz
+    {
+        public static readonly xz hyz = new();
+        public static Func<TagDefinition, TagDefinition>? iew;
+        internal TagDefinition imn(TagDefinition tag) => CloneTag(tag, tag.Id);
     }
 }

@@ -271,7 +271,7 @@ public sealed partial class StudioViewModel : ObservableObject
                 continue;
             }
 
-            variable.Scope = HmiVariableScope.Process;
+            variable.Scope = HmiVariableScope.Project;
             variable.ScreenId = null;
             _workspace.Project.HmiVariables.Add(variable);
         }

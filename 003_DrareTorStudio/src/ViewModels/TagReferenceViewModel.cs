@@ -11,7 +11,6 @@ using DrareTor.Runtime.Core;
 using DrareTor.Studio.Infrastructure;
 using DrareTor.Studio.Services;
 using DrareTor.Studio.ViewModels;
-using DrareTor.Studio.Views;
 
 namespace DrareTor.Studio.ViewModels;
 
@@ -40,7 +39,7 @@ public sealed class TagReferenceViewModel : INotifyPropertyChanged
             objectPath = DisplayName;
         }
 
-        if (SourceKind != DynamicBindingSourceKind.Tag)
+        if (SourceKind != DynamicBindingSourceKind.DeviceTag)
         {
             objectPath = DisplayName;
         }
@@ -54,7 +53,7 @@ public sealed class TagReferenceViewModel : INotifyPropertyChanged
         FullPath = includeSourceGroup
             ? DynamicBindingSourceFactory.GroupName(SourceKind) + " / " + objectPath
             : objectPath;
-        ProtocolName = SourceKind != DynamicBindingSourceKind.Tag
+        ProtocolName = SourceKind != DynamicBindingSourceKind.DeviceTag
             ? DynamicBindingSourceFactory.ProviderName(SourceKind)
             : tag.Protocol switch
             {
@@ -62,7 +61,7 @@ public sealed class TagReferenceViewModel : INotifyPropertyChanged
                 TagProtocol.OpcUa => "OPC UA",
                 _ => tag.Protocol.ToString()
             };
-        AddressSummary = SourceKind == DynamicBindingSourceKind.Tag ? BuildAddressSummary(tag) : string.Empty;
+        AddressSummary = SourceKind == DynamicBindingSourceKind.DeviceTag ? BuildAddressSummary(tag) : string.Empty;
         if (tag.Protocol == TagProtocol.ModbusTcp &&
             ModbusTagRangeGenerator.TryParseAddress(tag.Address, out string function, out int address, out string encoding))
         {

@@ -42,8 +42,8 @@ internal sealed record TagSourcePresentation(
             source,
             studio?.ProjectDevices,
             studio?.ProjectConnections,
-            includeSourceLocation: true,
-            projectFolders: studio?.Project.Folders.ToArray());
+            includeSourceGroup: true,
+            folders: studio?.Project.Folders.ToArray());
         return new(reference.DisplayName, reference.FullPath,
             LocalizationService.Get("EngineeringSourceTypeState", source.DataType, LocalizationService.Get("EngineeringSourceBound")),
             reference.ToolTip, id, false);

@@ -2,11 +2,8 @@ namespace DrareTor.Studio.Services.Agent;
 
 using System.IO.Compression;
 using System.Security.Cryptography;
-using DrareTor.ProjectCompiler.Api;
 using DrareTor.ProjectModel;
-using DrareTor.ProjectModularization;
 using DrareTor.ProjectSystem;
-using DrareTor.ProjectSystem.Packaging;
 
 public sealed record AgentBuildResult(
     bool Success,

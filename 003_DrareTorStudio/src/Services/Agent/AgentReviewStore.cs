@@ -77,6 +77,31 @@ public sealed class AgentReviewStore
         }
     }
 
+    /// <summary>
+    /// The reviews recorded for <paramref name="projectId"/>, oldest first. A file that cannot be
+    /// read or parsed is skipped, so it cannot take the rest with it.
+    /// </summary>
+    public IEnumerable<SubmittedReview> Read(string projectId)
+    {
+        if (!Directory.Exists(Root))
+            return [];
+        var reviews = new List<SubmittedReview>();
+        foreach (var path in Directory.EnumerateFiles(Root, "*.json"))
+        {
+            try
+            {
+                var review = JsonSerializer.Deserialize<SubmittedReview>(File.ReadAllText(path), Format);
+                if (review?.ChangeSet is not null && SafeId(review.ChangeSet.Id) && Matches(review.ProjectId, projectId))
+                    reviews.Add(review);
+            }
+            catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or JsonException or NotSupportedException)
+            {
+                // A corrupt or unreadable record is left alone.
+            }
+        }
+        return reviews.OrderBy(review => review.SubmittedAtUtc).ToArray();
+    }
+
     private static bool Matches(string recordedProjectId, string projectId)
     {
         if (string.IsNullOrWhiteSpace(projectId))

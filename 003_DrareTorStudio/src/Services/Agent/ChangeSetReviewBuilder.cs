@@ -36,9 +36,9 @@ public static class ChangeSetReviewBuilder
                 case "UpdateTag":
                 case "CreateAlarm":
                     counts.Add("Tag", updated: 1);
-                    if (operation.LowAlarm is not null || operation.HighAlarm is not null)
+                    if (operation.TagPatch?.Value("lowAlarm") is not null || operation.TagPatch?.Value("highAlarm") is not null)
                         fieldChanges.Add(new ChangeSetFieldChange(operation.TagId ?? "tag", "AlarmLimits", null,
-                            $"{operation.LowAlarm} .. {operation.HighAlarm}"));
+                            $"{operation.TagPatch?.Value("lowAlarm")} .. {operation.TagPatch?.Value("highAlarm")}"));
                     break;
 
                 case "CreateConnectionDevice":
@@ -50,6 +50,13 @@ public static class ChangeSetReviewBuilder
                             null, $"{connection.Protocol} {connection.Host}:{connection.Port}"));
                     if (operation.Device is { } device)
                         fieldChanges.Add(new ChangeSetFieldChange(device.Name ?? device.Id, "UnitId", null, device.UnitId.ToString()));
+                    break;
+
+                case "CreateDevice":
+                    counts.Add("Device", created: 1);
+                    risk |= ChangeSetRisk.Communication;
+                    if (operation.Device is { } addedDevice)
+                        fieldChanges.Add(new ChangeSetFieldChange(addedDevice.Name ?? addedDevice.Id, "Connection", null, addedDevice.ConnectionId));
                     break;
 
                 case "CreateConnection":

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using DrareTor.Studio.Services.Codex;
 
 namespace DrareTor.Studio.Services.Agent;
 

@@ -799,7 +799,7 @@ public static class ComponentDefinitionWriter
 
         // One command, one action: a second InvokeCommand on the same control replaces the
         // first instead of raising the command twice.
-        HmiActionDefinition? existing = group.Actions.FirstOrDefault(action => action.ActionType == HmiActionType.InvokeCommand);
+        HmiActionDefinition? existing = group.Actions.FirstOrDefault(action => action.ActionType == HmiActionType.InvokeComponentCommand);
         if (existing is not null)
         {
             existing.Target = target;
@@ -809,7 +809,7 @@ public static class ComponentDefinitionWriter
         group.Actions.Add(new HmiActionDefinition
         {
             Id = "invoke_" + nodeId + "_" + member.Name,
-            ActionType = HmiActionType.InvokeCommand,
+            ActionType = HmiActionType.InvokeComponentCommand,
             Target = target,
         });
         return true;
@@ -1062,7 +1062,7 @@ public static class ComponentDefinitionWriter
         HmiActionDefinition? existing = node.EventHandlers
             .SelectMany(candidate => candidate.Groups)
             .SelectMany(group => group.Actions)
-            .FirstOrDefault(action => action.ActionType == HmiActionType.InvokeCommand
+            .FirstOrDefault(action => action.ActionType == HmiActionType.InvokeComponentCommand
                 && string.Equals(action.Target, target, StringComparison.OrdinalIgnoreCase));
 
         if (request.Remove == true)
@@ -1076,12 +1076,12 @@ public static class ComponentDefinitionWriter
             // Only the found action is removed; groups and handlers go once they are empty.
             foreach (HmiEventHandlerDefinition candidate in node.EventHandlers.ToArray())
             {
-                foreach (HmiActionGroupDefinition group in candidate.Groups.ToArray())
+                foreach (HmiActionGroupDefinition owner in candidate.Groups.ToArray())
                 {
-                    group.Actions.Remove(existing);
-                    if (group.Actions.Count == 0)
+                    owner.Actions.Remove(existing);
+                    if (owner.Actions.Count == 0)
                     {
-                        candidate.Groups.Remove(group);
+                        candidate.Groups.Remove(owner);
                     }
                 }
 
@@ -1138,7 +1138,7 @@ public static class ComponentDefinitionWriter
         group.Actions.Add(new HmiActionDefinition
         {
             Id = $"{node.Id}_{target}_{eventType}",
-            ActionType = HmiActionType.InvokeCommand,
+            ActionType = HmiActionType.InvokeComponentCommand,
             Target = target,
             Enabled = true,
         });

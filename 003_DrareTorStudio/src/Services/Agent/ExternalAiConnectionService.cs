@@ -1,4 +1,5 @@
 using System.IO;
+using DrareTor.Studio.Services.Codex;
 
 namespace DrareTor.Studio.Services.Agent;
 
@@ -43,7 +44,7 @@ public sealed class ExternalAiConnectionService
     /// <summary>
     /// True only when the registered command names the connector shown in the status.
     /// </summary>
-    public bool IsConfigured => CodexRegistration.IsRegistered(_connectorPath() ?? string.Empty, ConfigPath);
+    public bool IsConfigured => CodexRegistration.IsRegistered(RegisteredConnectorPath ?? string.Empty, ConfigPath);
 
     /// <summary>True when a connector section merely exists (any command) — "Already added".</summary>
     public bool HasConnectorSection => CodexRegistration.HasConnectorSection(ConfigPath);
@@ -174,8 +175,8 @@ public sealed class ExternalAiConnectionService
         var published = EnsureStableConnector(out var publishMessage);
         var outcome = new ConnectorReloadService(
                 () => AgentBridgeDiscovery.EffectiveRoot,
-                report: ReportReloadStep,
-                expectedHash: ExpectedConnectorHash)
+                log: ReportReloadStep,
+                expectedExecutableHash: ExpectedConnectorHash)
             .Reload();
         if (!published)
             return outcome with
@@ -200,7 +201,7 @@ public sealed class ExternalAiConnectionService
         get
         {
             var inspection = InspectActiveConnectors();
-            return inspection?.State is ActiveConnectorState.Outdated or ActiveConnectorState.Old;
+            return inspection?.State is ActiveConnectorState.Outdated or ActiveConnectorState.Mixed;
         }
     }
 

@@ -6,8 +6,11 @@ namespace DrareTor.Studio.Services.Agent
         string Code,
         string Severity,
         string Message,
-        IReadOnlyList<string> NodeIds,
-        LayoutRect? Rect,
-        double? Ratio,
-        string ConnectionId = null);
+        IReadOnlyList<string>? NodeIds = null,
+        LayoutRect? Rect = null,
+        double? Ratio = null,
+        string ConnectionId = null)
+    {
+        public IReadOnlyList<string> NodeIds { get; init; } = NodeIds ?? [];
+    }
 }

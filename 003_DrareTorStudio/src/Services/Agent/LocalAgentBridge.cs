@@ -310,7 +310,7 @@ public sealed class LocalAgentBridge : IDisposable, IAsyncDisposable
             // writes working without the human doing anything (W-8), and the workspace root is
             // recorded for the writes' own target-binding (N-3).
             session = _options.Sessions.Open(
-                clientName ?? string.Empty, "mcp", projectId, explicitSessionId: null,
+                clientName ?? string.Empty, "mcp", projectId, token: null,
                 _options.currentContextToken?.Invoke(), workspaceRoot);
         }
 

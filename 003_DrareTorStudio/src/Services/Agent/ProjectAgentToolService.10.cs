@@ -8,7 +8,7 @@ namespace DrareTor.Studio.Services.Agent;
 
 public sealed partial class ProjectAgentToolService : IProjectAgentToolService
 {
-    public async Task<ProjectAgentToolResult> RenderFaceplatePreviewAsync(
+    private async Task<ProjectAgentToolResult> RenderFaceplatePreviewAsync(
         RenderFaceplatePreviewRequest request,
         AgentSession session,
         CancellationToken cancellationToken)
@@ -146,14 +146,13 @@ public sealed partial class ProjectAgentToolService : IProjectAgentToolService
         // for the face itself.
         var actionSummaries = faceplate.Nodes
             .SelectMany(node => node.EventHandlers)
-            .SelectMany(handler => handler.Groups)
-            .SelectMany(group => group.Actions)
-            .Where(action => action.ActionType == HmiActionType.Script)
-            .Select(action => new
-            {
-                Event = action.Event,
-                Disabled = (bool?)(action.Disabled == true ? true : (bool?)null)
-            })
+            .SelectMany(handler => handler.Groups
+                .SelectMany(group => group.Actions)
+                .Select(action => new
+                {
+                    Event = handler.EventType.ToString(),
+                    Disabled = (bool?)(action.Enabled ? null : true)
+                }))
             .ToArray();
 
         return ProjectAgentToolResult

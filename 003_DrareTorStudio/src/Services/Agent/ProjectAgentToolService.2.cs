@@ -6,7 +6,6 @@ using DrareTor.ProjectModel;
 using DrareTor.ProjectSystem;
 using DrareTor.Security;
 using DrareTor.Studio.ViewModels;
-using DrareTor.Studio.Windows;
 
 namespace DrareTor.Studio.Services.Agent;
 
@@ -86,7 +85,7 @@ public sealed partial class ProjectAgentToolService : IProjectAgentToolService
                     type = "component",
                     id = component.Id,
                     name = component.Name,
-                    info = "bind: " + string.Join(", ", component.TagBindings.Select(binding => binding.Key))
+                    info = "bind: " + string.Join(", ", component.Parameters.Where(ComponentParameterSemantics.IsBindable).Select(parameter => parameter.Name))
                 });
             }
         }

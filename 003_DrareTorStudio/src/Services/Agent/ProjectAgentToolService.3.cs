@@ -29,7 +29,7 @@ public sealed partial class ProjectAgentToolService : IProjectAgentToolService
                 "invalid_arguments",
                 "'to' needs both a nodeId and a portId, for example { \"nodeId\": \"instrument_pt101\", \"portId\": \"inlet\" }.");
 
-        var routeMode = ProcessRouteMode.ElbowHorizontal;
+        var routeMode = ProcessRouteMode.Orthogonal;
         if (!string.IsNullOrWhiteSpace(request.RouteMode)
             && !Enum.TryParse(request.RouteMode.Trim(), ignoreCase: true, out routeMode))
         {
@@ -187,7 +187,7 @@ public sealed partial class ProjectAgentToolService : IProjectAgentToolService
         return new
         {
             id = connection.Id,
-            kind = nameof(SceneNodeKind.ProcessConnection),
+            kind = "ProcessConnection",
             from = new { nodeId = connection.From.NodeId, portId = connection.From.PortId },
             to = new { nodeId = connection.To.NodeId, portId = connection.To.PortId },
             routeMode = connection.RouteMode.ToString().ToLowerInvariant(),

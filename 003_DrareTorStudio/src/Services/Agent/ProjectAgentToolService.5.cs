@@ -99,13 +99,13 @@ public sealed partial class ProjectAgentToolService : IProjectAgentToolService
             context = presented is null ? null : new
             {
                 values = FaceplateContextSemantics.Members(presented)
-                                                  .Where(member => member.Kind == FaceplateContextMemberKind.Value)
+                                                  .Where(member => member.Kind == FaceplateContextMemberKind.Data)
                                                   .Select(member => member.Name).ToArray(),
                 commands = FaceplateContextSemantics.Members(presented)
                                                     .Where(member => member.Kind == FaceplateContextMemberKind.Command)
                                                     .Select(member => member.Name).ToArray(),
                 structures = FaceplateContextSemantics.Members(presented)
-                                                      .Where(member => member.Kind == FaceplateContextMemberKind.Structure)
+                                                      .Where(member => member.Kind == FaceplateContextMemberKind.Parameter)
                                                       .Select(member => member.Name).ToArray()
             },
             entry = applied.Data!.Value.GetProperty("entry"),
@@ -179,7 +179,7 @@ public sealed partial class ProjectAgentToolService : IProjectAgentToolService
             context = new
             {
                 values = members
-                    .Where(member => member.Kind == FaceplateContextMemberKind.Value)
+                    .Where(member => member.Kind == FaceplateContextMemberKind.Data)
                     .Select(member => new { name = member.Name, displayName = member.DisplayName })
                     .ToArray(),
                 commands = members
@@ -187,7 +187,7 @@ public sealed partial class ProjectAgentToolService : IProjectAgentToolService
                     .Select(member => new { name = member.Name, displayName = member.DisplayName })
                     .ToArray(),
                 structures = members
-                    .Where(member => member.Kind == FaceplateContextMemberKind.Structure)
+                    .Where(member => member.Kind == FaceplateContextMemberKind.Parameter)
                     .Select(member => new { name = member.Name, displayName = member.DisplayName })
                     .ToArray()
             },
@@ -202,7 +202,7 @@ public sealed partial class ProjectAgentToolService : IProjectAgentToolService
                 })
                 .ToArray(),
             commandReferences = references
-                .Where(reference => reference.Action == HmiActionType.InvokeCommand)
+                .Where(reference => reference.Action == HmiActionType.InvokeComponentCommand)
                 .Select(reference => new
                 {
                     nodeId = reference.NodeId,
@@ -219,9 +219,9 @@ public sealed partial class ProjectAgentToolService : IProjectAgentToolService
                     expression = problem.Reference.Expression,
                     code = problem.Issue switch
                     {
-                        FaceplateContextSemantics.FaceplateContextIssue.NoAssociatedComponents
+                        FaceplateContextSemantics.FaceplateContextIssue.NoAssociation
                             => "FACEPLATE_CONTEXT_REQUIRED",
-                        FaceplateContextSemantics.FaceplateContextIssue.MemberNotDefined
+                        FaceplateContextSemantics.FaceplateContextIssue.MemberNotFound
                             => "FACEPLATE_CONTEXT_MEMBER_NOT_FOUND",
                         _ => "FACEPLATE_CONTEXT_COMMAND_NOT_FOUND"
                     },

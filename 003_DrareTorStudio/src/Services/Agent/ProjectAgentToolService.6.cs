@@ -270,7 +270,7 @@ public sealed partial class ProjectAgentToolService : IProjectAgentToolService
             AgentChangeSet? changeSet = !string.IsNullOrEmpty(active) ? _commands.FindChangeSet(active) : null;
             if (changeSet is null ||
                 !string.Equals(changeSet.SessionId, session.SessionId, StringComparison.Ordinal) ||
-                changeSet.State is not (AgentChangeState.Proposed or AgentChangeState.Submitted))
+                changeSet.State is not (AgentChangeState.Draft or AgentChangeState.Submitted))
             {
                 view = "live";
                 changeSetId = null;
@@ -300,7 +300,7 @@ public sealed partial class ProjectAgentToolService : IProjectAgentToolService
             refusal = ProjectAgentToolResult.Fail("no_draft", "This session has no active draft. Call BeginChangeSet first, or ask for view='live'.");
             return false;
         }
-        if (draft.State is not (AgentChangeState.Proposed or AgentChangeState.Submitted))
+        if (draft.State is not (AgentChangeState.Draft or AgentChangeState.Submitted))
         {
             refusal = ProjectAgentToolResult.Fail("no_draft", $"This session's change set is {draft.State} and no longer describes a draft to read. Call BeginChangeSet to start a new one, or ask for view='live'.");
             return false;
@@ -368,12 +368,12 @@ public sealed partial class ProjectAgentToolService : IProjectAgentToolService
                 return ProjectAgentToolResult.Fail("no_change_set", "The change set belongs to another agent session.");
         }
         AgentChangeSet? active = !string.IsNullOrEmpty(changeSetId) ? _commands.FindChangeSet(changeSetId) : null;
-        if (!string.IsNullOrEmpty(changeSetId) && active is not null && active.State is AgentChangeState.Failed or AgentChangeState.Stale)
+        if (!string.IsNullOrEmpty(changeSetId) && active is not null && active.State is AgentChangeState.ApplyFailed or AgentChangeState.Stale)
             return ProjectAgentToolResult.Fail("review_required", active.FailureReason ?? "This change set failed or belongs to an older project context. Inspect Review before building.");
         if (!string.IsNullOrEmpty(changeSetId))
         {
             AgentChangeSet? candidate = _commands.FindChangeSet(changeSetId);
-            if (candidate is null || candidate.State is not (AgentChangeState.Proposed or AgentChangeState.Submitted))
+            if (candidate is null || candidate.State is not (AgentChangeState.Draft or AgentChangeState.Submitted))
             {
                 session.ActiveChangeSetId = null;
                 changeSetId = null;

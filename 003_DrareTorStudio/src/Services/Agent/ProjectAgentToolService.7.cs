@@ -155,7 +155,7 @@ public sealed partial class ProjectAgentToolService : IProjectAgentToolService
             if (changeSet is null || !string.Equals(changeSet.SessionId, session.SessionId, StringComparison.Ordinal))
                 return ProjectAgentToolResult.Fail("no_draft",
                     "This session has no active draft. Call BeginChangeSet first, or ask for view='live'.");
-            if (changeSet.State is not (AgentChangeState.InProgress or AgentChangeState.Ready))
+            if (changeSet.State is not (AgentChangeState.Draft or AgentChangeState.Submitted))
                 return ProjectAgentToolResult.Fail("no_draft",
                     $"This session's change set is {changeSet.State} and no longer describes a draft to preview. " +
                     "Call BeginChangeSet to start a new one, or ask for view='live'.");
@@ -307,7 +307,7 @@ public sealed partial class ProjectAgentToolService : IProjectAgentToolService
     private static IReadOnlyList<string> DescribeInventedEngineeringMetadata(IReadOnlyList<TagDefinition> tags)
     {
         var warnings = new List<string>();
-        foreach (var tag in tags.Where(tag => tag.Protocol != TagProtocol.None))
+        foreach (var tag in tags.Where(tag => tag.Protocol != TagProtocol.Simulator))
         {
             var supplied = SuppliedEngineeringMetadata(tag);
             if (supplied.Count == 0) continue;
@@ -337,7 +337,7 @@ public sealed partial class ProjectAgentToolService : IProjectAgentToolService
     private static IReadOnlyList<string> DescribeSuspiciousAddressing(IReadOnlyList<TagDefinition> tags)
     {
         var warnings = new List<string>();
-        var modbus = tags.Where(tag => tag.Protocol == TagProtocol.Modbus && !string.IsNullOrWhiteSpace(tag.Address)).ToArray();
+        var modbus = tags.Where(tag => tag.Protocol == TagProtocol.ModbusTcp && !string.IsNullOrWhiteSpace(tag.Address)).ToArray();
         foreach (var group in modbus.GroupBy(tag => tag.Address, StringComparer.OrdinalIgnoreCase))
         {
             var same = group.ToArray();
@@ -361,7 +361,7 @@ public sealed partial class ProjectAgentToolService : IProjectAgentToolService
     private static string DefaultEncoding(string? dataType) => ParseDataType(dataType) switch
     {
         TagDataType.Boolean => "bool",
-        TagDataType.Float32 => "float32-be",
+        TagDataType.Double => "float32-be",
         TagDataType.String => "utf8",
         _ => "uint16",
     };
@@ -369,8 +369,8 @@ public sealed partial class ProjectAgentToolService : IProjectAgentToolService
     private static TagProtocol InferProtocol(string? address) =>
         !string.IsNullOrWhiteSpace(address) && ModbusTagRangeGenerator.SupportedAreas.Any(area =>
             address.StartsWith(area + "/", StringComparison.OrdinalIgnoreCase))
-            ? TagProtocol.Modbus
-            : TagProtocol.None;
+            ? TagProtocol.ModbusTcp
+            : TagProtocol.Simulator;
 
     private ProjectAgentToolResult BindTag(AgentSession session, ProjectAgentTool tool, JsonElement arguments)
     {
@@ -391,7 +391,7 @@ public sealed partial class ProjectAgentToolService : IProjectAgentToolService
                 return ProjectAgentToolResult.Fail("write_refused",
                     $"Node '{request.NodeId}' does not exist on screen '{request.ScreenId}'. AddNode returns the real " +
                     "id in entry.entityId; read it back with GetScreen.");
-            var descriptors = NodePropertyCatalog.Common(node);
+            var descriptors = NodePropertyCatalog.Common([node]);
             var target = descriptors.FirstOrDefault(item => string.Equals(item.Key, request.Property, StringComparison.OrdinalIgnoreCase) ||
                 string.Equals(item.PropertyName, request.Property, StringComparison.OrdinalIgnoreCase));
             if (node is ComponentInstanceNode component)
@@ -428,7 +428,7 @@ public sealed partial class ProjectAgentToolService : IProjectAgentToolService
             // Only properties that hold a tag reference, or that have a dynamic binding target, can be bound to a tag.
             var bindable = descriptors
                 .Where(item => NodePropertyCatalog.IsTagReference(item.PropertyName)
-                    || NodePropertyCatalog.DynamicBindingTarget(item.PropertyName, node) is not null)
+                    || NodePropertyCatalog.DynamicBindingTarget(item.PropertyName, [node]) is not null)
                 .Select(item => item.Key).ToArray();
             if (!bindable.Contains(target.Key, StringComparer.Ordinal))
                 return ProjectAgentToolResult.Fail("write_refused",

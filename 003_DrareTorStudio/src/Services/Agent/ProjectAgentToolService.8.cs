@@ -20,7 +20,7 @@ public sealed partial class ProjectAgentToolService : IProjectAgentToolService
         ["name","description","unit","dataType","address","protocol","scale","offset","writable","testValue","lowAlarm","highAlarm","pollIntervalMs","enabled","deviceId","connectionId","folderId"];
 
     private static string? PropertyKeyForBindingTarget(SceneNode node, string target) =>
-        NodePropertyCatalog.Common(node).FirstOrDefault(descriptor => string.Equals(NodePropertyCatalog.DynamicBindingTarget(descriptor.PropertyName, node), target, StringComparison.Ordinal))?.Key;
+        NodePropertyCatalog.Common([node]).FirstOrDefault(descriptor => string.Equals(NodePropertyCatalog.DynamicBindingTarget(descriptor.PropertyName, [node]), target, StringComparison.Ordinal))?.Key;
 
     /// <summary>Applies one already-decoded write request.</summary>
     private ProjectAgentToolResult Apply<TRequest>(AgentSession session, ProjectAgentTool tool, System.Text.Json.JsonElement arguments,
@@ -150,7 +150,7 @@ public sealed partial class ProjectAgentToolService : IProjectAgentToolService
     {
         "modbus" or "modbus-tcp" or "modbustcp" => TagProtocol.ModbusTcp,
         "opcua" or "opc-ua" or "opcua-tcp" => TagProtocol.OpcUa,
-        _ => TagProtocol.None
+        _ => TagProtocol.Simulator
     };
 
     private static ScreenKind ParseScreenKind(string? value) => value?.Trim().ToLowerInvariant() switch
@@ -309,5 +309,38 @@ public sealed partial class ProjectAgentToolService : IProjectAgentToolService
     private sealed class GetComponentRequest { public string? ComponentId { get; set; } }
     private sealed class RenderComponentPreviewRequest { public string? ComponentId { get; set; } public string? View { get; set; } public int? Width { get; set; } public int? Height { get; set; } public Dictionary<string, string>? Parameters { get; set; } public Dictionary<string, string>? Values { get; set; } }
     private sealed class ProcessPortEndpointRequest { public string? NodeId { get; set; } public string? PortId { get; set; } }
+    private sealed class WaypointRequest { public double? X { get; set; } public double? Y { get; set; } }
+    private sealed class InstantiateRequest { public string? ComponentId { get; set; } public string? ScreenId { get; set; } public string? IntoComponentId { get; set; } public double? X { get; set; } public double? Y { get; set; } public double? Width { get; set; } public double? Height { get; set; } public Dictionary<string, string>? Parameters { get; set; } public Dictionary<string, string>? Bindings { get; set; } public string? Context { get; set; } public List<InstancePlacementRequest>? Instances { get; set; } }
+    private sealed class InstancePlacementRequest { public string? InstanceId { get; set; } public double? X { get; set; } public double? Y { get; set; } public double? Width { get; set; } public double? Height { get; set; } public Dictionary<string, string>? Parameters { get; set; } public Dictionary<string, string>? Bindings { get; set; } }
+    private sealed partial class ConnectProcessPortsRequest { public Dictionary<string, string>? Parameters { get; set; } }
     private sealed partial class ConnectProcessPortsRequest { public string? ScreenId { get; set; } public ProcessPortEndpointRequest? From { get; set; } public ProcessPortEndpointRequest? To { get; set; } public string? RouteMode { get; set; } public string? ConnectionId { get; set; } public List<WaypointRequest>? ManualWaypoints { get; set; } }
+
+    /// <summary>The component whose interface an instance must satisfy: the definition it was placed from.</summary>
+    private static string InterfaceComponentId(ComponentInstanceNode instance, ComponentDefinition definition) =>
+        string.IsNullOrWhiteSpace(definition.Id) ? instance.DefinitionId : definition.Id;
+
+    /// <summary>One action of a command mapping from the agent's request; refused when its type is not an action the model knows.</summary>
+    private static bool TryBuildAction(ActionRequest request, out HmiActionDefinition? action, out string error)
+    {
+        action = null;
+        if (string.IsNullOrWhiteSpace(request.Type) || !Enum.TryParse(request.Type.Trim(), ignoreCase: true, out HmiActionType type) || !Enum.IsDefined(type))
+        {
+            error = $"Action type '{request.Type}' is not known. Use one of: {string.Join(", ", Enum.GetNames<HmiActionType>())}.";
+            return false;
+        }
+
+        action = new HmiActionDefinition
+        {
+            Id = string.IsNullOrWhiteSpace(request.Id) ? NewId("action") : request.Id.Trim(),
+            ActionType = type,
+            Target = request.Target ?? string.Empty,
+            Value = request.Value ?? string.Empty,
+            Source = request.Source ?? string.Empty,
+            DurationMs = request.DurationMs ?? 500,
+            Condition = request.Condition ?? string.Empty,
+            Enabled = request.Enabled ?? true
+        };
+        error = string.Empty;
+        return true;
+    }
 }

@@ -256,7 +256,7 @@ public sealed partial class ProjectAgentToolService
                 .Select(reference => new { node = reference.NodeId, property = reference.Property, member = reference.Member })
                 .ToArray(),
             contextCommands = DrareTor.ProjectModel.FaceplateContextSemantics.References(faceplate)
-                .Where(reference => reference.Action == HmiActionType.PlatformCommand)
+                .Where(reference => reference.Action == HmiActionType.InvokeComponentCommand)
                 .Select(reference => new
                 {
                     node = reference.NodeId,
@@ -284,7 +284,7 @@ public sealed partial class ProjectAgentToolService
     private static string DescribeFaceplateInterface(FaceplateDefinition faceplate)
     {
         var presented = DrareTor.ProjectModel.FaceplateContextSemantics.References(faceplate)
-            .Select(reference => reference.Action == HmiActionType.PlatformCommand
+            .Select(reference => reference.Action == HmiActionType.InvokeComponentCommand
                 ? $"raise {reference.Member} from {reference.NodeId}.{reference.Property.Split('.')[0]}"
                 : $"show {reference.Member} on {reference.NodeId}.{reference.Property}")
             .ToArray();
@@ -310,13 +310,18 @@ public sealed partial class ProjectAgentToolService
     private static ComponentCommandEventState[] CommandEventsOf(ComponentDefinition definition)
     {
         return definition.Nodes
-            .SelectMany(node => node.Events.Select(commandEvent => new ComponentCommandEventState
-            {
-                Node = node.Id,
-                Event = commandEvent.Key,
-                Commands = GraphicsScene.EventCommandNames(commandEvent.Value)
-            }))
-            .OrderBy(state => state.Node, StringComparer.Ordinal)
+            .SelectMany(node => node.EventHandlers.SelectMany(handler => handler.Groups
+                .SelectMany(group => group.Actions)
+                .Where(action => action.ActionType == HmiActionType.InvokeComponentCommand)
+                .Select(action => new ComponentCommandEventState(
+                    node.Id,
+                    node.Kind,
+                    handler.EventType.ToString(),
+                    ComponentCommandSemantics.ParseForwardTarget(action.Target)?.CommandName ?? action.Target,
+                    ComponentCommandSemantics.ParseForwardTarget(action.Target) is not null,
+                    action.Id,
+                    handler.Enabled && action.Enabled))))
+            .OrderBy(state => state.NodeId, StringComparer.Ordinal)
             .ThenBy(state => state.Event, StringComparer.Ordinal)
             .ToArray();
     }
@@ -328,124 +333,5 @@ public sealed partial class ProjectAgentToolService
     {
         var taken = IndustrialComponentLibrary.ComponentMap(project).Keys;
         return SceneNodeFactory.NextId(name, taken);
-    }
-
-    /// <summary>
-    /// Renders OUR component preview: one instance of the component, alone on a canvas, against a fixed
-    /// neutral theme. This is the canvas itself (<see cref="ComponentPreviewCanvas"/> builds the real
-    /// <c>StudioPid</c>; every binding, command and confirmation path goes through the same code as an
-    /// operator session), so it is not a third-party SVG engine and not a picture of an actual project
-    /// graphic — the tool says so in its own schema instead of implying otherwise.
-    /// Editor state (the selection box, the adorners, activity flash) never gets into the bitmap: the
-    /// control is never shown, so its <c>OnRender</c> never runs. The capture happens inside the same
-    /// read-only session lock as every other read, because <c>ProjectDocument.EnterProjectSessionAsync</c>
-    /// is exclusive.
-    /// </summary>
-    private async Task<ProjectAgentToolResult> RenderComponentPreviewAsync(
-        AgentSession session,
-        RenderComponentPreviewRequest request,
-        CancellationToken cancellationToken)
-    {
-        var validation = ValidateComponentPreviewRequest(request);
-        if (!validation.Success)
-        {
-            return validation;
-        }
-
-        var width = request.Width ?? 480;
-        var height = request.Height ?? 360;
-        var format = string.Equals(request.Format, "png", StringComparison.OrdinalIgnoreCase)
-            ? CanvasPreviewFormat.Png
-            : CanvasPreviewFormat.Svg;
-
-        // Projection only — no simulator, no datastore, no command executor, no HTTP server.
-        // ConfiguredScreen loads the project exactly as the operator would see it (referenced projects,
-        // contracts) and aims the context at the screen being previewed; on a missing screen the
-        // failure is the same registry refusal an operator would get.
-        var configured = await _host.ConfigureForScreenAsync(
-            session,
-            ProjectAgentToolService.VerificationOperatorSessionIdPrefix + Guid.NewGuid().ToString("N"),
-            request.ScreenId,
-            ProjectAgentToolService.VerificationOperatorHost);
-        if (!configured.Success)
-        {
-            return configured.ToToolResult();
-        }
-
-        // An overridden parameter has to name a parameter the definition declares; refusing it on the
-        // way in keeps a misspelt one from being silently shown as the live value of something else.
-        var overrides = request.ParameterOverrides ?? new Dictionary<string, string>();
-        var unknown = overrides.Keys
-            .Where(name => !configured.Value!.Context.Parameters.ContainsKey(name))
-            .Order(StringComparer.Ordinal)
-            .ToArray();
-        if (unknown.Length != 0)
-        {
-            return ProjectAgentToolResult.Fail(
-                "invalid_arguments",
-                $"Component '{configured.Value.Node.ComponentId}' declares no parameter named " +
-                $"{string.Join(", ", unknown)}. Parameters: " +
-                $"{string.Join(", ", configured.Value.Context.Parameters.Keys.Order(StringComparer.Ordinal))}.");
-        }
-
-        // (device, point) write values: the same write path an operator's control interaction uses,
-        // landing where the component's binding reads. Report what happened to each.
-        var valueResults = new Dictionary<string, string>();
-        foreach (var override0 in request.ContextValues ?? [])
-        {
-            var results = await _host.Writer.SendCommandAsync(
-                session,
-                new DevicePointCommandRequest(override0.Device, override0.Point, override0.Value, AgentOperator: true),
-                cancellationToken);
-            valueResults[$"{override0.Device}.{override0.Point}"] = results.FirstOrDefault() switch
-            {
-                { Status: CommandExecutionStatus.Applied } => "applied",
-                { } result => $"{result.Status}: {result.Message}",
-                null => "no result returned"
-            };
-        }
-
-        // The canvas lives on the UI thread for the whole life of its SetScreen/Capture, exactly as
-        // PreviewCanvasAsync does; the project session lock above already serializes against every
-        // other read/write, and the project is not replaced underneath the control in between.
-        return await UiDispatcher.InvokeAsync(() =>
-        {
-            var preview = new ComponentPreviewCanvas();
-            preview.SetScreen(configured.Value!.Screen, configured.Value.Context, true);
-            var capture = preview.Capture(width, height, format);
-            if (!capture.Success)
-            {
-                return ProjectAgentToolResult.Fail("preview_unavailable", capture.Reason!);
-            }
-
-            var page = capture.Page!;
-            return ProjectAgentToolResult.Ok(new
-            {
-                screenId = page.ScreenId,
-                screenName = page.ScreenName,
-                componentId = configured.Value.Node.ComponentId,
-                instanceId = configured.Value.Node.Node.Id,
-                format = page.Format == CanvasPreviewFormat.Png ? "png" : "svg",
-                mimeType = page.MimeType,
-                width = page.Width,
-                height = page.Height,
-                parameters = configured.Value.Context.Parameters,
-                binaryData = Convert.ToBase64String(page.Bytes),
-                valueResults,
-                engine = "draretor-canvas",
-                engineDescription =
-                    "The canvas itself: the real StudioPid renders this one instance against a fixed neutral " +
-                    "theme, so it is not third-party SVG handling and not a picture of an actual project " +
-                    "graphic. What is shown is this component in its default state plus your overrides — a " +
-                    "state only a live runtime passes through is not reproduced.",
-                notes = new[]
-                {
-                    "This componentId is a library id. Project components (ComponentId: \"component:<name>.metaui\") live in a referenced file, so their preview is not reachable here (render_refused).",
-                    "The mime type says \"svg+xml\" for a tool-defined primitive, but the bytes declare the SVG namespace.",
-                    "Per-instance overrides are drawn too; parameters and instance overrides the component does not declare are not reported.",
-                    "Editor-only state — the selection box, adorners and activity flash — is never drawn.",
-                }
-            });
-        });
     }
 }

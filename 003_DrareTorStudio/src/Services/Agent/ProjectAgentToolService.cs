@@ -294,8 +294,8 @@ public sealed partial class ProjectAgentToolService : IProjectAgentToolService
             "ConnectProcessPorts" => ConnectProcessPorts(session, tool, arguments),
             "BuildProject" => await BuildAsync(session, cancellationToken),
             "ArrangeNodes" => ArrangeNodes(session, tool, arguments),
-            "RenderComponentPreview" => await RenderComponentPreviewAsync(session, Read<RenderComponentPreviewRequest>(arguments), cancellationToken),
-            "RenderFaceplatePreview" => await RenderFaceplatePreviewAsync(session, Read<RenderFaceplatePreviewRequest>(arguments), cancellationToken),
+            "RenderComponentPreview" => await RenderComponentPreviewAsync(Read<RenderComponentPreviewRequest>(arguments), session, cancellationToken),
+            "RenderFaceplatePreview" => await RenderFaceplatePreviewAsync(Read<RenderFaceplatePreviewRequest>(arguments), session, cancellationToken),
             _ => ProjectAgentToolResult.Fail("unknown_tool", $"Tool '{tool.Name}' is not implemented.")
         };
     }

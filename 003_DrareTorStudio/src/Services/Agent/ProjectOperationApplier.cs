@@ -43,6 +43,21 @@ public static class ProjectOperationApplier
                 after = $"{operation.Connection.Name} at {operation.Connection.Host}:{operation.Connection.Port}, device {operation.Device.Name}";
                 return true;
 
+            case "CreateDevice":
+                if (operation.Device is null)
+                {
+                    return Fail("The operation is missing its device payload.", out error);
+                }
+
+                if (!target.TryAddDevice(operation.Device, out error))
+                {
+                    return false;
+                }
+
+                entityId = operation.Device.Id;
+                after = $"device {operation.Device.Name} on connection {operation.Device.ConnectionId}";
+                return true;
+
             case "CreateTags":
                 if (operation.Tags is not { Count: > 0 })
                 {
@@ -719,14 +734,14 @@ public static class ProjectOperationApplier
                         if (createKey is { Length: > 0 })
                         {
                             var createSourceTag = target.Project.Tags.FirstOrDefault(tag => string.Equals(tag.Id, value, StringComparison.Ordinal));
-                            var createSourceIsBool = createSourceTag?.DataType == TagDataType.Bool;
+                            var createSourceIsBool = createSourceTag?.DataType == TagDataType.Boolean;
                             var createBinding = new PropertyBindingDefinition
                             {
                                 TargetProperty = createKey,
                                 SourceTagId = value,
                                 Mode = createSourceIsBool
-                                    ? PropertyBindingMode.BindingBinary
-                                    : PropertyBindingMode.BindingOneWay
+                                    ? PropertyBindingMode.BooleanMap
+                                    : PropertyBindingMode.Direct
                             };
                             if (createSourceIsBool)
                             {
@@ -786,6 +801,7 @@ public static class ProjectOperationApplier
         return operation.Kind switch
         {
             "CreateConnectionDevice" => "Device",
+            "CreateDevice" => "Device",
             "CreateTags" => "Tag",
             "UpdateTag" => "Tag",
             "CreateAlarm" => "Tag",
@@ -810,6 +826,7 @@ public static class ProjectOperationApplier
         return operation.Kind switch
         {
             "CreateConnectionDevice" => $"Create device '{operation.Device?.Name}' with its channel",
+            "CreateDevice" => $"Create device '{operation.Device?.Name}'",
             "CreateTags" => $"Create {operation.Tags?.Count ?? 0} tag(s)",
             "UpdateTag" => $"Update tag '{operation.TagId}'",
             "CreateAlarm" => $"Set alarm limits on '{operation.TagId}'",

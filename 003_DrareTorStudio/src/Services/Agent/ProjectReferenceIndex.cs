@@ -82,7 +82,7 @@ public static class ProjectReferenceIndex
         var references = new List<ProjectReference>();
         foreach (var (owner, node) in Nodes(project))
         {
-            foreach (NodePropertyDescriptor descriptor in NodePropertyCatalog.Common(new SceneNodeAdapter<SceneNode>(node)).Where(item => NodePropertyCatalog.IsTagReference(item.PropertyName)))
+            foreach (NodePropertyDescriptor descriptor in NodePropertyCatalog.Common([node]).Where(item => NodePropertyCatalog.IsTagReference(item.PropertyName)))
             {
                 if (string.Equals(Convert.ToString(descriptor.Read(node)), tagId, StringComparison.Ordinal))
                 {
@@ -149,13 +149,13 @@ public static class ProjectReferenceIndex
 
         foreach (var (owner, node) in Nodes(project))
         {
-            if (node is ButtonNode { ActionType: ButtonActionType.Navigate or ButtonActionType.OpenPopup } button
+            if (node is ButtonNode { ActionType: ButtonActionType.NavigateScreen or ButtonActionType.OpenFaceplate } button
                 && string.Equals(button.ActionTarget, targetId, StringComparison.Ordinal))
             {
                 references.Add(new ProjectReference("action", owner + "/" + node.Id, button.ActionType.ToString()));
             }
 
-            if (node is EventIndicatorNode { ClickAction: ButtonActionType.Navigate or ButtonActionType.OpenPopup } indicator
+            if (node is EventIndicatorNode { ClickAction: ButtonActionType.NavigateScreen or ButtonActionType.OpenFaceplate } indicator
                 && string.Equals(indicator.ActionTarget, targetId, StringComparison.Ordinal))
             {
                 references.Add(new ProjectReference("action", owner + "/" + node.Id, indicator.ClickAction.ToString()));

@@ -19,7 +19,7 @@ public static class ScreenLayoutAnalyzer
 
         var settings = options ?? LayoutAnalysisOptions.Default;
         var nodes = screen.Nodes.ToArray();
-        var find = findDefinition ?? (id => IndustrialComponentLibrary.Find(id));
+        var find = findDefinition ?? (Func<string, ComponentDefinition?>)(id => IndustrialComponentLibrary.Find(id));
         var issues = new List<LayoutIssue>();
 
         var bounds = new Dictionary<string, LayoutRect>(StringComparer.Ordinal);
@@ -417,7 +417,7 @@ public static class ScreenLayoutAnalyzer
 
         foreach (var line in lines)
         {
-            if (line is VectorGraphicNode { GraphicKind: VectorGraphicKind.Rectangle or VectorGraphicKind.Polygon })
+            if (line is VectorGraphicNode { GraphicKind: VectorGraphicKind.Polygon or VectorGraphicKind.Triangle })
             {
                 // A closed shape draws its own outline at most; judging it the way a pipe is
                 // judged would fire on every plate that sits behind a device.

@@ -82,7 +82,7 @@ public sealed class StableConnectorLocation
                 CopyDirectory(directory, Path.Combine(Root, Path.GetFileName(directory)));
             }
 
-            return existed ? StableConnectorRefresh.Refreshed : StableConnectorRefresh.Installed;
+            return existed ? StableConnectorRefresh.Updated : StableConnectorRefresh.Created;
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or NotSupportedException)
         {

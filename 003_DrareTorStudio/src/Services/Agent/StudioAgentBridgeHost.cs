@@ -2,6 +2,7 @@ using System.ComponentModel;
 using System.Net.Sockets;
 using System.Security.Cryptography;
 using DrareTor.Agent.Contracts;
+using DrareTor.Studio.Services.Codex;
 using DrareTor.Studio.ViewModels;
 
 namespace DrareTor.Studio.Services.Agent;
@@ -40,7 +41,7 @@ public sealed class StudioAgentBridgeHost : IAgentBridgeHost, IDisposable
         _thread = thread ?? throw new ArgumentNullException(nameof(thread));
         _commands = commands ?? throw new ArgumentNullException(nameof(commands));
         Sessions = sessions ?? throw new ArgumentNullException(nameof(sessions));
-        _previewSurfaces = previewSurfaces;
+        _previewSurfaces = previewSurfaces ?? (DrareTor.Studio.Services.Preview.IPreviewSurface (int width, int height) => new DrareTor.Studio.Services.Preview.WpfPreviewSurface(width, height));
     }
 
     public AgentSessionRegistry Sessions { get; }
@@ -88,10 +89,10 @@ public sealed class StudioAgentBridgeHost : IAgentBridgeHost, IDisposable
             new StudioAgentOnlineReader(() => studio),
             // Preview rides the Studio's own surface.
             _previewSurfaces is null ? null : new DrareTor.Studio.Services.Preview.ScreenPreviewRenderer(_previewSurfaces),
-            projectContext: () => studio.ProjectContextToken,
-            workspaceRoot: () => AgentWorkspacePath.RootOfProjectFile(studio.ProjectFilePath),
-            client: () => _instanceId,
-            serverContractProblem: DescribeConnectorContractProblem);
+            currentContextToken: () => studio.ProjectContextToken,
+            currentWorkspaceRoot: () => AgentWorkspacePath.RootOfProjectFile(studio.ProjectFilePath),
+            instanceId: () => _instanceId,
+            connectorContractProblem: DescribeConnectorContractProblem);
 
         _secret = Convert.ToHexString(RandomNumberGenerator.GetBytes(16));
         var bridge = new LocalAgentBridge(new AgentBridgeOptions(
@@ -99,11 +100,11 @@ public sealed class StudioAgentBridgeHost : IAgentBridgeHost, IDisposable
             _secret,
             new MarshalledAgentToolService(tools, _thread),
             Sessions,
-            projectId: () => _commands.ProjectId,
-            projectContext: () => studio.ProjectContextToken,
-            workspaceRoot: () => AgentWorkspacePath.RootOfProjectFile(studio.ProjectFilePath),
+            currentProjectId: () => _commands.ProjectId,
+            currentContextToken: () => studio.ProjectContextToken,
+            currentWorkspaceRoot: () => AgentWorkspacePath.RootOfProjectFile(studio.ProjectFilePath),
             accessRevoked: () => AgentIntegrationSettings.Read().AccessRevoked,
-            client: () => _instanceId));
+            instanceId: () => _instanceId));
 
         try
         {

@@ -166,13 +166,13 @@ public static class TagPatchWriter
                 dataType = TagDataType.Integer;
                 return true;
             case "text" or "string":
-                dataType = TagDataType.Text;
+                dataType = TagDataType.String;
                 return true;
             case "real" or "float" or "double":
-                dataType = TagDataType.Real;
+                dataType = TagDataType.Double;
                 return true;
             default:
-                dataType = TagDataType.Real;
+                dataType = TagDataType.Double;
                 return false;
         }
     }
@@ -188,7 +188,7 @@ public static class TagPatchWriter
                 protocol = TagProtocol.ModbusTcp;
                 return true;
             case "opcua-tcp" or "opcua" or "opc-ua":
-                protocol = TagProtocol.OpcUaTcp;
+                protocol = TagProtocol.OpcUa;
                 return true;
             default:
                 protocol = TagProtocol.Simulator;

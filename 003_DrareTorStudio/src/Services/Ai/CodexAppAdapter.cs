@@ -25,15 +25,15 @@ public sealed class CodexAppAdapter : IExternalAiClientAdapter
   private readonly string? _override;
 
   public ExternalAiClientCapabilities Capabilities { get; } = new(
-      opensApplication: true,
-      opensProject: true,
-      createsSession: false,
-      answersPermissionRequests: false,
-      prepareWorkspace: true,
-      configurable: false,
-      supportsStreaming: false,
-      supportsStructuredRequests: false,
-      needsOperatingSystemApproval: true);
+      SupportsMcp: true,
+      SupportsProjectFolder: true,
+      SupportsProjectConfiguration: false,
+      SupportsMachineConfiguration: false,
+      SupportsOpenApplication: true,
+      SupportsOpenProject: false,
+      SupportsCreateSession: false,
+      SupportsDeepLink: false,
+      SupportsAutomaticProjectRouting: true);
 
   public CodexAppAdapter(PackagedApplicationCatalog? applications = null, string? overrideAumid = null)
   {

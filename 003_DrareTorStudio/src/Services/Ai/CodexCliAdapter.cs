@@ -3,6 +3,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using DrareTor.Agent.Contracts;
 using DrareTor.Studio.Services.Agent;
+using DrareTor.Studio.Services.Codex;
 
 namespace DrareTor.Studio.Services.Ai;
 
@@ -21,15 +22,15 @@ public sealed class CodexCliAdapter : IExternalAiClientAdapter
   private readonly Func<string> _configPath;
 
   public ExternalAiClientCapabilities Capabilities { get; } = new(
-      opensApplication: true,
-      opensProject: true,
-      createsSession: true,
-      answersPermissionRequests: true,
-      prepareWorkspace: true,
-      configurable: true,
-      supportsStreaming: true,
-      supportsStructuredRequests: false,
-      needsOperatingSystemApproval: true);
+      SupportsMcp: true,
+      SupportsProjectFolder: true,
+      SupportsProjectConfiguration: true,
+      SupportsMachineConfiguration: true,
+      SupportsOpenApplication: false,
+      SupportsOpenProject: true,
+      SupportsCreateSession: true,
+      SupportsDeepLink: false,
+      SupportsAutomaticProjectRouting: true);
 
   public CodexCliAdapter(
       CodexLaunchService? launch = null,
@@ -103,7 +104,7 @@ public sealed class CodexCliAdapter : IExternalAiClientAdapter
 
   private Task<ExternalAiClientActionResult> LaunchAsync(string workspaceRoot, CancellationToken cancellationToken)
   {
-    var outcome = _launch.Launch(directory: workspaceRoot);
+    var outcome = _launch.Launch(instanceId: null, projectPathOrDirectory: workspaceRoot);
     var detail = outcome.Plan.Length > 0 ? outcome.Plan : outcome.Error;
     return Task.FromResult(outcome.Started
         ? ExternalAiClientActionResult.Done(

@@ -34,15 +34,15 @@ public sealed class DeepSeekHarnessAdapter : IExternalAiClientAdapter
   private readonly string? _cliOverride;
 
   public ExternalAiClientCapabilities Capabilities { get; } = new(
-      opensApplication: true,
-      opensProject: true,
-      createsSession: false,
-      answersPermissionRequests: true,
-      prepareWorkspace: true,
-      configurable: false,
-      supportsStreaming: false,
-      supportsStructuredRequests: false,
-      needsOperatingSystemApproval: true);
+      SupportsMcp: true,
+      SupportsProjectFolder: true,
+      SupportsProjectConfiguration: true,
+      SupportsMachineConfiguration: true,
+      SupportsOpenApplication: true,
+      SupportsOpenProject: false,
+      SupportsCreateSession: false,
+      SupportsDeepLink: false,
+      SupportsAutomaticProjectRouting: true);
 
   public DeepSeekHarnessAdapter(
       PackagedApplicationCatalog? applications = null,
@@ -88,12 +88,12 @@ public sealed class DeepSeekHarnessAdapter : IExternalAiClientAdapter
 
     if (cli is not null)
     {
-      return ExternalAiClientDetection.Detected(cli, installKind: null, "DeepSeek Harness command line");
+      return ExternalAiClientDetection.Detected(cli, version: null, "DeepSeek Harness command line");
     }
 
     if (home is not null && Directory.Exists(home))
     {
-      return ExternalAiClientDetection.Detected(home, installKind: null, "DeepSeek Harness home");
+      return ExternalAiClientDetection.Detected(home, version: null, "DeepSeek Harness home");
     }
 
     return ExternalAiClientDetection.Missing("DeepSeek Harness was not found on this machine.");

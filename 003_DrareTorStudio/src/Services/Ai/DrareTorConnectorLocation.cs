@@ -1,7 +1,7 @@
 using System;
 using System.IO;
 using DrareTor.Agent.Contracts;
-using DrareTor.Studio.Services.Agent;
+using DrareTor.Studio.Services.Codex;
 
 namespace DrareTor.Studio.Services.Ai;
 

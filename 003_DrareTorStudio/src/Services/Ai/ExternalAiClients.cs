@@ -4,6 +4,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using DrareTor.Studio.Services.Agent;
+using DrareTor.Studio.Services.Codex;
 using DrareTor.Agent.Contracts;
 
 namespace DrareTor.Studio.Services.Ai;

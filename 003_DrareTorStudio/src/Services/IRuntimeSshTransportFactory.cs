@@ -1,0 +1,6 @@
+namespace DrareTor.Studio.Services;
+
+public interface IRuntimeSshTransportFactory
+{
+    IRuntimeSshTransport Create(RuntimeSshConnectionSettings settings);
+}
