@@ -291,7 +291,7 @@ public partial class MainWindow
         }
 
         var session = new ObjectEditSession(context, document, nodeId, () => vm.CanModifyActiveProjectContext,
-            (type, value) => vm.ValidateObjectParameterSafe(type, value), () => document.Version, () => vm.ProjectTags);
+            (type, value) => vm.ValidateObjectParameterSafe(type, value), () => vm.WorkspaceRevision, () => vm.ProjectTags);
         var canonical = Encoding.UTF8.GetBytes((vm.ProjectFilePath?.ToUpperInvariant() ?? context) + "\n" + document.ScreenId + "\n" + nodeId);
         var objectKey = Convert.ToHexString(SHA256.HashData(canonical));
         if (!vm.Settings.ObjectPropertiesLayouts.TryGetValue(objectKey, out var layout))

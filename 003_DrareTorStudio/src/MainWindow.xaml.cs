@@ -49,6 +49,7 @@ public partial class MainWindow : Window
             ? null
             : Path.GetFullPath(startupProjectPath);
         settingsService ??= new StudioSettingsService(fluidShellPreview ? FluidShellPaths.SettingsDirectory : floatingWorkspaceProof ? FloatingProofPaths.SettingsDirectory : null);
+        _settingsFilePath = settingsService.SettingsFilePath;
         var settings = settingsService.Load();
         _updateService.SelectChannel(settings.UpdateChannel);
         // The Fluid Shell preview always starts dark and compact, whatever the saved settings say.

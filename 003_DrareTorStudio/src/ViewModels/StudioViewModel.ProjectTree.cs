@@ -446,19 +446,19 @@ public sealed partial class StudioViewModel
     {
         var project = _workspace.Project;
         var state = new aat();
-        (Func<string?> Get, Action<string?> Set, ProjectFolderArea Area)? access = item.Role switch
+        (Func<string?> Get, Action<string?> Set, ProjectFolderArea Area, ProjectTreeItemRole Root)? access = item.Role switch
         {
-            ProjectTreeItemRole.Tag when (state.jab = project.FindTag(item.ReferenceId)) is not null => (state.jag, state.jah, ProjectFolderArea.Tags),
+            ProjectTreeItemRole.Tag when (state.jab = project.FindTag(item.ReferenceId)) is not null => (state.jag, state.jah, ProjectFolderArea.Tags, ProjectTreeItemRole.TagsFolder),
             ProjectTreeItemRole.Screen when (state.jac = Documents.FirstOrDefault(document => document.ScreenId == item.ReferenceId)!) is not null =>
-                (state.jai, value => { state.jaj(value!); state.jac.RefreshFromModel(); }, ProjectFolderArea.Screens),
-            ProjectTreeItemRole.Component when (state.jad = project.FindComponent(item.ReferenceId)) is not null => (state.jak, state.jal, ProjectFolderArea.Components),
-            ProjectTreeItemRole.Faceplate when (state.jae = project.FindFaceplate(item.ReferenceId)) is not null => (state.jam, state.jan, ProjectFolderArea.Faceplates),
-            ProjectTreeItemRole.Asset when (state.jaf = project.Assets.FirstOrDefault(asset => asset.Id == item.ReferenceId)!) is not null => (state.jao, state.jap, ProjectFolderArea.Assets),
+                (state.jai, value => { state.jaj(value!); state.jac.RefreshFromModel(); }, ProjectFolderArea.Screens, ProjectTreeItemRole.ScreensFolder),
+            ProjectTreeItemRole.Component when (state.jad = project.FindComponent(item.ReferenceId)) is not null => (state.jak, state.jal, ProjectFolderArea.Components, ProjectTreeItemRole.ComponentsFolder),
+            ProjectTreeItemRole.Faceplate when (state.jae = project.FindFaceplate(item.ReferenceId)) is not null => (state.jam, state.jan, ProjectFolderArea.Faceplates, ProjectTreeItemRole.FaceplatesFolder),
+            ProjectTreeItemRole.Asset when (state.jaf = project.Assets.FirstOrDefault(asset => asset.Id == item.ReferenceId)!) is not null => (state.jao, state.jap, ProjectFolderArea.Assets, ProjectTreeItemRole.AssetsFolder),
             _ => null
         };
         if (access is not { } folder || !CanModifyActiveProjectContext) return false;
         var folderId = target.Role == ProjectTreeItemRole.UserFolder ? target.ReferenceId : null;
-        if (folderId is not null && project.FindFolder(folderId)?.Area != folder.Area) return false;
+        if (folderId is null ? target.Role != folder.Root : project.FindFolder(folderId)?.Area != folder.Area) return false;
         var before = folder.Get();
         if (before == folderId) return false;
         folder.Set(folderId);

@@ -210,6 +210,7 @@ public sealed partial class StudioViewModel : ObservableObject
         RefreshRecentProjects();
         LoadWorkspace(_workspace);
         IsProjectOpen = false;
+        ScheduleInitialization();
     }
 
     public event EventHandler<BottomPanelRequestedEventArgs>? BottomPanelRequested;

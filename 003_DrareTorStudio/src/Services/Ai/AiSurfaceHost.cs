@@ -3,6 +3,7 @@ using System.Windows;
 using System.Windows.Input;
 using DrareTor.Studio.Infrastructure;
 using DrareTor.Studio.Services.Agent;
+using DrareTor.Studio.Services.Preview;
 using DrareTor.Studio.ViewModels;
 
 namespace DrareTor.Studio.Services.Ai;
@@ -68,6 +69,102 @@ public sealed class AiSurfaceHost
   public AiReviewWindow? ReviewWindow => _reviewWindow;
 
   public int PendingCount => _activity().PendingCount;
+
+  /// <summary>
+  /// The AI surfaces of the Studio window <paramref name="owner"/>: the activity window
+  /// over the change sets of <paramref name="commands"/>, the review window for one of
+  /// them, and the external AI connection panel (settings, and diagnostics with the
+  /// technical log open) over <paramref name="bridge"/>.
+  /// </summary>
+  public static AiSurfaceHost ForStudio(
+      Window owner,
+      StudioViewModel studio,
+      IAgentBridgeHost bridge,
+      IProjectCommandService commands,
+      AgentSessionRegistry sessions)
+  {
+    ArgumentNullException.ThrowIfNull(studio);
+    ArgumentNullException.ThrowIfNull(bridge);
+    ArgumentNullException.ThrowIfNull(commands);
+    ArgumentNullException.ThrowIfNull(sessions);
+
+    StudioConnectionFacts Facts() => new(
+        studio.IsProjectOpen,
+        studio.IsProjectOpen ? studio.ProjectId : null,
+        studio.IsProjectOpen ? studio.ProjectFilePath : null,
+        studio.ProjectContextToken ?? string.Empty,
+        studio.AiWorkspaceRoot,
+        studio.AiWorkspace?.Success == true,
+        studio.AiWorkspace?.Error);
+
+    var service = new ExternalAiConnectionService(
+        bridge,
+        new CodexLaunchService(),
+        () => DrareTorConnectorLocation.Path()!,
+        sessions: sessions.Snapshot,
+        currentContextToken: () => studio.ProjectContextToken,
+        prepareWorkspace: force => studio.IsProjectOpen
+            ? new AgentWorkspacePreparer().Prepare(studio.ProjectId, studio.ProjectFilePath, studio.ProjectName, force)
+            : null!);
+    ExternalAiConnectionViewModel? connection = null;
+    ExternalAiConnectionViewModel Connection() =>
+        connection ??= new ExternalAiConnectionViewModel(service, Facts, preferredClientId: service.Preferences.PreferredClientId);
+
+    AgentReviewWindow? panel = null;
+    void OpenPanel(bool technical)
+    {
+      if (panel is null || !panel.IsLoaded)
+      {
+        panel = new AgentReviewWindow(new AgentReviewViewModel(commands, sessions, Connection())) { Owner = owner };
+        panel.Closed += (_, _) => panel = null;
+        panel.Show();
+      }
+
+      if (technical)
+      {
+        panel.ViewModel.Connection.RevealTechnicalDetails();
+      }
+
+      panel.Activate();
+    }
+
+    var activity = new AiActivityViewModel(
+        () => commands.ChangeSets,
+        () =>
+        {
+          var live = sessions.Snapshot();
+          var state = Connection().State;
+          var attention = state is ExternalAiState.SetupError or ExternalAiState.LaunchError
+              or ExternalAiState.ConnectorOutdated or ExternalAiState.ActiveConnectorOutdated;
+          return new AiActivitySignals(
+              studio.IsProjectOpen,
+              bridge.IsRunning,
+              live.Count > 0,
+              attention,
+              attention ? Connection().StatusHint : null,
+              live.Where(session => session.ToolCallCount > 0)
+                  .Select(session => (DateTimeOffset?)session.LastActivityUtc)
+                  .Max());
+        },
+        LocalizationService.Get);
+    var preview = new ScreenPreviewRenderer((width, height) => new WpfPreviewSurface(width, height));
+
+    return new AiSurfaceHost(
+        () => owner,
+        () => activity,
+        review =>
+        {
+          var changeSet = review is null
+              ? commands.ChangeSets.FirstOrDefault(item => item.State == AgentChangeState.Submitted)
+              : commands.ChangeSets.FirstOrDefault(item => string.Equals(item.Id, review.ChangeSetId, StringComparison.Ordinal));
+          return changeSet is null
+              ? null
+              : new ChangeSetReviewViewModel(changeSet, commands, LocalizationService.Get, preview);
+        },
+        () => OpenPanel(technical: false),
+        () => OpenPanel(technical: true),
+        () => studio.IsProjectOpen ? studio.ProjectId : null);
+  }
 
   private static AiActivitySection Resolve(AiActivitySection requested, AiActivityViewModel viewModel)
   {

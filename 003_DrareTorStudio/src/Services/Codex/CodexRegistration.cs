@@ -114,6 +114,11 @@ public static class CodexRegistration
 
             if (FindSection(lines, out start, out end))
             {
+                while (end < lines.Count && lines[end].Trim().Length == 0)
+                {
+                    end++;
+                }
+
                 lines.RemoveRange(start, end - start);
             }
 
