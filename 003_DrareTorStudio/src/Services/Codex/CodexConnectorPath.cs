@@ -12,8 +12,8 @@ public static class CodexConnectorPath
     public const string FolderName = "connector";
 
     /// <summary>
-    /// The connector executable of the Studio installed in <paramref name="baseDirectory"/>:
-    /// its own <c>connector</c> folder first, then Studio's folder itself. Null when neither holds one.
+    /// The connector executable of the Studio installed in <paramref name="baseDirectory"/>, in its own
+    /// <c>connector</c> folder (the stable copy takes that whole folder). Null when there is none.
     /// </summary>
     public static string? Resolve(string baseDirectory)
     {
@@ -22,18 +22,7 @@ public static class CodexConnectorPath
             return null;
         }
 
-        foreach (var candidate in new[]
-                 {
-                     Path.Combine(baseDirectory, FolderName, ExecutableName),
-                     Path.Combine(baseDirectory, ExecutableName),
-                 })
-        {
-            if (File.Exists(candidate))
-            {
-                return Path.GetFullPath(candidate);
-            }
-        }
-
-        return null;
+        var candidate = Path.Combine(baseDirectory, FolderName, ExecutableName);
+        return File.Exists(candidate) ? Path.GetFullPath(candidate) : null;
     }
 }
