@@ -17,7 +17,7 @@ public sealed record AgentOnlineValue(
     string DisplayValue,
     string Quality,
     DateTimeOffset? TimestampUtc,
-    string SourceQuality,
+    bool IsForced,
     string? Diagnostic);
 
 public sealed record AgentOnlineSnapshot(
@@ -72,6 +72,11 @@ public sealed class StudioAgentOnlineReader : IAgentOnlineReader
                 "The Runtime is connected but reports no tag states yet."));
         }
 
+        // The runtime's tag state carries the value, quality and force; the tag's name, type, protocol and address are
+        // the project's tag definition (the runtime's descriptors are compiled from it).
+        var definitions = studio.ProjectTags
+            .GroupBy(tag => tag.Id, StringComparer.Ordinal)
+            .ToDictionary(group => group.Key, group => group.First(), StringComparer.Ordinal);
         var values = new List<AgentOnlineValue>();
         var missing = new List<string>();
 
@@ -83,17 +88,18 @@ public sealed class StudioAgentOnlineReader : IAgentOnlineReader
                 continue;
             }
 
+            definitions.TryGetValue(id, out var definition);
             values.Add(new AgentOnlineValue(
                 state.TagId,
-                state.Name,
-                state.DataType.ToString(),
-                state.Protocol.ToString(),
-                state.Address,
+                definition is null || string.IsNullOrWhiteSpace(definition.Name) ? state.TagId : definition.Name,
+                definition?.DataType.ToString() ?? string.Empty,
+                definition?.Protocol.ToString() ?? string.Empty,
+                definition?.Address ?? string.Empty,
                 state.Value,
                 state.DisplayValue,
                 state.Quality.ToString(),
                 state.TimestampUtc,
-                state.SourceQuality.ToString(),
+                state.IsForced,
                 state.Error ?? state.SourceError));
         }
 

@@ -103,7 +103,7 @@ public sealed partial class ProjectAgentToolService : IProjectAgentToolService
                 value.DisplayValue,
                 value.Quality,
                 value.TimestampUtc,
-                value.SourceQuality,
+                value.IsForced,
                 value.Diagnostic
             })
         });

@@ -89,7 +89,7 @@ public sealed class StudioProjectCommandService : IProjectCommandService
             }
             var saved = LiveBuildCurrent(capture, true);
             if(!saved&&Directory.Exists(Path.GetDirectoryName(package))) await Task.Run(()=>Directory.Delete(Path.GetDirectoryName(package)!,true));
-            return new(saved,result.IsSuccess&&saved?package:null,result.IsSuccess&&saved?hash:null,diagnostics,false);
+            return new(saved && result.IsSuccess,result.IsSuccess&&saved?package:null,result.IsSuccess&&saved?hash:null,diagnostics,false);
         }
         catch(OperationCanceledException) when(cancellationToken.IsCancellationRequested) { return new(false,null,null,[],false); }
         catch (Exception error) { return LiveBuildFailure(error.Message); }
