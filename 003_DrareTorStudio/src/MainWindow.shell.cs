@@ -77,6 +77,27 @@ public partial class MainWindow
             StudioDiagnostics.Current.Error("Studio", "StartupProjectFailed", "The start-up project could not be opened.", exception);
             MessageBox.Show(this, exception.Message, Title, MessageBoxButton.OK, MessageBoxImage.Error);
         }
+        if (ViewModel.Settings.AutomaticallyCheckForUpdates) await CheckForUpdatesAsync();
+    }
+
+    // Checks the selected update channel off the UI thread; a confirmed update is downloaded, verified, handed off
+    // to its installer script, and the Studio shuts down so the installer can replace it.
+    private async Task CheckForUpdatesAsync()
+    {
+        try
+        {
+            var check = await Task.Run(() => _updateService.CheckAsync());
+            if (!check.IsUpdateAvailable) return;
+            if (MessageBox.Show(this, check.Message + Environment.NewLine + "Download and install it now?", Title,
+                    MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes) return;
+            var installer = await Task.Run(() => _updateService.DownloadAsync(check.Manifest));
+            _updateService.PrepareLaunch(installer).Start();
+            Application.Current.Shutdown();
+        }
+        catch (Exception exception)
+        {
+            StudioDiagnostics.Current.Warning("Update", "UpdateCheckFailed", "The update check or installation failed: " + exception.Message);
+        }
     }
 
     private void InitializeFluidShell()
@@ -95,7 +116,8 @@ public partial class MainWindow
     }
 
     // The floating-workspace proof: Ctrl+Shift+F shows a proof canvas with two objects and their floating windows.
-    private void InitializeFloatingWorkspaceProof(bool enabled)
+    // Started with the floating-proof flag (openOnLoad), the proof canvas and its windows open as soon as the window loads.
+    private void InitializeFloatingWorkspaceProof(bool enabled, bool openOnLoad = false)
     {
         if (!enabled) return;
         FloatingWorkspaceProof? proof = null;
@@ -103,6 +125,12 @@ public partial class MainWindow
         {
             if (args.Key != Key.F || Keyboard.Modifiers != (ModifierKeys.Control | ModifierKeys.Shift)) return;
             args.Handled = true;
+            await ShowProofAsync();
+        };
+        if (openOnLoad) Loaded += async (_, _) => await ShowProofAsync();
+
+        async Task ShowProofAsync()
+        {
             if (proof is { IsDisposed: false })
             {
                 proof.ShowWindows();
@@ -116,7 +144,7 @@ public partial class MainWindow
             FloatingProofCanvasSlot.Visibility = Visibility.Visible;
             proof = new FloatingWorkspaceProof(this, canvas);
             await proof.OpenAsync();
-        };
+        }
     }
 
     private void ViewModel_ProjectChanged(object? sender, PropertyChangedEventArgs args)
@@ -397,6 +425,52 @@ public partial class MainWindow
     private void ImportTagsCsv_Click(object sender, RoutedEventArgs args) => StudioEditorDialogs.ImportTagsCsv(this, ViewModel);
 
     private void ExportTagsCsv_Click(object sender, RoutedEventArgs args) => StudioEditorDialogs.ExportTagsCsv(this, ViewModel);
+
+    // Reads the selected Modbus tag once from its device and writes the value (or the refusal) to the Output panel.
+    private async void ReadSelectedTagOnce_Click(object sender, RoutedEventArgs args)
+    {
+        var studio = ViewModel;
+        if (studio.SelectedTreeItem is not { Role: ProjectTreeItemRole.Tag } item
+            || studio.ProjectTags.FirstOrDefault(tag => tag.Id == item.ReferenceId) is not { } tag)
+        {
+            MessageBox.Show(this, "Select a tag in the project tree.", Title, MessageBoxButton.OK, MessageBoxImage.Information);
+            return;
+        }
+        try
+        {
+            using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(10));
+            var result = await StudioEditorDialogs.ReadTagOnceAsync(studio, tag, timeout.Token);
+            studio.OutputText = result.Success
+                ? $"{tag.Id} = {result.EngineeringDisplayValue} ({result.Quality}, raw {result.RawHex ?? result.RawValue}) at {result.TimestampUtc:HH:mm:ss} UTC"
+                : $"{tag.Id}: read failed ({result.Quality}): {result.Error}";
+        }
+        catch (Exception exception)
+        {
+            studio.OutputText = $"{tag.Id}: read failed: {exception.Message}";
+        }
+        OnBottomPanelRequested(this, new BottomPanelRequestedEventArgs(BottomPanelTarget.Output));
+    }
+
+    // Tests the selected connection; StudioEditorDialogs shows the outcome, which is also kept in the Output panel.
+    private async void TestSelectedConnection_Click(object sender, RoutedEventArgs args)
+    {
+        var studio = ViewModel;
+        if (studio.SelectedTreeItem is not { Role: ProjectTreeItemRole.Connection } item)
+        {
+            MessageBox.Show(this, "Select a connection in the project tree.", Title, MessageBoxButton.OK, MessageBoxImage.Information);
+            return;
+        }
+        try
+        {
+            var result = await StudioEditorDialogs.TestConnectionAsync(this, studio, item.ReferenceId);
+            studio.OutputText = $"{item.ReferenceId}: {result.Message} ({result.Elapsed.TotalMilliseconds:0} ms)";
+        }
+        catch (Exception exception)
+        {
+            studio.OutputText = $"{item.ReferenceId}: connection test failed: {exception.Message}";
+            MessageBox.Show(this, exception.Message, Title, MessageBoxButton.OK, MessageBoxImage.Warning);
+        }
+    }
 
     // The Layers tool lists the nodes of the selected document, topmost first; picking one selects it.
     private void RefreshLayers()

@@ -69,7 +69,7 @@ public partial class MainWindow : Window
             // The Studio-only preview labels this item as the Modbus values table.
             OpenOnlineMonitorMenuItem.SetResourceReference(HeaderedItemsControl.HeaderProperty, "ModbusValuesTable");
         }
-        InitializeFloatingWorkspaceProof(floatingWorkspaceProof || fluidShellPreview);
+        InitializeFloatingWorkspaceProof(floatingWorkspaceProof || fluidShellPreview, openOnLoad: floatingWorkspaceProof);
         WindowThemeService.Attach(this);
         App.LogStartup("InitializeComponent completed");
         var metaMl = new ScreenMetaMlSerializer();

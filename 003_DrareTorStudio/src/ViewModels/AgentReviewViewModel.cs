@@ -76,7 +76,7 @@ public sealed class AgentReviewViewModel : ObservableObject
             if (SelectedChangeSet is not { } set)
                 return "No change set selected.";
             var text = $"{set.State} · {set.Summary} · created {set.CreatedAtUtc:u}";
-            text += set.Validation.ValidatedAtUtc is null
+            text += set.Validation.ValidatedAtUtc == DateTimeOffset.MinValue
                 ? " · not validated yet"
                 : $" · validated {set.Validation.ValidatedAtUtc:u}, {set.Validation.ErrorCount} error(s), {set.Validation.WarningCount} warning(s)";
             if (!string.IsNullOrEmpty(set.AppliedBy))

@@ -7,12 +7,12 @@ namespace DrareTor.Studio.Services.Agent;
 public sealed record AgentValidationReport(
     bool IsValid,
     IReadOnlyList<ProjectAgentDiagnostic> Diagnostics,
-    DateTimeOffset? ValidatedAtUtc,
+    DateTimeOffset ValidatedAtUtc,
     bool PackageBuilt,
     string? PackageSha256)
 {
     /// <summary>The report of a change set nobody has validated yet.</summary>
-    public static AgentValidationReport NotValidated { get; } = new(false, [], null, false, null);
+    public static AgentValidationReport NotValidated { get; } = new(false, [], DateTimeOffset.MinValue, false, null);
 
     /// <summary>The number of error diagnostics.</summary>
     public int ErrorCount => Diagnostics.Count(item => item.Severity == "Error");
