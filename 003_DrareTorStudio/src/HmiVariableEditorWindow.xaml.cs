@@ -121,7 +121,7 @@ public partial class HmiVariableEditorWindow : Window, INotifyPropertyChanged
         DialogResult = true;
     }
 
-    private static HmiVariableDefinition Clone(HmiVariableDefinition source) => new()
+    internal static HmiVariableDefinition Clone(HmiVariableDefinition source) => new()
     {
         Id = source.Id,
         Name = source.Name,

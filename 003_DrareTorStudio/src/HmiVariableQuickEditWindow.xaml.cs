@@ -32,7 +32,7 @@ public partial class HmiVariableQuickEditWindow : Window, INotifyPropertyChanged
         Func<IReadOnlyDictionary<string, RuntimeHmiVariableValue>> onlineStates)
     {
         _onlineStates = onlineStates;
-        Variables = new ObservableCollection<HmiVariableDefinition>(variables.Select(Clone));
+        Variables = new ObservableCollection<HmiVariableDefinition>(variables.Select(HmiVariableEditorWindow.Clone));
         ScreenOptions = screens.OrderBy(screen => screen.DisplayName, StringComparer.CurrentCultureIgnoreCase).ToArray();
         InitializeComponent();
         ScopeColumn.ItemsSource = Scopes;
@@ -99,25 +99,13 @@ public partial class HmiVariableQuickEditWindow : Window, INotifyPropertyChanged
         }
         Result = Variables.Select(variable =>
         {
-            var copy = Clone(variable);
+            var copy = HmiVariableEditorWindow.Clone(variable);
             copy.Name = copy.Name.Trim();
             copy.ScreenId = copy.Scope == HmiVariableScope.Screen ? copy.ScreenId : null;
             return copy;
         }).ToArray();
         DialogResult = true;
     }
-
-    private static HmiVariableDefinition Clone(HmiVariableDefinition source) => new()
-    {
-        Id = source.Id,
-        Name = source.Name,
-        Description = source.Description,
-        DataType = source.DataType,
-        InitialValue = source.InitialValue,
-        Persistent = source.Persistent,
-        Scope = source.Scope,
-        ScreenId = source.ScreenId
-    };
 
     private void OnPropertyChanged([CallerMemberName] string? name = null)
         => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
