@@ -250,10 +250,11 @@ public sealed class RuntimeEngineController : IRuntimeEngineController, IHostedS
         {
             start.ArgumentList.Add("--https-certificate");
             start.ArgumentList.Add(RuntimeAgentCertificate.FilePath(_options));
-            if (RuntimeAgentCertificate.UsesPassword(_options))
+            var passwordFile = _options.CertificatePasswordFile ?? RuntimeAgentCertificate.ChildPasswordPath(_options);
+            if (RuntimeAgentCertificate.UsesPassword(_options) || File.Exists(passwordFile))
             {
                 start.ArgumentList.Add("--https-certificate-password-file");
-                start.ArgumentList.Add(RuntimeAgentCertificate.ChildPasswordPath(_options));
+                start.ArgumentList.Add(passwordFile);
             }
             using var certificate = RuntimeAgentCertificate.Load(_options);
             pinned = RuntimeAgentCertificate.Fingerprint(certificate);

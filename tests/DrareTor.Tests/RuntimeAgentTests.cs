@@ -4,6 +4,7 @@ using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Net.Sockets;
 using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Text.Json;
 using DrareTor.ProjectPackaging;
@@ -16,6 +17,7 @@ public sealed class RuntimeAgentTests : IDisposable
     private readonly string _directory = Path.Combine(Path.GetTempPath(), "draretor-agent-" + Guid.NewGuid().ToString("N"));
     private readonly List<Process> _processes = [];
     private readonly int _hmiPort = FreePort();
+    private string _scheme = "http";
 
     private string DataDirectory => Path.Combine(_directory, "data");
 
@@ -157,11 +159,57 @@ public sealed class RuntimeAgentTests : IDisposable
         Assert.NotEqual(0, await WaitForHmiAsync("line-one"));
     }
 
-    private async Task<(HttpClient Client, Action Stop)> StartAgentAsync()
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public async Task Https_RuntimeServesTheAgentCertificate_FromPasswordFileOrStore(bool fromStore)
+    {
+        _scheme = "https";
+        using var rsa = RSA.Create(2048);
+        using var certificate = new CertificateRequest("CN=127.0.0.1", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
+            .CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(7));
+        using var store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
+        using var stored = X509CertificateLoader.LoadPkcs12(certificate.Export(X509ContentType.Pfx), null, X509KeyStorageFlags.Exportable);
+        string[] extra = ["--certificate-thumbprint", certificate.Thumbprint];
+        if (fromStore)
+        {
+            store.Open(OpenFlags.ReadWrite);
+            store.Add(stored);
+        }
+        else
+        {
+            Directory.CreateDirectory(DataDirectory);
+            await File.WriteAllBytesAsync(Path.Combine(DataDirectory, "agent.pfx"), certificate.Export(X509ContentType.Pfx, "pfx-secret"));
+            extra = ["--certificate-password-file", Path.Combine(_directory, "agent.password")];
+            await File.WriteAllTextAsync(extra[1], "pfx-secret\n");
+        }
+
+        try
+        {
+            var (agent, _) = await StartAgentAsync(extra);
+            await StageAndActivateAsync(agent, AdminToken(), await WritePackageAsync("line-one"));
+            string? served = null;
+            using var hmi = new HttpClient(new HttpClientHandler { ServerCertificateCustomValidationCallback = (_, peer, _, _) => (served = peer?.Thumbprint) is not null });
+            var health = await hmi.GetFromJsonAsync<JsonElement>($"https://127.0.0.1:{_hmiPort}/health");
+            Assert.Equal("line-one", health.GetProperty("project").GetString());
+            Assert.Equal(certificate.Thumbprint, served);
+        }
+        finally
+        {
+            if (fromStore)
+                store.Remove(stored);
+        }
+    }
+
+    private async Task<(HttpClient Client, Action Stop)> StartAgentAsync(params string[] extra)
     {
         var port = FreePort();
-        var process = Start("--urls", $"http://127.0.0.1:{port}");
-        var client = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{port}/"), Timeout = TimeSpan.FromMinutes(2) };
+        var process = Start(["--urls", $"{_scheme}://127.0.0.1:{port}", .. extra]);
+        var client = new HttpClient(new HttpClientHandler { ServerCertificateCustomValidationCallback = HttpClientHandler.DangerousAcceptAnyServerCertificateValidator })
+        {
+            BaseAddress = new Uri($"{_scheme}://127.0.0.1:{port}/"),
+            Timeout = TimeSpan.FromMinutes(2)
+        };
         for (var attempt = 0; ; attempt++)
         {
             try
@@ -199,7 +247,7 @@ public sealed class RuntimeAgentTests : IDisposable
             UseShellExecute = false
         };
         foreach (var argument in new[] { Path.Combine(AppContext.BaseDirectory, "DrareTor.Runtime.Agent.dll"), "--data", DataDirectory,
-                     "--hmi-urls", $"http://127.0.0.1:{_hmiPort}", "--runtime", RuntimePath() }.Concat(extra))
+                     "--hmi-urls", $"{_scheme}://127.0.0.1:{_hmiPort}", "--runtime", RuntimePath() }.Concat(extra))
             start.ArgumentList.Add(argument);
         var process = Process.Start(start)!;
         if (!extra.Contains("--reset-credentials"))
