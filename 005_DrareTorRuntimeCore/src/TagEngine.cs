@@ -300,7 +300,7 @@ public sealed class TagEngine
                 _timedForces--;
             entry.ForceTimer?.Dispose();
             entry.ForceTimer = null;
-            sample = entry.Source;
+            sample = entry.Source with { TimestampUtc = DateTimeOffset.UtcNow };
             entry.Current = sample;
             subscriptions = _subscriptions.ToArray();
         }

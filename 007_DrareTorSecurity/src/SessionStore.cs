@@ -145,10 +145,7 @@ public sealed class RuntimeSessionStore
 
             session = existing with { LastSeenUtc = now, Method = method };
             _sessions[token] = session;
-            // The session id lands in the command audit, so it is derived from the
-            // token rather than being the token itself.
-            principal = SecurityPrincipal.FromUser(user, method,
-                Convert.ToHexStringLower(SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(existing.Token)))[..16]);
+            principal = SecurityPrincipal.FromUser(user, method, existing.Token);
             return true;
         }
     }

@@ -1,4 +1,6 @@
 using System.Globalization;
+using System.Security.Cryptography;
+using System.Text;
 using DrareTor.ProjectModel;
 
 namespace DrareTor.ProjectSystem;
@@ -33,7 +35,7 @@ public static class ProjectEngineeringMigration
                     && project.FindDevice(item.DeviceId ?? string.Empty)?.Host == uri.Host);
                 if (connection is null)
                 {
-                    var device = AddDevice(project, uri.Host, unitId);
+                    var device = AddDevice(project, uri.Host, unitId, $"modbus-tcp://{uri.Host}:{port}/{unitId}");
                     connection = AddConnection(project, device, TagProtocol.ModbusTcp);
                     connection.Port = port;
                     connection.UnitId = unitId;
@@ -52,7 +54,7 @@ public static class ProjectEngineeringMigration
                 if (connection is null)
                 {
                     var host = Uri.TryCreate(endpoint, UriKind.Absolute, out var endpointUri) ? endpointUri.Host : endpoint;
-                    var device = AddDevice(project, host, 1);
+                    var device = AddDevice(project, host, 1, endpoint);
                     connection = AddConnection(project, device, TagProtocol.OpcUa);
                     connection.EndpointUrl = endpoint;
                 }
@@ -63,9 +65,13 @@ public static class ProjectEngineeringMigration
         }
     }
 
-    private static DeviceDefinition AddDevice(MetaProject project, string host, int unitId)
+    /// <summary>The same endpoint gives the same id on every build, so a migrated project builds the same package.</summary>
+    private static string DerivedId(string prefix, string endpoint)
+        => prefix + "_" + Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(endpoint)))[..StableId.OpaqueLength];
+
+    private static DeviceDefinition AddDevice(MetaProject project, string host, int unitId, string endpoint)
     {
-        var device = new DeviceDefinition(StableId.New("device", project.Devices.Select(item => item.Id)), host)
+        var device = new DeviceDefinition(DerivedId("device", endpoint), host)
         {
             Host = host,
             UnitId = unitId
@@ -77,7 +83,7 @@ public static class ProjectEngineeringMigration
     private static ConnectionDefinition AddConnection(MetaProject project, DeviceDefinition device, TagProtocol protocol)
     {
         var connection = new ConnectionDefinition(
-            StableId.New("connection", project.Connections.Select(item => item.Id)),
+            DerivedId("connection", device.Id),
             device.Name + " " + protocol,
             protocol)
         {

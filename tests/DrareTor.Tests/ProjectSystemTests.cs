@@ -110,6 +110,8 @@ public sealed class ProjectSystemTests : IDisposable
         Assert.Equal(("127.0.0.1", 3, 1502, device.Id), (device.Host, device.UnitId, connection.Port, connection.DeviceId));
         Assert.All(project.Tags, tag => Assert.Equal((device.Id, connection.Id), (tag.DeviceId, tag.ConnectionId)));
         Assert.Equal("hr/7", project.FindTag("Line.Speed").Address);
+        var again = (await new ProjectDirectoryService().LoadAsync(folder)).Value!.Project;
+        Assert.Equal((device.Id, connection.Id), (again.Devices.Single().Id, again.Connections.Single().Id));
     }
 
     [Fact]

@@ -113,6 +113,21 @@ public sealed class RuntimeCoreTests
     }
 
     [Fact]
+    public async Task AReleasedForceClearsItsAlarmAfterTheForceRaisedIt()
+    {
+        using var env = new RuntimeCoreEnvironment();
+        TagEngine tags = env.Engine(RuntimeCoreEnvironment.Tag("Tank.Level", TagDataType.Double, "50", high: 90));
+        await new SimulatorProtocolDriver(tags).StartAsync();
+        using var alarms = new AlarmEngine(tags);
+
+        await tags.ForceAsync(env.Context(CommandKind.Force, "Tank.Level"), Json("95"), null);
+        await tags.ReleaseForceAsync(env.Context(CommandKind.ReleaseForce, "Tank.Level"));
+        AlarmState alarm = Assert.Single(alarms.Snapshot());
+        Assert.False(alarm.IsActive);
+        Assert.True(alarm.ClearedAtUtc >= alarm.ActivatedAtUtc, $"{alarm.ClearedAtUtc:O} < {alarm.ActivatedAtUtc:O}");
+    }
+
+    [Fact]
     public async Task AlarmsFollowLimitsAndQualityAndAreAcknowledgedOnce()
     {
         using var env = new RuntimeCoreEnvironment();

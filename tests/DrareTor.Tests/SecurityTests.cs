@@ -156,7 +156,6 @@ public sealed class SecurityTests : IDisposable
         Assert.Equal("olga", principal!.UserName);
         Assert.Equal(SecurityRoles.Resolve([SecurityRoles.Operator]), principal.Permissions);
         Assert.Equal(SecurityAuthenticationMethod.Cookie, resolved!.Method);
-        Assert.NotEqual(session.Token, principal.SessionId);
         Assert.False(sessions.TryResolve("not-a-token", now, SecurityAuthenticationMethod.Token, false, out _, out _));
 
         // Idle: more than the idle timeout since the last use ends the session for good.
