@@ -27,9 +27,7 @@ public partial class MainWindow
     private StudioAgentBridgeHost? _agentHost;
     private StudioProjectCommandService? _agentCommands;
     private AgentSessionRegistry? _agentSessions;
-    private AiActivityViewModel? _aiActivity;
     private AiSurfaceHost? _surfaces;
-    private AgentReviewWindow? _agentReviewWindow;
     private Grid? _fluidDockLayout;
     private Window? _fluidSearch;
     private Window? _fluidTags;
@@ -39,17 +37,14 @@ public partial class MainWindow
     private bool _restoredFluidWorkspace;
     private ComponentHideRequest? _pendingComponentHide;
     private DocumentViewModel? _layersDocument;
+    private (Point Start, ProjectTreeItemViewModel Item)? _treeDrag;
 
     private StudioViewModel ViewModel => (StudioViewModel)DataContext;
 
     /// <summary>The AI activity and change-set review windows (menu, Ctrl+Shift+A).</summary>
-    public AiSurfaceHost Surfaces => _surfaces ??= new AiSurfaceHost(
-        () => this,
-        () => _aiActivity ??= new AiActivityViewModel(() => AgentCommands.ChangeSets, AiSignals, LocalizationService.Get),
-        CreateChangeSetReview,
-        () => OpenAgentConnection(false),
-        () => OpenAgentConnection(true),
-        () => DataContext is StudioViewModel { IsProjectOpen: true } studio ? studio.ProjectId : null);
+    public AiSurfaceHost Surfaces => _surfaces ??= AiSurfaceHost.ForStudio(this, ViewModel,
+        _agentHost ??= new StudioAgentBridgeHost(() => ViewModel, new WpfStudioThread(), AgentCommands, AgentSessions),
+        AgentCommands, AgentSessions);
 
     private StudioProjectCommandService AgentCommands =>
         _agentCommands ??= new StudioProjectCommandService(() => DataContext as StudioViewModel, new WpfStudioThread());
@@ -281,55 +276,6 @@ public partial class MainWindow
         }
     }
 
-    private AiActivitySignals AiSignals()
-    {
-        var studio = DataContext as StudioViewModel;
-        return new AiActivitySignals(
-            studio?.IsProjectOpen == true,
-            _agentHost?.IsRunning == true,
-            _agentSessions?.Snapshot().Count > 0,
-            _agentHost?.LastError is not null,
-            _agentHost?.LastError);
-    }
-
-    private ChangeSetReviewViewModel? CreateChangeSetReview(ChangeSetReview? review)
-    {
-        var changeSet = review is null
-            ? AgentCommands.ChangeSets.FirstOrDefault(candidate => candidate.State == AgentChangeState.Submitted)
-            : AgentCommands.FindChangeSet(review.ChangeSetId);
-        return changeSet is null ? null : new ChangeSetReviewViewModel(changeSet, AgentCommands, LocalizationService.Get);
-    }
-
-    // The external AI connection: clients, connector registration, sessions and change sets.
-    private void OpenAgentConnection(bool technical)
-    {
-        if (_agentReviewWindow is { IsLoaded: true })
-        {
-            if (technical) _agentReviewWindow.ViewModel.Connection.RevealTechnicalDetails();
-            _agentReviewWindow.Activate();
-            return;
-        }
-        _agentHost ??= new StudioAgentBridgeHost(() => ViewModel, new WpfStudioThread(), AgentCommands, AgentSessions);
-        var studio = ViewModel;
-        var service = new ExternalAiConnectionService(
-            _agentHost,
-            new CodexLaunchService(),
-            () => DrareTorConnectorLocation.Path() ?? string.Empty,
-            sessions: AgentSessions.Snapshot,
-            currentContextToken: () => studio.ProjectContextToken);
-        var connection = new ExternalAiConnectionViewModel(service, () => new StudioConnectionFacts(
-            studio.IsProjectOpen,
-            studio.IsProjectOpen ? studio.ProjectId : null,
-            studio.IsProjectOpen ? studio.ProjectFilePath : null,
-            studio.ProjectContextToken ?? string.Empty,
-            studio.AiWorkspaceRoot,
-            studio.AiWorkspace is not null));
-        if (technical) connection.RevealTechnicalDetails();
-        _agentReviewWindow = new AgentReviewWindow(new AgentReviewViewModel(AgentCommands, AgentSessions, connection)) { Owner = this };
-        _agentReviewWindow.Closed += (_, _) => _agentReviewWindow = null;
-        _agentReviewWindow.Show();
-    }
-
     private void OpenSettings_Click(object sender, RoutedEventArgs args)
     {
         // The settings live in one JSON file; it opens in the system's editor and is read again at the next start.
@@ -349,6 +295,7 @@ public partial class MainWindow
             target =>
             {
                 studio.Project.RuntimeTargets.Add(target);
+                studio.MarkProjectStructureChanged();
                 studio.RuntimeDeployment.SetTargets(studio.Project.RuntimeTargets);
                 return null;
             },
@@ -407,12 +354,36 @@ public partial class MainWindow
         StudioEditorDialogs.EditTreeItem(this, ViewModel, item);
     }
 
+    // A tree item dragged onto a folder item moves into it (StudioViewModel.MoveTreeItem: one undo step).
+    private void ProjectTree_PreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs args) =>
+        _treeDrag = args.OriginalSource is FrameworkElement { DataContext: ProjectTreeItemViewModel item } ? (args.GetPosition(ProjectTree), item) : null;
+
+    private void ProjectTree_PreviewMouseMove(object sender, MouseEventArgs args)
+    {
+        if (args.LeftButton != MouseButtonState.Pressed || _treeDrag is not { } drag) return;
+        var delta = args.GetPosition(ProjectTree) - drag.Start;
+        if (Math.Abs(delta.X) < SystemParameters.MinimumHorizontalDragDistance && Math.Abs(delta.Y) < SystemParameters.MinimumVerticalDragDistance) return;
+        _treeDrag = null;
+        DragDrop.DoDragDrop(ProjectTree, drag.Item, DragDropEffects.Move);
+    }
+
+    private void ProjectTree_Drop(object sender, DragEventArgs args)
+    {
+        if (args.Data.GetData(typeof(ProjectTreeItemViewModel)) is ProjectTreeItemViewModel item
+            && args.OriginalSource is FrameworkElement { DataContext: ProjectTreeItemViewModel target })
+            ViewModel.MoveTreeItem(item, target);
+    }
+
     private void EditTreeItem_Click(object sender, RoutedEventArgs args)
     {
         if (ViewModel.SelectedTreeItem is { } item) StudioEditorDialogs.EditTreeItem(this, ViewModel, item);
     }
 
     private void QuickEditHmiVariables_Click(object sender, RoutedEventArgs args) => StudioEditorDialogs.QuickEditHmiVariables(this, ViewModel);
+
+    private void EditWorkspaceBounds_Click(object sender, RoutedEventArgs args) => StudioEditorDialogs.EditWorkspaceBounds(this, ViewModel);
+
+    private void EditWorkspaceGuides_Click(object sender, RoutedEventArgs args) => StudioEditorDialogs.EditWorkspaceGuides(this, ViewModel);
 
     private void AddOpcUaTag_Click(object sender, RoutedEventArgs args) =>
         StudioEditorDialogs.EditOpcUaTag(this, ViewModel, null, ViewModel.SelectedTreeItem is { Role: ProjectTreeItemRole.Device } device ? device.ReferenceId : null);

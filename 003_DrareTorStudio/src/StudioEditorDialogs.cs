@@ -1,6 +1,7 @@
 using System.Windows;
 using DrareTor.ProjectModel;
 using DrareTor.Runtime.Core;
+using DrareTor.Studio.Experimental;
 using DrareTor.Studio.Services;
 using DrareTor.Studio.ViewModels;
 using Microsoft.Win32;
@@ -93,6 +94,27 @@ internal static class StudioEditorDialogs
         if (dialog.ShowDialog() != true || dialog.Result is not { } result) return false;
         ApplyVariables(studio, variables, result, LocalizationService.Get("TreeHmiVariables"));
         return true;
+    }
+
+    /// <summary>Edits the engineering workspace bounds of the selected screen (Reset clears them).</summary>
+    public static void EditWorkspaceBounds(Window owner, StudioViewModel studio)
+    {
+        if (studio.SelectedDocument is not { } document) return;
+        var screen = document.Screen;
+        new EngineeringBoundsWindow(owner, screen.EditorWorkspace.Bounds ?? new ScreenWorkspaceBounds(0, 0, screen.DesignWidth, screen.DesignHeight),
+            bounds => EditWorkspace(document, LocalizationService.Get("EngineeringBoundsTitle"), workspace => workspace.Bounds = bounds!)).ShowDialog();
+    }
+
+    /// <summary>Edits the engineering guides of the selected screen.</summary>
+    public static void EditWorkspaceGuides(Window owner, StudioViewModel studio)
+    {
+        if (studio.SelectedDocument is not { } document) return;
+        new EngineeringGuidesWindow(owner, document.Screen.EditorWorkspace.Guides.ToArray(), null,
+            guides => EditWorkspace(document, LocalizationService.Get("EngineeringGuidesTitle"), workspace =>
+            {
+                workspace.Guides.Clear();
+                foreach (var guide in guides) workspace.Guides.Add(guide);
+            })).ShowDialog();
     }
 
     /// <summary>Builds a condition expression (source, operator, value) over the project's tags and HMI variables.</summary>
@@ -255,6 +277,10 @@ internal static class StudioEditorDialogs
         studio.ApplyHmiVariables(after);
         studio.RecordProjectChange(description, () => studio.ApplyHmiVariables(before), () => studio.ApplyHmiVariables(after));
     }
+
+    // One undo step on the screen's source; refused (the window stays open) while the screen's XML has unapplied changes.
+    private static string? EditWorkspace(DocumentViewModel document, string description, Action<ScreenEditorWorkspace> edit) =>
+        document.Edit(description, screen => edit(screen.EditorWorkspace)) || document.CanModifyAcceptedModel ? null : LocalizationService.Get("XmlDraftConflict");
 
     private static void CopyScreenProperties(ScreenDefinition source, ScreenDefinition target)
     {

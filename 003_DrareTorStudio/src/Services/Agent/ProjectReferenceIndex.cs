@@ -9,8 +9,8 @@ namespace DrareTor.Studio.Services.Agent;
 
 public static class ProjectReferenceIndex
 {
-    private static readonly HmiActionType[] TagActions;
-    private static readonly HmiActionType[] ScreenActions;
+    private static readonly HmiActionType[] TagActions = [HmiActionType.SetValue, HmiActionType.ToggleBoolean, HmiActionType.CopyValue, HmiActionType.WriteTag, HmiActionType.Pulse];
+    private static readonly HmiActionType[] ScreenActions = [HmiActionType.NavigateScreen, HmiActionType.OpenFaceplate, HmiActionType.OpenPopup, HmiActionType.TogglePopup, HmiActionType.ClosePopup];
 
     public static IReadOnlyList<string> SupportedTypes => AgentEntityTypes.Supported;
 

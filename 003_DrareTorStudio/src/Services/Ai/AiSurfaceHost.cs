@@ -49,7 +49,6 @@ public sealed class AiSurfaceHost
     OpenPendingCommand = new RelayCommand(
         () => OpenActivity(AiActivitySection.Pending),
         () => PendingCount > 0);
-    OpenReviewCommand = new RelayCommand(() => OpenReview(null), () => PendingCount > 0);
     OpenSettingsCommand = new RelayCommand(_settings);
     OpenDiagnosticsCommand = new RelayCommand(_diagnostics);
   }
@@ -57,8 +56,6 @@ public sealed class AiSurfaceHost
   public ICommand OpenActivityCommand { get; }
 
   public ICommand OpenPendingCommand { get; }
-
-  public ICommand OpenReviewCommand { get; }
 
   public ICommand OpenSettingsCommand { get; }
 
