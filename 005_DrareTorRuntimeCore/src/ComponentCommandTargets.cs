@@ -26,14 +26,16 @@ internal static class ComponentCommandTargets
 
         string instanceId;
         string commandName;
+        string? ownerId = scene.Nodes.FirstOrDefault(node => string.Equals(node.Id, nodeId, StringComparison.Ordinal))?.OwnerId;
         if (ComponentCommandSemantics.ParseForwardTarget(target) is var (parsedInstanceId, parsedCommandName))
         {
-            instanceId = parsedInstanceId;
+            // Inside a component the instance id is relative to it; at screen level it is the full path.
+            string nested = $"{ownerId}.{parsedInstanceId}";
+            instanceId = ownerId is { Length: > 0 } && scene.Nodes.Any(node => string.Equals(node.Id, nested, StringComparison.Ordinal)) ? nested : parsedInstanceId;
             commandName = parsedCommandName;
         }
         else
         {
-            string? ownerId = scene.Nodes.FirstOrDefault(node => string.Equals(node.Id, nodeId, StringComparison.Ordinal))?.OwnerId;
             if (string.IsNullOrWhiteSpace(ownerId))
                 return (null, $"Component command '{target}' was raised by '{nodeId}', which belongs to no component instance.");
             instanceId = ownerId;

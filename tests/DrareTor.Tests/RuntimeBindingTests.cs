@@ -150,4 +150,33 @@ public sealed class RuntimeBindingTests
         Assert.True(tags.TryGet("Valve.Open", out TagSample valve));
         Assert.Equal(true, valve.Value);
     }
+
+    [Fact]
+    public async Task AForwardInsideAComponentReachesItsNestedInstance()
+    {
+        var inner = new ComponentDefinition("compB", "B", 50, 50);
+        inner.Commands.Add(new ComponentCommandDefinition("Start"));
+        var outer = new ComponentDefinition("compA", "A", 100, 100);
+        var nested = new ComponentInstanceNode("inner") { DefinitionId = "compB", Width = 50, Height = 50 };
+        nested.CommandMappings["Start"] = new ComponentCommandMappingDefinition { Id = "map-start" };
+        nested.CommandMappings["Start"].Actions.Add(Action(HmiActionType.WriteTag, "Valve.Open", "true"));
+        var button = new ButtonNode("fwdBtn");
+        button.EventHandlers.Add(Click(Action(HmiActionType.InvokeComponentCommand, "forward:inner.Start")));
+        outer.Nodes.Add(nested);
+        outer.Nodes.Add(button);
+        var screen = new ScreenDefinition("main", "Main", 800, 600);
+        screen.Nodes.Add(new ComponentInstanceNode("outer") { DefinitionId = "compA", Width = 100, Height = 100 });
+        RenderScene scene = new RenderSceneProjector().Project(screen, null,
+            new Dictionary<string, ComponentDefinition> { ["compA"] = outer, ["compB"] = inner });
+
+        using var env = new RuntimeCoreEnvironment();
+        (RuntimeActionExecutor executor, TagEngine tags, RuntimeValueHub hub) = Executor(env, scene);
+        using RuntimeValueHub ownedHub = hub;
+        RuntimeActionResult result = await executor.ExecuteAsync(env.Context(CommandKind.HmiAction, "Click"),
+            new RuntimeActionRequest("main", "outer.fwdBtn", "Click"));
+
+        Assert.True(result.Success, result.Error);
+        Assert.True(tags.TryGet("Valve.Open", out TagSample valve));
+        Assert.Equal(true, valve.Value);
+    }
 }
