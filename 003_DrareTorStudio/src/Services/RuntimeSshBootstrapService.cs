@@ -303,7 +303,7 @@ public sealed class RuntimeSshBootstrapService
 
         public string LiveUrl => $"{(Target.UseTls ? "https" : "http")}://127.0.0.1:{Target.ManagementPort}/api/management/live";
 
-        public string HmiUrls => $"http://0.0.0.0:{Target.HmiPort}";
+        public string HmiUrls => $"{(Target.UseTls ? "https" : "http")}://0.0.0.0:{Target.HmiPort}";
     }
 
     private static string BashCommand(string script, bool elevate)
