@@ -1060,6 +1060,7 @@ public static class ComponentDefinitionWriter
 
         HmiEventHandlerDefinition? handler = node.EventHandlers.FirstOrDefault(candidate => candidate.EventType == eventType);
         HmiActionDefinition? existing = node.EventHandlers
+            .Where(candidate => candidate.EventType == eventType)
             .SelectMany(candidate => candidate.Groups)
             .SelectMany(group => group.Actions)
             .FirstOrDefault(action => action.ActionType == HmiActionType.InvokeComponentCommand
