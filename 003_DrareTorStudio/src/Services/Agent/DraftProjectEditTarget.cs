@@ -68,7 +68,8 @@ public sealed class DraftProjectEditTarget : IProjectEditTarget
     public bool TryAddTags(System.Collections.Generic.IReadOnlyList<TagDefinition> tags, out string error)
     {
         error = string.Empty;
-        if (tags.FirstOrDefault(tag => workspace.Project.Tags.Any(existing => string.Equals(existing.Id, tag.Id, StringComparison.Ordinal))) is { } duplicate)
+        if (tags.FirstOrDefault(tag => workspace.Project.Tags.Any(existing => string.Equals(existing.Id, tag.Id, StringComparison.Ordinal))
+            || tags.Count(other => string.Equals(other.Id, tag.Id, StringComparison.Ordinal)) > 1) is { } duplicate)
         {
             error = $"Tag '{duplicate.Id}' already exists.";
             return false;
@@ -93,6 +94,12 @@ public sealed class DraftProjectEditTarget : IProjectEditTarget
 
         // List-position replacement: the updated definition takes the old one's place
         // rather than the old one being mutated in place.
+        if (workspace.Project.Tags.Any(tag => !ReferenceEquals(tag, existing) && string.Equals(tag.Id, updated.Id, StringComparison.Ordinal)))
+        {
+            error = $"Tag '{updated.Id}' already exists.";
+            return false;
+        }
+
         int index = workspace.Project.Tags.IndexOf(existing);
         workspace.Project.Tags[index] = updated;
         return true;
@@ -277,6 +284,8 @@ public sealed class DraftProjectEditTarget : IProjectEditTarget
             {
                 if (!ComponentDefinitionWriter.TrySetNodeProperty(workspace.Project, container, createdNested, parameter.Key, parameter.Value, out error))
                 {
+                    container.Nodes.Remove(instance);
+                    nodeId = null;
                     return false;
                 }
             }
@@ -286,6 +295,8 @@ public sealed class DraftProjectEditTarget : IProjectEditTarget
                 if (definition.Parameters.All(item => !string.Equals(item.Name, binding.Key, StringComparison.Ordinal)))
                 {
                     error = $"Component '{definitionId}' has no parameter '{binding.Key}'. Parameters: {string.Join(", ", definition.Parameters.Select(item => item.Name))}.";
+                    container.Nodes.Remove(instance);
+                    nodeId = null;
                     return false;
                 }
 
@@ -320,6 +331,8 @@ public sealed class DraftProjectEditTarget : IProjectEditTarget
         {
             if (!TrySetComponentParameter(screenId!, id, parameter.Key, parameter.Value, out error))
             {
+                screen.Nodes.Remove(instanceNode);
+                nodeId = null;
                 return false;
             }
         }
@@ -328,6 +341,8 @@ public sealed class DraftProjectEditTarget : IProjectEditTarget
         {
             if (!TryBindComponentParameter(screenId!, id, binding.Key, binding.Value, out error))
             {
+                screen.Nodes.Remove(instanceNode);
+                nodeId = null;
                 return false;
             }
         }
@@ -441,9 +456,11 @@ public sealed class DraftProjectEditTarget : IProjectEditTarget
             return false;
         }
 
-        if (!string.IsNullOrWhiteSpace(componentId) && FindComponent(workspace.Project, componentId) is null)
+        if (!string.IsNullOrWhiteSpace(componentId) && FindEditableDefinition(componentId!, out var editableError) is null)
         {
-            error = $"Component '{componentId}' does not exist, so the faceplate cannot present it.";
+            error = IndustrialComponentLibrary.IsBuiltin(componentId!)
+                ? editableError
+                : $"Component '{componentId}' does not exist, so the faceplate cannot present it.";
             return false;
         }
 
@@ -614,7 +631,7 @@ public sealed class DraftProjectEditTarget : IProjectEditTarget
     {
         var created = new System.Collections.Generic.List<string>(placements.Count);
         nodeIds = created;
-        if (workspace.Project.FindScreen(screenId) is null)
+        if (workspace.Project.FindScreen(screenId) is not { } screen)
         {
             error = $"Screen '{screenId}' does not exist.";
             return false;
@@ -624,6 +641,12 @@ public sealed class DraftProjectEditTarget : IProjectEditTarget
         {
             if (!TryInstantiateComponent(screenId, definitionId, placement.Parameters, placement.Bindings, context, null, placement.X, placement.Y, placement.Width, placement.Height, out var id, out error))
             {
+                foreach (var createdId in created)
+                {
+                    screen.Nodes.Remove(screen.Nodes.First(node => string.Equals(node.Id, createdId, StringComparison.Ordinal)));
+                }
+
+                created.Clear();
                 return false;
             }
 
@@ -887,6 +910,14 @@ public sealed class DraftProjectEditTarget : IProjectEditTarget
             foreach (var node in component.Nodes)
             {
                 yield return (component.Id, node);
+            }
+        }
+
+        foreach (var faceplate in project.Faceplates)
+        {
+            foreach (var node in faceplate.Nodes)
+            {
+                yield return (faceplate.Id, node);
             }
         }
     }
