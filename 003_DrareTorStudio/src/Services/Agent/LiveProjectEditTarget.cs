@@ -309,7 +309,7 @@ public sealed class LiveProjectEditTarget : IProjectEditTarget
         if (createdNode is not null)
         {
             createdNode.DefinitionId = definitionId;
-            createdNode.DefinitionVersion = IndustrialComponentLibrary.Find(definitionId, Project.Style)?.Revision ?? string.Empty;
+            createdNode.DefinitionVersion = IndustrialComponentLibrary.Find(Project, definitionId)?.Revision ?? string.Empty;
             document.MetaMlText = new MetaML.ScreenMetaMlSerializer().Serialize(document.Screen);
             document.IsDirty = true;
         }
