@@ -405,10 +405,16 @@ public sealed class LocalAgentBridge : IDisposable, IAsyncDisposable
     {
         while (!_disposed)
         {
+            HttpListener listener = _httpListener;
+            if (listener is null)
+            {
+                break;
+            }
+
             HttpListenerContext context;
             try
             {
-                context = _httpListener.GetContext();
+                context = listener.GetContext();
             }
             catch (Exception exception) when (exception is HttpListenerException or ObjectDisposedException or InvalidOperationException)
             {
@@ -468,10 +474,16 @@ public sealed class LocalAgentBridge : IDisposable, IAsyncDisposable
     {
         while (!_disposed)
         {
+            TcpListener listener = _socketListener;
+            if (listener is null)
+            {
+                break;
+            }
+
             TcpClient client;
             try
             {
-                client = _socketListener.AcceptTcpClient();
+                client = listener.AcceptTcpClient();
             }
             catch (Exception exception) when (exception is SocketException or ObjectDisposedException or InvalidOperationException)
             {
