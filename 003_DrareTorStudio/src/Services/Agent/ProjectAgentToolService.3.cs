@@ -329,14 +329,14 @@ public sealed partial class ProjectAgentToolService : IProjectAgentToolService
                         instanceCount = ComponentGraph.InstanceCount(project, definition.Id),
                         nestedComponentIds = ComponentGraph.Direct(project, definition).Select(nested => nested.Id).ToArray(),
                         editable = !IndustrialComponentLibrary.IsBuiltin(definition.Id),
-                        parameters = definition.Parameters.Where(ComponentParameterSemantics.IsBindable).Select(parameter => new
+                        bindableParameters = definition.Parameters.Where(ComponentParameterSemantics.IsBindable).Select(parameter => new
                         {
                             name = parameter.Name,
                             displayName = parameter.DisplayName,
                             description = parameter.Description,
                             valueType = parameter.ValueType.ToString(),
                         }).ToArray(),
-                        bindableParameters = definition.Parameters.Select(parameter => new
+                        parameters = definition.Parameters.Select(parameter => new
                         {
                             name = parameter.Name,
                             displayName = parameter.DisplayName,
