@@ -31,6 +31,14 @@ public static class ProjectReferenceIndex
                 yield return (component.Id, node);
             }
         }
+
+        foreach (FaceplateDefinition faceplate in project.Faceplates)
+        {
+            foreach (SceneNode node in faceplate.Nodes)
+            {
+                yield return (faceplate.Id, node);
+            }
+        }
     }
 
     public static IEnumerable<(string Owner, HmiActionDefinition Action)> Actions(MetaProject project)
@@ -56,6 +64,17 @@ public static class ProjectReferenceIndex
             foreach (SceneNode node in component.Nodes)
             {
                 foreach (var entry in Flatten(node.EventHandlers, component.Id + "/" + node.Id))
+                {
+                    yield return entry;
+                }
+            }
+        }
+
+        foreach (FaceplateDefinition faceplate in project.Faceplates)
+        {
+            foreach (SceneNode node in faceplate.Nodes)
+            {
+                foreach (var entry in Flatten(node.EventHandlers, faceplate.Id + "/" + node.Id))
                 {
                     yield return entry;
                 }
