@@ -75,6 +75,11 @@ public sealed class StudioProjectCommandService : IProjectCommandService
             package = Path.Combine(output, buildId, "application.metapkg");
             Directory.CreateDirectory(Path.GetDirectoryName(package)!);
             if (BeforeLiveBuildCompile != null) await BeforeLiveBuildCompile(cancellationToken);
+            if (!await capture.Studio.SaveForAgentAsync(capture.Revision, cancellationToken))
+            {
+                if(Directory.Exists(Path.GetDirectoryName(package))) await Task.Run(()=>Directory.Delete(Path.GetDirectoryName(package)!,true));
+                return new(false,null,null,[],false);
+            }
             var result = await new DrareTor.ProjectCompiler.ProjectCompiler().CompileAsync(capture.Path, package, cancellationToken);
             var diagnostics = new List<ProjectAgentDiagnostic>();
             foreach (var diagnostic in result.StructuredDiagnostics) diagnostics.Add(Map(diagnostic));
@@ -82,11 +87,6 @@ public sealed class StudioProjectCommandService : IProjectCommandService
             if (diagnostics.Count == 0 && !result.IsSuccess) diagnostics.Add(new("BUILD001", "Error", "The compiler reported a failure without a message.", null));
             var hash = result.IsSuccess && File.Exists(package) ? Convert.ToHexString(SHA256.HashData(await File.ReadAllBytesAsync(package,cancellationToken))).ToLowerInvariant() : null;
             if (BeforeLiveBuildPublish != null) await BeforeLiveBuildPublish(cancellationToken);
-            if (!await capture.Studio.SaveForAgentAsync(capture.Revision, cancellationToken))
-            {
-                if(Directory.Exists(Path.GetDirectoryName(package))) await Task.Run(()=>Directory.Delete(Path.GetDirectoryName(package)!,true));
-                return new(false,null,null,diagnostics,false);
-            }
             var saved = LiveBuildCurrent(capture, true);
             if(!saved&&Directory.Exists(Path.GetDirectoryName(package))) await Task.Run(()=>Directory.Delete(Path.GetDirectoryName(package)!,true));
             return new(saved && result.IsSuccess,result.IsSuccess&&saved?package:null,result.IsSuccess&&saved?hash:null,diagnostics,false);
