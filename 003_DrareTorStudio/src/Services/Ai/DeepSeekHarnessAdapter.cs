@@ -134,7 +134,7 @@ public sealed class DeepSeekHarnessAdapter : IExternalAiClientAdapter
           "The harness profile could not be read.", exception.Message));
     }
 
-    if (!IsPristineTemplate(content))
+    if (!IsPristineTemplate(content) && !content.Contains("id: mcp-draretor", StringComparison.Ordinal))
     {
       // The file already holds the user's own entries. The harness documents no
       // way to assemble the list without re-emitting it, so its lines are left
@@ -145,7 +145,7 @@ public sealed class DeepSeekHarnessAdapter : IExternalAiClientAdapter
           McpConfigurationHint(null)));
     }
 
-    if (content.Contains("dsh-mcp-client", StringComparison.Ordinal))
+    if (content.Contains("id: mcp-draretor", StringComparison.Ordinal))
     {
       return Task.FromResult(ExternalAiClientActionResult.Done(
           "The DrareTor connector is already configured for DeepSeek Harness.", patch));
@@ -153,7 +153,7 @@ public sealed class DeepSeekHarnessAdapter : IExternalAiClientAdapter
 
     try
     {
-      var updated = content.TrimEnd() + Environment.NewLine + Entry(connector) + Environment.NewLine;
+      var updated = string.Join("\n", content.Split('\n').Where(line => line.Trim() != "[]")).TrimEnd() + Environment.NewLine + Entry(connector) + Environment.NewLine;
       File.WriteAllText(patch, updated, new System.Text.UTF8Encoding(encoderShouldEmitUTF8Identifier: false));
     }
     catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
