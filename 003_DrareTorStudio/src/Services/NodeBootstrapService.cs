@@ -97,7 +97,8 @@ public sealed class NodeBootstrapService : INodeBootstrapService
             {
                 probe = await _bootstrap.ProbeNodeAsync(target, cancellationToken);
             }
-            catch (Exception exception) when (exception is not OperationCanceledException)
+            catch (Exception exception) when (exception is not (OperationCanceledException
+                or RuntimeSshHostKeyRequiredException or RuntimeSshHostKeyMismatchException))
             {
                 var unreachable = !exception.Message.Contains(
                     "answered neither", StringComparison.Ordinal);
