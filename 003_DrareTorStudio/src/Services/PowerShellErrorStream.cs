@@ -53,7 +53,10 @@ public static class PowerShellErrorStream
 
         try
         {
-            var document = XDocument.Parse(text[documentStart..]);
+            var objsEnd = text.LastIndexOf("</Objs>", StringComparison.OrdinalIgnoreCase);
+            var document = XDocument.Parse(objsEnd < documentStart
+                ? text[documentStart..]
+                : text[documentStart..(objsEnd + "</Objs>".Length)]);
 
             // S elements marked as errors are the real messages. Stream names can be Error, Setting,
             // Warning or Debug; only Error belongs in what the user reads.
