@@ -119,7 +119,7 @@ public sealed class WpfPreviewSurface : IPreviewSurface
             case "Line" or "Polyline" or "Polygon" or "Path" or "BezierPath" or "Triangle" or "Cross" or "Arrow":
                 if (VectorGeometryOf(node, bounds) is { } geometry)
                 {
-                    var closed = node.Kind is "Polygon" or "Triangle" or "Arrow" || properties?.GetValueOrDefault("closed") is true;
+                    var closed = node.Kind is "Polygon" or "Triangle" or "Cross" or "Arrow" || properties?.GetValueOrDefault("closed") is true;
                     context.DrawGeometry(closed || node.Kind is "Path" ? fill : null, pen, geometry);
                 }
 
