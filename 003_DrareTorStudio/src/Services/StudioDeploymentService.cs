@@ -68,7 +68,7 @@ public sealed class StudioDeploymentService
         {
             var release = InspectRelease(releaseDirectory);
             if (!release.IsValid) return new DeploymentOperationResult(false, string.Join(" ", release.Problems), releaseDirectory, "release");
-            var stopped = await ServiceCommandAsync(log, cancellationToken, "stop", ServiceName);
+            var stopped = await StopServiceAsync(log, cancellationToken);
             if (Directory.Exists(CurrentDirectory)) Backup(log);
             if (Directory.Exists(CurrentDirectory)) Directory.Delete(CurrentDirectory, recursive: true);
             CopyDirectory(releaseDirectory, CurrentDirectory);
@@ -95,7 +95,7 @@ public sealed class StudioDeploymentService
         {
             var source = Path.Combine(BackupDirectory, Path.GetFileName(backupName));
             if (!Directory.Exists(source)) return new DeploymentOperationResult(false, $"The backup '{backupName}' was not found.", Stage: "restore");
-            await ServiceCommandAsync(log, cancellationToken, "stop", ServiceName);
+            await StopServiceAsync(log, cancellationToken);
             if (Directory.Exists(CurrentDirectory)) Directory.Delete(CurrentDirectory, recursive: true);
             CopyDirectory(source, CurrentDirectory);
             log($"Backup {backupName} restored to {CurrentDirectory}.");
@@ -215,6 +215,22 @@ public sealed class StudioDeploymentService
         var result = await RunNativeAsync("sc.exe", cancellationToken, arguments);
         log(result.Output);
         return new DeploymentOperationResult(result.ExitCode == 0, result.Output, NativeExitCode: result.ExitCode, NativeOutput: result.Output);
+    }
+
+    private async Task<DeploymentOperationResult?> StopServiceAsync(Action<string> log, CancellationToken cancellationToken)
+    {
+        var stop = await ServiceCommandAsync(log, cancellationToken, "stop", ServiceName);
+        if (stop is null) return null;
+        var status = await InspectServiceAsync(cancellationToken);
+        for (var attempt = 0; status.State == "STOP_PENDING" && attempt < 120; attempt++)
+        {
+            await Task.Delay(250, cancellationToken);
+            status = await InspectServiceAsync(cancellationToken);
+        }
+
+        if (status.State is not ("STOPPED" or "NOT_INSTALLED"))
+            throw new InvalidOperationException($"The runtime service could not be stopped (administrator rights are needed). {stop.NativeOutput}");
+        return stop;
     }
 
     private static async Task<(int ExitCode, string Output)> RunNativeAsync(string program, CancellationToken cancellationToken, params string[] arguments)
