@@ -215,10 +215,10 @@ public static class ThemeService
         resources["ErrorTextBrush"] = Brush(Current == StudioTheme.Dark ? "#F2A6AF" : "#9C233A");
         if (!ambient)
         {
-            resources["AccentBorderBrush"] = Brush("#9CC0EE");
-            resources["SuccessSurfaceBrush"] = Brush("#E4F6EC");
-            resources["WarningSurfaceBrush"] = Brush("#FBF3DC");
-            resources["ErrorSurfaceBrush"] = Brush("#FCE9E9");
+            resources["AccentBorderBrush"] = Brush(Current == StudioTheme.Dark ? AmbientColors["AccentBorderBrush"] : "#9CC0EE");
+            resources["SuccessSurfaceBrush"] = Brush(Current == StudioTheme.Dark ? AmbientColors["SuccessSurfaceBrush"] : "#E4F6EC");
+            resources["WarningSurfaceBrush"] = Brush(Current == StudioTheme.Dark ? AmbientColors["WarningSurfaceBrush"] : "#FBF3DC");
+            resources["ErrorSurfaceBrush"] = Brush(Current == StudioTheme.Dark ? AmbientColors["ErrorSurfaceBrush"] : "#FCE9E9");
         }
     }
 }
