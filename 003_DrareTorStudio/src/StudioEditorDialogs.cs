@@ -227,7 +227,15 @@ internal static class StudioEditorDialogs
     {
         var file = new SaveFileDialog { Filter = "CSV (*.csv)|*.csv", FileName = "tags.csv" };
         if (file.ShowDialog(owner) != true) return false;
-        File.WriteAllText(file.FileName, TagCsvService.Serialize(studio.Project.Tags));
+        try
+        {
+            File.WriteAllText(file.FileName, TagCsvService.Serialize(studio.Project.Tags));
+        }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
+        {
+            MessageBox.Show(owner, exception.Message, file.FileName, MessageBoxButton.OK, MessageBoxImage.Error);
+            return false;
+        }
         return true;
     }
 
@@ -236,7 +244,17 @@ internal static class StudioEditorDialogs
     {
         var file = new OpenFileDialog { Filter = "CSV (*.csv)|*.csv", CheckFileExists = true };
         if (file.ShowDialog(owner) != true) return false;
-        var result = TagCsvService.Parse(File.ReadAllText(file.FileName));
+        string text;
+        try
+        {
+            text = File.ReadAllText(file.FileName);
+        }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
+        {
+            MessageBox.Show(owner, exception.Message, file.FileName, MessageBoxButton.OK, MessageBoxImage.Error);
+            return false;
+        }
+        var result = TagCsvService.Parse(text);
         if (!result.IsSuccess)
         {
             MessageBox.Show(owner, string.Join(Environment.NewLine, result.Errors), file.FileName, MessageBoxButton.OK, MessageBoxImage.Warning);
