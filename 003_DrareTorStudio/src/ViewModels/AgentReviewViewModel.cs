@@ -133,6 +133,9 @@ public sealed class AgentReviewViewModel : ObservableObject
 
         SelectedChangeSet = ChangeSets.FirstOrDefault(item => item.Id == selectedId) ?? ChangeSets.FirstOrDefault();
 
+        OnPropertyChanged(nameof(Entries));
+        OnPropertyChanged(nameof(Diagnostics));
+        OnPropertyChanged(nameof(DetailText));
         OnPropertyChanged(nameof(Sessions));
         OnPropertyChanged(nameof(BridgeEndpoint));
         RaiseActions();
