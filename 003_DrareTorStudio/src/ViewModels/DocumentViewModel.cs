@@ -105,6 +105,7 @@ public sealed partial class DocumentViewModel : ObservableObject
                 Touch();
             }
             OnPropertyChanged(nameof(HasUnacceptedXmlChanges));
+            OnPropertyChanged(nameof(CanModifyAcceptedModel));
         }
     }
 
