@@ -483,7 +483,7 @@ public sealed partial class ExternalAiConnectionViewModel : ObservableObject
         {
             ConnectorReloadOutcome outcome = await Task.Run(() => _service.ReloadConnector());
             _failureState = outcome.Success ? null
-                : outcome.Error is null ? ExternalAiState.SetupError : null;
+                : outcome.Error is null ? null : ExternalAiState.SetupError;
             _failureMessage = outcome.Success ? null : outcome.Error;
             Message = string.Join(" ", outcome.Messages);
         }
