@@ -165,7 +165,7 @@ public sealed class RenderSceneProjector
                 node.EventHandlers.Count == 0 ? null : node.EventHandlers.ToArray(),
                 node is ComponentInstanceNode commandOwner && definition is not null ? Commands(commandOwner, definition) : null));
 
-            if (node is ComponentInstanceNode expanded && definition is not null)
+            if (node is ComponentInstanceNode expanded && definition is not null && !IsExpanding(expanded.DefinitionId, scope))
             {
                 var inner = new InstanceScope(id, expanded, definition, scope);
                 double scaleX = definition.ViewBoxWidth > 0 ? width / definition.ViewBoxWidth : 1;
@@ -185,6 +185,19 @@ public sealed class RenderSceneProjector
                     Append(nodes, child, new Transform(offsetX, offsetY, scaleX, scaleY), inner, id, zIndex);
                 }
             }
+        }
+
+        private static bool IsExpanding(string definitionId, InstanceScope? scope)
+        {
+            for (InstanceScope? outer = scope; outer is not null; outer = outer.Outer)
+            {
+                if (string.Equals(outer.Instance.DefinitionId, definitionId, StringComparison.Ordinal))
+                {
+                    return true;
+                }
+            }
+
+            return false;
         }
 
         private static IReadOnlyList<RenderComponentCommand> Commands(ComponentInstanceNode instance, ComponentDefinition definition) =>
