@@ -245,15 +245,17 @@ public sealed class CommandAuditService : ICommandAuditSink
 
         int replayed = 0;
         int failed = 0;
-        foreach (string line in lines)
+        var kept = new List<string>();
+        for (int i = 0; i < lines.Length; i++)
         {
+            string line = lines[i];
             if (string.IsNullOrWhiteSpace(line))
                 continue;
 
             CommandAuditRecord? record;
             try { record = JsonSerializer.Deserialize<CommandAuditRecord>(line, FallbackJsonOptions); }
-            catch (JsonException) { failed++; continue; }
-            if (record is null) { failed++; continue; }
+            catch (JsonException) { failed++; kept.Add(line); continue; }
+            if (record is null) { failed++; kept.Add(line); continue; }
 
             try
             {
@@ -262,8 +264,9 @@ public sealed class CommandAuditService : ICommandAuditSink
             }
             catch (Exception ex) when (ex is not OperationCanceledException)
             {
-                // Keep the spool. A partial replay is reported, never treated as success.
+                // Keep the unreplayed steps in the spool. A partial replay is reported, never treated as success.
                 Warning?.Invoke($"Replaying the command audit fallback log stopped after {replayed} step(s): {ex.Message}");
+                kept.AddRange(lines[i..]);
                 failed++;
                 break;
             }
@@ -275,6 +278,18 @@ public sealed class CommandAuditService : ICommandAuditSink
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
             {
                 Warning?.Invoke("The replayed command audit fallback log could not be archived: " + ex.Message);
+            }
+        }
+        else if (replayed > 0)
+        {
+            try
+            {
+                lock (_fallbackSync)
+                    File.WriteAllLines(_fallbackPath, kept, Encoding.UTF8);
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+            {
+                Warning?.Invoke("The command audit fallback log could not be trimmed after a partial replay: " + ex.Message);
             }
         }
         return replayed;
