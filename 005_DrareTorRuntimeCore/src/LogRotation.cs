@@ -19,11 +19,11 @@ public static class LogRotation
                 var name = Path.GetFileName(path);
                 if (IsFallbackAudit(name))
                 {
-                    if (RotateIfLarge(path, options.MaxLogBytes, options.MaxLogFiles)) removed++;
+                    if (!IsRotatedBackup(name) && RotateIfLarge(path, options.MaxLogBytes, options.MaxLogFiles)) removed++;
                     continue;
                 }
                 if (!name.EndsWith(".log", StringComparison.OrdinalIgnoreCase)) continue;
-                RotateIfLarge(path, options.MaxLogBytes, options.MaxLogFiles);
+                if (!IsRotatedBackup(name)) RotateIfLarge(path, options.MaxLogBytes, options.MaxLogFiles);
                 if (options.LogRetentionDays > 0 && File.Exists(path) && File.GetLastWriteTimeUtc(path) < DateTime.UtcNow.AddDays(-options.LogRetentionDays))
                 {
                     File.Delete(path);
@@ -38,6 +38,12 @@ public static class LogRotation
         return removed;
     }
     private static bool IsFallbackAudit(string name) => name.StartsWith("command-audit-fallback", StringComparison.OrdinalIgnoreCase);
+    private static bool IsRotatedBackup(string name)
+    {
+        var stem = Path.GetFileNameWithoutExtension(name);
+        var dot = stem.LastIndexOf('.');
+        return dot > 0 && int.TryParse(stem[(dot + 1)..], out var value) && value > 0;
+    }
 
     /// <summary>Rotates a single file when MaxLogBytes is configured and exceeded.</summary>
     public static bool RotateIfLarge(string path, long maxBytes, int maxFiles)
