@@ -131,7 +131,7 @@ public sealed class RuntimeSessionStore
 
                 session = existing with { LastSeenUtc = now, Method = method };
                 _sessions[token] = session;
-                principal = method == SecurityAuthenticationMethod.LocalConsole
+                principal = method == SecurityAuthenticationMethod.LocalConsole && existing.ConsoleScope == RuntimePermission.All
                     ? SecurityPrincipal.LocalConsole()
                     : SecurityPrincipal.LocalConsoleLink(existing.ConsoleScope);
                 return true;
