@@ -13,6 +13,11 @@ public static class SvgVectorImporter
         "path", "rect", "circle", "ellipse", "line", "polyline", "polygon"
     };
 
+    private static readonly HashSet<string> NonRenderedContainers = new(StringComparer.OrdinalIgnoreCase)
+    {
+        "defs", "clipPath", "mask", "symbol"
+    };
+
     public static SvgVectorImportResult Import(string sourcePath)
     {
         var sanitized = SvgAssetSanitizer.Sanitize(sourcePath);
@@ -23,6 +28,7 @@ public static class SvgVectorImporter
         var index = 0;
         foreach (var element in root.DescendantsAndSelf().Where(item => GeometryElements.Contains(item.Name.LocalName)))
         {
+            if (element.Ancestors().Any(item => NonRenderedContainers.Contains(item.Name.LocalName))) continue;
             if (element.AncestorsAndSelf().Any(item => !string.IsNullOrWhiteSpace(Attribute(item, "transform"))))
             {
                 throw new InvalidDataException("Editable SVG import does not support transformed groups. Save the SVG with transforms expanded to paths and try again.");
