@@ -17,5 +17,5 @@ public sealed record IndustrialSymbolDefinition(
 {
     public string PathData => string.Join(' ', Layers.Select(layer => layer.PathData));
 
-    public bool FillEnabled => Layers.Any(layer => layer.FillEnabled);
+    public bool FillEnabled => Layers.Any(layer => layer.Role == IndustrialSymbolLayerRole.Body && layer.FillEnabled);
 }
