@@ -90,7 +90,8 @@ namespace DrareTor.ProjectModel
                 var previous = index > 0 ? rounded[index - 1] : rounded[index];
                 var next = index < rounded.Count - 1 ? rounded[index + 1] : rounded[index];
                 var current = rounded[index];
-                if (index > 0 && index < rounded.Count - 1 && Collinear(previous, current, next))
+                if (index > 0 && index < rounded.Count - 1 && Collinear(previous, current, next)
+                    && (current.X - previous.X) * (next.X - current.X) + (current.Y - previous.Y) * (next.Y - current.Y) >= 0)
                 {
                     continue;
                 }
