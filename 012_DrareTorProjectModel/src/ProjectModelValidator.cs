@@ -1413,7 +1413,8 @@ public static class ProjectModelValidator
                         ScreenKind.Popup or ScreenKind.Common,
                 HmiActionType.ToggleNavigationMenu =>
                     project.FindNavigationMenu(action.Target) is not null,
-                HmiActionType.SetFocus => screen.FindNode(action.Target) is not null,
+                HmiActionType.SetFocus => screen is null
+                    || screen.FindNode(action.Target) is not null,
                 _ => true
             };
             if (!valid)
@@ -1948,6 +1949,7 @@ public static class ProjectModelValidator
                     return true;
             }
 
+            visited.Remove(identity);
             path.RemoveAt(path.Count - 1);
             return false;
         }
