@@ -76,6 +76,9 @@ public static partial class PropertyBindingSemantics
                 var integer = Convert.ToDecimal(Unwrap(value), CultureInfo.InvariantCulture);
                 result = integer != 0;
                 return integer is 0 or 1;
+            case double number when value is JsonElement:
+                result = number != 0;
+                return number is 0 or 1;
             default:
                 result = false;
                 return false;
