@@ -117,6 +117,7 @@ public static class RuntimeEndpoints
                 .ToArray())
             .RequirePermission(RuntimePermission.ManageProtocols);
         app.MapGet("/api/diagnostics/runtime", async (
+            HttpContext context,
             RuntimePackage runtimePackage,
             RuntimeInstance instance,
             RuntimeValueHub values,
@@ -129,7 +130,11 @@ public static class RuntimeEndpoints
             using var process = System.Diagnostics.Process.GetCurrentProcess();
             await storage.RunPassAsync(runRetention: false, cancellationToken, refreshTableMetrics: true);
             var current = values.Snapshot();
+            var principal = context.GetSecurityPrincipal();
+            var canViewProtocols = principal is null
+                || principal.Has(RuntimePermission.ManageProtocols);
             var protocolDiagnostics = protocols.OfType<IRuntimeProtocolSchedulerDiagnostics>()
+                .Where(_ => canViewProtocols)
                 .Select(driver => driver.GetSchedulerDiagnostics())
                 .OrderBy(item => item.Protocol, StringComparer.Ordinal)
                 .ToArray();
