@@ -93,6 +93,19 @@ public sealed class CompilerTests : IDisposable
     }
 
     [Fact]
+    public void AComponentThatContainsItselfIsExpandedOnlyOnce()
+    {
+        var loop = new ComponentDefinition("loop", "Loop", 100, 100);
+        loop.Nodes.Add(new ComponentInstanceNode("self") { DefinitionId = "loop", Width = 50, Height = 50 });
+        var screen = new ScreenDefinition("s1", "Screen", 800, 480);
+        screen.Nodes.Add(new ComponentInstanceNode("l1") { DefinitionId = "loop", Width = 100, Height = 100 });
+
+        RenderScene scene = new RenderSceneProjector().Project(screen, null, new Dictionary<string, ComponentDefinition> { ["loop"] = loop });
+
+        Assert.Equal(["l1", "l1.self"], scene.Nodes.Select(node => node.Id));
+    }
+
+    [Fact]
     public void AComponentInstanceIsExpandedWithItsParametersLocalsAndCommandsResolved()
     {
         var valve = new ComponentDefinition("valve", "Valve", 100, 100) { ResizeMode = ComponentResizeMode.Stretch };

@@ -35,6 +35,32 @@ public sealed class ProjectModelTests
     }
 
     [Fact]
+    public void Two_forwards_to_one_inner_command_are_no_forwarding_cycle()
+    {
+        var project = new MetaProject("plant", "Plant");
+        project.Screens.Add(Screen());
+        var pump = new ComponentDefinition("pump", "Pump", 50, 50);
+        pump.Commands.Add(new ComponentCommandDefinition("Start"));
+        var station = new ComponentDefinition("station", "Station", 100, 100);
+        station.Commands.Add(new ComponentCommandDefinition("Start"));
+        station.Nodes.Add(new ComponentInstanceNode("pump1") { DefinitionId = "pump", Width = 50, Height = 50 });
+        foreach (var id in new[] { "run", "runAgain" })
+        {
+            var button = new ButtonNode(id);
+            button.EventHandlers.Add(new HmiEventHandlerDefinition
+            {
+                EventType = HmiEventType.Click,
+                Groups = [new HmiActionGroupDefinition { Id = "g1", Actions = [new HmiActionDefinition { Id = "a1", ActionType = HmiActionType.InvokeComponentCommand, Target = "forward:pump1.Start" }] }]
+            });
+            station.Nodes.Add(button);
+        }
+        project.Components.Add(pump);
+        project.Components.Add(station);
+
+        Assert.DoesNotContain("COMPONENT_COMMAND_FORWARDING_CYCLE", Errors(ProjectModelValidator.Validate(project)));
+    }
+
+    [Fact]
     public void Process_pipe_routes_between_two_valve_ports()
     {
         var screen = Screen();

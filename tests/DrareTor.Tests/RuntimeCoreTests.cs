@@ -220,6 +220,23 @@ public sealed class RuntimeCoreTests
     }
 
     [Fact]
+    public async Task AnUnreadableFallbackLineStaysButReplayedStepsAreNotReplayedAgain()
+    {
+        using var env = new RuntimeCoreEnvironment();
+        string databasePath = Path.Combine(env.Directory, "data", "runtime.db");
+        Directory.CreateDirectory(databasePath);
+        var audit = new CommandAuditService(new SqliteRuntimeStore(databasePath), Path.Combine(env.Directory, "data", "logs"));
+        await audit.BeginAsync(new CommandContextFactory(audit, env.Identity)
+            .For(CommandKind.TagWrite, SecurityPrincipal.LocalConsole(), "Pump.Speed"), "5");
+        File.AppendAllText(audit.FallbackPath, "{\"half-written" + Environment.NewLine);
+
+        Directory.Delete(databasePath);
+        Assert.Equal(2, await audit.ReplayFallbackAsync());
+        Assert.Equal(0, await audit.ReplayFallbackAsync());
+        Assert.Equal(["{\"half-written"], File.ReadAllLines(audit.FallbackPath));
+    }
+
+    [Fact]
     public async Task StorageRetentionRemovesHistoryOlderThanTheConfiguredDays()
     {
         using var env = new RuntimeCoreEnvironment();

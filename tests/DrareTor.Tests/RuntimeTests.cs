@@ -304,6 +304,13 @@ public sealed class RuntimeTests : IAsyncLifetime
         Assert.All(runtime.GetProperty("coordinator").GetProperty("drivers").EnumerateArray(),
             driver => Assert.Equal("Started", driver.GetProperty("state").GetString()));
         Assert.Equal(JsonValueKind.Array, (await GetJsonAsync("/api/diagnostics/protocols")).ValueKind);
+        Assert.NotEmpty(runtime.GetProperty("protocols").EnumerateArray());
+
+        HttpResponseMessage created = await _http.PostAsJsonAsync("/api/security/users",
+            new { userName = "tag-engineer", password = "correct-horse-battery", roles = new[] { "viewer" }, permissions = "Runtime.ManageTags" });
+        Assert.True(created.IsSuccessStatusCode, await created.Content.ReadAsStringAsync());
+        await SignInAsync("tag-engineer", "correct-horse-battery");
+        Assert.Empty((await GetJsonAsync("/api/diagnostics/runtime")).GetProperty("protocols").EnumerateArray());
     }
 
     [Fact]
