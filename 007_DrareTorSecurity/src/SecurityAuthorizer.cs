@@ -15,7 +15,7 @@ namespace DrareTor.Security;
 /// station". OPERATING.md §2 is explicit that local physical access is
 /// full control — it says nothing about acting on behalf of a person.
 /// A local co-operating process therefore carries a principal scoped to
-/// exactly what it needs (WO-SEC-002).
+/// exactly what it needs.
 /// </summary>
 public sealed class SecurityAuthorizer
 {
@@ -30,10 +30,10 @@ public sealed class SecurityAuthorizer
         if (principal is null) return SecurityDecision.Denied("No authenticated identity.");
 
         // RuntimePermission.None must never block anything — it is the
-        // pre-WO-SEC-002 behaviour for call sites that name no permission.
+        // behaviour for call sites that name no permission.
         if (required == RuntimePermission.None) return SecurityDecision.Allowed;
 
-        // A local session is still a named identity (WO-SEC-004) — it may
+        // A local session is still a named identity — it may
         // be scoped below All. OPERATING.md §2's local rights are the
         // default scope, not a bypass of the check.
         if (principal.IsLocalConsole)
@@ -46,7 +46,7 @@ public sealed class SecurityAuthorizer
         if (!principal.Has(required))
             return SecurityDecision.Denied($"'{principal.UserName}' does not hold {RuntimePermissionNames.Format(required)}.");
 
-        // Resource grants must resolve (SEC-SCP-41). Only against a name
+        // Resource grants must resolve. Only against a name
         // that was actually supplied, and never when there are no grants —
         // an unscoped identity is unchanged by this.
         if (principal.Resources.Count > 0 && resource is not null
@@ -61,7 +61,7 @@ public sealed class SecurityAuthorizer
 
     /// <summary>
     /// Whether a principal's resource grants cover a resource — on its own,
-    /// with no regard for what the action is. SEC-SCP-45: a subscription
+    /// with no regard for what the action is. A subscription
     /// opens again whenever anything changes, so its establishment cannot
     /// be re-checked against a permission the way a write can; the only
     /// thing that ever applied there is being allowed to see the resource

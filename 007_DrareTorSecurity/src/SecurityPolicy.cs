@@ -1,11 +1,10 @@
 namespace DrareTor.Security;
 
 /// <summary>
-/// The knobs a runtime instance runs under (WO-SEC-010).
+/// The knobs a runtime instance runs under.
 ///
-/// These are exactly the values OPERATING.md §3 chose. Until WO-SEC-010
-/// they lived as unnamed constants inside <c>RuntimeSecurityService</c>;
-/// they are now one value, and the one thing that varies is
+/// These are exactly the values OPERATING.md §3 chose, as one value;
+/// the one thing that varies is
 /// <see cref="PasswordIterations"/> — production keeps the §3 figure,
 /// while the core's own test suite would otherwise spend a third of a
 /// second deriving a key it is about to discard, per account.
@@ -28,19 +27,19 @@ public sealed record SecurityPolicy
 
     public int PasswordIterations { get; init; } = 210_000;
 
-    /// <summary>WO-SEC-011: bounds the store, and the per-session activity
+    /// <summary>Bounds the store, and the per-session activity
     /// stamp that authorisation takes a write lock to update. Without it a
     /// client that loops login never stops growing either — on the one path
     /// a denial-of-service reaches without holding the password.</summary>
     public int MaxSessions { get; init; } = 256;
 
-    /// <summary>WO-SEC-002a (SEC-SCP-36): a console link expires quickly —
+    /// <summary>A console link expires quickly —
     /// it only has to survive the launching console long enough to reach
     /// its first request.</summary>
     public TimeSpan ConsoleLinkLifetime { get; init; } = TimeSpan.FromSeconds(30);
 
     /// <summary>
-    /// WO-SEC-013: whether a password may be verified over a transport that
+    /// Whether a password may be verified over a transport that
     /// does not encrypt it. Off by default, because anything between the
     /// client and the api process reads such a password directly.
     /// Loopback is always allowed — there is nothing in between to read it.
@@ -48,7 +47,7 @@ public sealed record SecurityPolicy
     public bool AllowInsecureRemoteLogin { get; init; }
 
     /// <summary>
-    /// The account a fresh database is seeded with (WO-SEC-012).
+    /// The account a fresh database is seeded with.
     /// </summary>
     public string BootstrapUserName { get; init; } = "administrator";
 
@@ -57,7 +56,7 @@ public sealed record SecurityPolicy
 
     /// <summary>
     /// Whether a password may be verified over a transport that does not
-    /// encrypt it (WO-SEC-013). Loopback is always allowed — there is
+    /// encrypt it. Loopback is always allowed — there is
     /// nothing in between to read it.
     /// </summary>
     public bool IsLoginTransportAllowed(bool isSecureTransport, bool isLoopback)

@@ -40,15 +40,15 @@ public sealed class SecurityPrincipal
     public string? SessionId { get; }
 
     /// <summary>
-    /// A local session is no longer the whole system (WO-SEC-004): creating
+    /// A local session is no longer the whole system: creating
     /// a user or changing a password now require the remote surface too,
-    /// because the database is shared — see SC-SEC-001.
+    /// because the database is shared.
     /// </summary>
     public bool IsLocalConsole => Method is SecurityAuthenticationMethod.LocalConsole
                                        or SecurityAuthenticationMethod.ConsoleLink;
 
     /// <summary>
-    /// How this identity reads on an audit line (WO-SEC-006). It replaced
+    /// How this identity reads on an audit line. It replaced
     /// <c>UserName ?? "local console"</c> everywhere, and the expression
     /// was wrong in the same way it has always been: it treats the console
     /// as an ordinary account that may have been given any name, when in
@@ -70,7 +70,7 @@ public sealed class SecurityPrincipal
     /// <remarks>
     /// Ungated on purpose. Gating <c>OpenSession("local-console")</c> drove
     /// <c>RuntimeHost.StartAsync</c> and 206 test sites to obtain something
-    /// that never left the process (WO-AUDIT-012). A name alone mints
+    /// that never left the process. A name alone mints
     /// nothing — every session this method returns is already in hand, so
     /// this is no new standing right. It is <c>RuntimePermission.All</c>,
     /// named. For a principal that reaches across a process boundary use
@@ -82,7 +82,7 @@ public sealed class SecurityPrincipal
                [SecurityRoles.Administrator], Array.Empty<string>(),
                SecurityAuthenticationMethod.LocalConsole, null);
 
-    /// <summary>WO-SEC-002a: a principal just resolved from
+    /// <summary>A principal just resolved from
     /// <c>ILocalConsoleLink.TryOpenSession</c> for a real peer, carrying
     /// <paramref name="permissions"/> as read from a live request rather
     /// than granted outright — the trait is what that authorisation reads.

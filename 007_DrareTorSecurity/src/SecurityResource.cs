@@ -4,7 +4,7 @@ namespace DrareTor.Security;
 /// Names <i>which</i> object an action applies to, on top of <i>what</i>
 /// the action is.
 ///
-/// Permission first (SEC-SCP-41): a principal must hold the permission a
+/// Permission first: a principal must hold the permission a
 /// call requires and be granted the resource, and re-resolve both for each
 /// item a subscription reports — a query is evaluated, not a point read.
 /// No existing customer configuration carries grants, and a principal with

@@ -48,7 +48,7 @@ public sealed class SecurityStore
 
     public bool HasUsers => Users.Count > 0;
 
-    // Bootstrap (per sst-op-003): a missing store is provisioned once with a random password that
+    // Bootstrap: a missing store is provisioned once with a random password that
     // is written to a file and never regenerated; an unreadable one is left untouched so nobody is
     // silently replaced.
     public async Task<BootstrapOutcome> InitializeAsync(CancellationToken cancellationToken = default)
@@ -128,7 +128,7 @@ public sealed class SecurityStore
         }
     }
 
-    // SST-OP-007..009: verify credentials, count failures, lock out, and record the outcome.
+    // Verify credentials, count failures, lock out, and record the outcome.
     public async Task<AuthenticationResult> AuthenticateAsync(
         string name, string password, CancellationToken cancellationToken = default)
     {
@@ -197,7 +197,7 @@ public sealed class SecurityStore
         return new AuthenticationResult(AuthenticationOutcome.Succeeded, user, "Authenticated.");
     }
 
-    // SST-OP-019: every change to a user is audited, and the last enabled administrator cannot
+    // Every change to a user is audited, and the last enabled administrator cannot
     // be disabled or lose the administrator role.
     public async Task<(SecurityUser? User, string? Error)> CreateUserAsync(
         string name, string password, IEnumerable<string> roles,

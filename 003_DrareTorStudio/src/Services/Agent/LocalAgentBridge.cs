@@ -9,7 +9,7 @@ namespace DrareTor.Studio.Services.Agent;
 
 /// <summary>
 /// The Studio's local bridge: the small surface Node relays external agents through, carrying MCP and
-/// the bridge lifecycle/session endpoints (the reconciled S4 contract). Never exposed off this machine.
+/// the bridge lifecycle/session endpoints. Never exposed off this machine.
 /// </summary>
 public sealed class LocalAgentBridge : IDisposable, IAsyncDisposable
 {
