@@ -1,5 +1,6 @@
 using DrareTor.MetaML;
 using DrareTor.ProjectCompiler;
+using DrareTor.ProjectModel;
 using DrareTor.ProjectSystem;
 
 namespace DrareTor.Build.Cli;
@@ -45,7 +46,7 @@ class Program
             Console.WriteLine($"{d.Severity} {d.Code} {location}: {d.Message}");
         }
         if (!result.IsSuccess) return 1;
-        Console.WriteLine($"Screen '{result.Value!.Name}' is valid: {result.Value.Nodes.Count} nodes, schema {"1.0"}.");
+        Console.WriteLine($"Screen '{result.Value!.Name}' is valid: {result.Value.Nodes.Count} nodes, schema {ProjectSchema.CurrentVersion}.");
         return 0;
     }
 
@@ -59,7 +60,7 @@ class Program
             Console.WriteLine($"{d.Severity} {d.Code}{file}{location}: {d.Message}");
         }
         if (!result.IsSuccess) return 1;
-        Console.WriteLine($"Project '{result.Value!.Project.Name}' is valid: {result.Value.Project.Screens.Count} screen(s), schema {"1.0"}.");
+        Console.WriteLine($"Project '{result.Value!.Project.Name}' is valid: {result.Value.Project.Screens.Count} screen(s), schema {ProjectSchema.CurrentVersion}.");
         return 0;
     }
 

@@ -10,8 +10,7 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Server.Kestrel.Core;
 using Microsoft.AspNetCore.Server.Kestrel.Https;
 
-var exitCode = await Run(args);
-return exitCode;
+return await Run(args);
 
 static async Task<int> Run(string[] args)
 {

@@ -111,7 +111,7 @@ namespace DrareTor.ProjectModel
             if (points.Length == 0) return true;
             if (points.Length > 32)
             {
-                error = $"A manual route accepts at most {32} waypoints; {points.Length} were given.";
+                error = $"A manual route accepts at most 32 waypoints; {points.Length} were given.";
                 return false;
             }
 

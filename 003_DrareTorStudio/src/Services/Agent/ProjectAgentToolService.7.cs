@@ -187,9 +187,9 @@ public sealed partial class ProjectAgentToolService : IProjectAgentToolService
             return ProjectAgentToolResult.Fail("preview_failed",
                 $"The preview could not be produced during '{failure.Stage}': {failure.Message}");
         }
-        if (rendered.Png.Length > 8388608)
+        if (rendered.Png.Length > ScreenPreviewLimits.MaxResponseBytes)
             return ProjectAgentToolResult.Fail("preview_too_large",
-                $"The preview is {rendered.Png.Length} bytes, over the {8388608} byte limit. Ask for a smaller width and height.");
+                $"The preview is {rendered.Png.Length} bytes, over the {ScreenPreviewLimits.MaxResponseBytes} byte limit. Ask for a smaller width and height.");
 
         return ProjectAgentToolResult.Ok(new
         {
