@@ -171,9 +171,9 @@ public static class SceneNodeGeometryConstraints
 
     private static (double Width, double Height) SliderMinimum(ComponentOrientation orientation, double thumbWidth)
     {
-        var short1 = Math.Max(22, Math.Ceiling(Math.Max(8, thumbWidth) + 8));
+        var thickness = Math.Max(22, Math.Ceiling(Math.Max(8, thumbWidth) + 8));
         var track = Math.Max(56, Math.Ceiling(Math.Max(8, thumbWidth) * 2 + 16));
-        return orientation == ComponentOrientation.Horizontal ? (track, short1) : (short1, track);
+        return orientation == ComponentOrientation.Horizontal ? (track, thickness) : (thickness, track);
     }
 }
 

@@ -977,16 +977,16 @@ public static class ComponentDefinitionWriter
             return false;
         }
 
-        ComponentCommandDefinition command1 = existing ?? new ComponentCommandDefinition(name, null);
+        ComponentCommandDefinition command = existing ?? new ComponentCommandDefinition(name, null);
         if (existing is null)
         {
-            definition.Commands.Add(command1);
+            definition.Commands.Add(command);
         }
 
-        command1.DisplayName = string.IsNullOrWhiteSpace(request.DisplayName) ? name : request.DisplayName.Trim();
+        command.DisplayName = string.IsNullOrWhiteSpace(request.DisplayName) ? name : request.DisplayName.Trim();
         if (request.Description is not null)
         {
-            command1.Description = request.Description.Trim();
+            command.Description = request.Description.Trim();
         }
 
         if (!string.IsNullOrEmpty(request.Kind))
@@ -996,7 +996,7 @@ public static class ComponentDefinitionWriter
                 error = $"'{request.Kind}' is not a command kind. Use one of: {string.Join(", ", Enum.GetNames<ComponentCommandKind>())}.";
                 return false;
             }
-            command1.Kind = kind;
+            command.Kind = kind;
         }
 
         if (!string.IsNullOrEmpty(request.Confirmation))
@@ -1007,17 +1007,17 @@ public static class ComponentDefinitionWriter
                     + $"{string.Join(", ", Enum.GetNames<ComponentCommandConfirmation>())}.";
                 return false;
             }
-            command1.Confirmation = confirmation;
+            command.Confirmation = confirmation;
         }
 
         if (request.Required is { } required)
         {
-            command1.IsRequired = required;
+            command.IsRequired = required;
         }
 
         if (request.AuthorizationRole is not null)
         {
-            command1.AuthorizationRole = request.AuthorizationRole.Trim();
+            command.AuthorizationRole = request.AuthorizationRole.Trim();
         }
 
         return true;

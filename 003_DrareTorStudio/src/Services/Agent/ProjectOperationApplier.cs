@@ -470,7 +470,7 @@ public static class ProjectOperationApplier
                 return true;
 
             case "SetFaceplateProperty":
-                if (operation.FaceplateId is not { Length: > 0 } configuredApp
+                if (operation.FaceplateId is not { Length: > 0 } configuredFaceplateId
                     || operation.Property is not { Length: > 0 } configuredProperty)
                 {
                     return Fail("The operation is missing the faceplate or the property.", out error);
@@ -478,21 +478,21 @@ public static class ProjectOperationApplier
 
                 // A null value is written as an empty string.
                 var configuredValue = operation.Value ?? string.Empty;
-                var configuredDefinition = target.Project.FindFaceplate(configuredApp);
-                before = configuredDefinition is { } resolvedApp
-                    ? operation.NodeId is { Length: > 0 } configuredObject
-                        ? ComponentDefinitionWriter.ReadNode(resolvedApp, configuredObject, configuredProperty)
-                        : ComponentDefinitionWriter.Read(resolvedApp, configuredProperty)
+                var configuredDefinition = target.Project.FindFaceplate(configuredFaceplateId);
+                before = configuredDefinition is { } configuredFaceplate
+                    ? operation.NodeId is { Length: > 0 } configuredNodeId
+                        ? ComponentDefinitionWriter.ReadNode(configuredFaceplate, configuredNodeId, configuredProperty)
+                        : ComponentDefinitionWriter.Read(configuredFaceplate, configuredProperty)
                     : string.Empty;
-                if (!target.TrySetFaceplateProperty(configuredApp, operation.NodeId, configuredProperty, configuredValue, out error))
+                if (!target.TrySetFaceplateProperty(configuredFaceplateId, operation.NodeId, configuredProperty, configuredValue, out error))
                 {
                     return false;
                 }
 
-                entityId = string.IsNullOrWhiteSpace(operation.NodeId) ? configuredApp : operation.NodeId;
-                after = operation.NodeId is { Length: > 0 } configuredObject2
-                    ? $"object '{operation.NodeId}'.{configuredProperty} = '{configuredValue}' on faceplate '{configuredApp}'"
-                    : $"faceplate '{configuredApp}'.{configuredProperty} = '{configuredValue}'";
+                entityId = string.IsNullOrWhiteSpace(operation.NodeId) ? configuredFaceplateId : operation.NodeId;
+                after = operation.NodeId is { Length: > 0 }
+                    ? $"object '{operation.NodeId}'.{configuredProperty} = '{configuredValue}' on faceplate '{configuredFaceplateId}'"
+                    : $"faceplate '{configuredFaceplateId}'.{configuredProperty} = '{configuredValue}'";
                 return true;
 
             case "ArrangeFaceplateNodes":
