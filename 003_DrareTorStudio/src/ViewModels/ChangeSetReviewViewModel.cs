@@ -230,7 +230,7 @@ public sealed class ChangeSetReviewViewModel : ObservableObject
 
     public bool HasPreviewError => !string.IsNullOrWhiteSpace(_previewError);
 
-    /// <summary>Pohled na změněnou grafickou stránku načtený z kandidátního modelu, nikdy z projektu.</summary>
+    /// <summary>A view of the changed screen, loaded from the candidate model, never from the project.</summary>
     public async Task RenderPreviewAsync(int width = 960, int height = 520, CancellationToken cancellationToken = default)
     {
         if (!CanPreview) return;

@@ -3,8 +3,8 @@ using DrareTor.Studio.Controls;
 namespace DrareTor.Studio.ViewModels;
 
 /// <summary>
-/// Um passo do protocolo de implantação do nó, pronto para apresentar: rótulo/estado/detalhe
-/// mantidos separados da formatação. O marcador curto (✓ ✕ ◌ ○) e o tipo de estado são derivados do estado.
+/// One step of the node's deployment protocol, ready to present: label/state/detail
+/// kept apart from the formatting. The short marker (✓ ✕ ◌ ○) and the state kind are derived from the state.
 /// </summary>
 public sealed record NodePhaseItem(string Label, NodePhaseState State, string? Detail = null)
 {

@@ -8,8 +8,8 @@ using DrareTor.Studio.Services;
 namespace DrareTor.Studio.ViewModels;
 
 /// <summary>
-/// Описывает только те свойства выбранного объектного дерева элементов, которые действительно
-/// поддерживает текущее время выполнения проекта.
+/// Describes only those properties of the selected tree of elements that the project's current
+/// runtime actually supports.
 /// </summary>
 internal static class NodePropertyCatalog
 {
@@ -222,7 +222,7 @@ internal static class NodePropertyCatalog
         D("ActionTarget", Behavior, n => n is EventIndicatorNode or ButtonNode { ActionType: ButtonActionType.NavigateScreen or ButtonActionType.OpenFaceplate })
     };
 
-    /// <summary>Показывает только общие свойства выбранной выборки, сохраняя канонический порядок.</summary>
+    /// <summary>Shows only the properties the whole selection shares, keeping the canonical order.</summary>
     public static IReadOnlyList<NodePropertyDescriptor> Common(IEnumerable<SceneNode> nodes)
     {
         var selected = nodes.ToArray();
@@ -231,7 +231,7 @@ internal static class NodePropertyCatalog
             : Items.Where(item => selected.All(item.Applies)).ToArray();
     }
 
-    /// <summary>Переводит имена групп свойств на выбранный язык интерфейса без изменения их идентификаторов.</summary>
+    /// <summary>Translates the property group names into the chosen interface language without changing their ids.</summary>
     public static string CategoryName(string category) => LocalizationService.CurrentLanguage == "ru-RU"
         ? category switch
         {
@@ -258,7 +258,7 @@ internal static class NodePropertyCatalog
             _ => category
         };
 
-    /// <summary>Возвращает отображаемое имя свойства на выбранном языке интерфейса.</summary>
+    /// <summary>Returns the property's display name in the chosen interface language.</summary>
     public static string PropertyName(string name)
     {
         var ru = LocalizationService.CurrentLanguage == "ru-RU";
