@@ -282,41 +282,41 @@ internal static class NodePropertyCatalog
                 : Split(name));
     }
 
-    /// <summary>Возвращает понятное название перечисления канонического формата проекта.</summary>
+    /// <summary>Returns a readable name for an enumeration value of the project's canonical format.</summary>
     public static string OptionName(string propertyName, string value) => LocalizationService.CurrentLanguage == "ru-RU"
         ? (RussianOptionNames.TryGetValue(propertyName + ":" + value, out var scoped)
             ? scoped
             : RussianOptionNames.TryGetValue(value, out var generic) ? generic : Split(value))
         : Split(value);
 
-    /// <summary>Определяет, что свойство в проекте описано как цвет.</summary>
+    /// <summary>Tells whether the project describes the property as a colour.</summary>
     public static bool IsColor(string propertyName) => propertyName is
         "Fill" or "Stroke" or "TextColor" or "ThumbFill" or "ActiveFill" or "AlarmColor" or "BlinkColor"
         or "ScaleColor" or "NormalColor" or "NeedleColor" or "ShadowColor" or "ThumbStroke" or "NoDataColor"
         or "WarningColor" or "OnColor" or "OffColor";
 
-    /// <summary>Определяет свойство, задающее семейство шрифта.</summary>
+    /// <summary>Tells the property that sets the font family.</summary>
     public static bool IsFont(string propertyName) => propertyName == "FontFamily";
 
-    /// <summary>Определяет поля, в которых должен быть идентификатор изображения из ресурсов проекта.</summary>
+    /// <summary>Tells the fields that must hold the id of an image from the project's assets.</summary>
     public static bool IsAssetReference(string propertyName) => propertyName is
         "AssetId" or "NormalImageAssetId" or "NoDataImageAssetId" or "PressedImageAssetId" or "DisabledImageAssetId" or "OnImageAssetId" or "OffImageAssetId";
 
-    /// <summary>Определяет свойство со словарём изображений состояний.</summary>
+    /// <summary>Tells the property holding the dictionary of state images.</summary>
     public static bool IsStateImageMap(string propertyName) => propertyName == "StateImages";
 
-    /// <summary>Определяет поля, в которых должен быть полный идентификатор тега, а не произвольный текст.</summary>
+    /// <summary>Tells the fields that must hold a full tag id, not free text.</summary>
     public static bool IsTagReference(string propertyName) => propertyName is
         "Binding" or "Command" or "LowerBinding" or "LowerCommand" or "UpperBinding" or "UpperCommand" or "BlinkBinding"
         or "FillBinding" or "StrokeBinding" or "TextColorBinding" or "VisibleBinding" or "EnabledBinding";
 
-    /// <summary>Оставляет совместимость со старыми экранами, в которых каждый признак имел отдельный тег.</summary>
+    /// <summary>Keeps compatibility with older screens, where each flag had a tag of its own.</summary>
     public static bool IsLegacyDynamicBinding(string propertyName) => propertyName is
         "FillBinding" or "StrokeBinding" or "TextColorBinding" or "VisibleBinding" or "EnabledBinding" or "BlinkBinding";
 
     /// <summary>
-    /// Сопоставляет поле с целью динамической привязки. Пределы и пороги допускаются
-    /// только тогда, когда все выбранные элементы являются индикаторами прогресса.
+    /// Maps a field to a dynamic binding target. Limits and thresholds are allowed
+    /// only when every selected element is a progress indicator.
     /// </summary>
     public static string? DynamicBindingTarget(string propertyName, IReadOnlyList<SceneNode>? nodes = null)
     {
@@ -333,11 +333,11 @@ internal static class NodePropertyCatalog
         return PropertyBindingSemantics.IsSupportedTarget(target) ? target : null;
     }
 
-    /// <summary>Определяет поля, которым нужен тег, доступный для записи.</summary>
+    /// <summary>Tells the fields that need a writable tag.</summary>
     public static bool RequiresWritableTag(string propertyName) => propertyName is
         "Command" or "LowerCommand" or "UpperCommand";
 
-    /// <summary>Определяет свойства, относящиеся к действиям, событиям и записи значений.</summary>
+    /// <summary>Tells the properties that belong to actions, events and value writes.</summary>
     public static bool IsEventProperty(string propertyName) => propertyName is
         "ClickAction" or "ActionType" or "BlinkOnNew" or "ActionTarget" or "WriteTrigger" or "ConfirmWrite" or "ClearAfterWrite" or "ContinuousWrite" or "RefreshIntervalMs";
 
