@@ -20,9 +20,9 @@ namespace DrareTor.Studio.ViewModels;
 
 public sealed partial class StudioViewModel : ObservableObject
 {
-    private sealed partial class zl
+    private sealed partial class DeviceDuplication
     {
-        internal TagDefinition isz(TagDefinition tag, int index)
+        internal TagDefinition CloneTagForCopy(TagDefinition tag, int index)
         {
             var clonedTag = CloneTag(tag, tagIds[index]);
             clonedTag.DeviceId = clone.Id;
@@ -30,140 +30,140 @@ public sealed partial class StudioViewModel : ObservableObject
             {
                 clonedTag.ConnectionId = channelId;
             }
-            else if (string.IsNullOrWhiteSpace(tag.ConnectionId) && channelMap.TryGetValue(isy.isl.ConnectionId ?? string.Empty, out var primaryChannelId))
+            else if (string.IsNullOrWhiteSpace(tag.ConnectionId) && channelMap.TryGetValue(deviceScope.device.ConnectionId ?? string.Empty, out var primaryChannelId))
             {
                 clonedTag.ConnectionId = primaryChannelId;
             }
             return clonedTag;
         }
-        internal void ita()
+        internal void Remove()
         {
             foreach (var clonedTag in clonedTags)
             {
-                isy.isn.isi._workspace.Project.Tags.Remove(clonedTag);
+                deviceScope.studioScope.studio._workspace.Project.Tags.Remove(clonedTag);
             }
-            isy.isn.isi._workspace.Project.Devices.Remove(clone);
+            deviceScope.studioScope.studio._workspace.Project.Devices.Remove(clone);
             foreach (var clonedConnection in clonedConnections)
             {
-                isy.isn.isi._workspace.Project.Connections.Remove(clonedConnection);
+                deviceScope.studioScope.studio._workspace.Project.Connections.Remove(clonedConnection);
             }
         }
-        internal void itb()
+        internal void Add()
         {
             foreach (var clonedConnection in clonedConnections)
             {
-                if (!isy.isn.isi._workspace.Project.Connections.Contains(clonedConnection))
+                if (!deviceScope.studioScope.studio._workspace.Project.Connections.Contains(clonedConnection))
                 {
-                    isy.isn.isi._workspace.Project.Connections.Add(clonedConnection);
+                    deviceScope.studioScope.studio._workspace.Project.Connections.Add(clonedConnection);
                 }
             }
-            if (!isy.isn.isi._workspace.Project.Devices.Contains(clone))
+            if (!deviceScope.studioScope.studio._workspace.Project.Devices.Contains(clone))
             {
-                isy.isn.isi._workspace.Project.Devices.Add(clone);
+                deviceScope.studioScope.studio._workspace.Project.Devices.Add(clone);
             }
             foreach (var clonedTag in clonedTags)
             {
-                if (!isy.isn.isi._workspace.Project.Tags.Contains(clonedTag))
+                if (!deviceScope.studioScope.studio._workspace.Project.Tags.Contains(clonedTag))
                 {
-                    isy.isn.isi._workspace.Project.Tags.Add(clonedTag);
+                    deviceScope.studioScope.studio._workspace.Project.Tags.Add(clonedTag);
                 }
             }
         }
     }
-    private sealed class zm
+    private sealed class RuntimeTargetDuplication
     {
         public RuntimeTargetDefinition clone;
-        public StudioViewModel.zi itc;
-        public zm()
+        public StudioViewModel.TreeItemDuplication duplication;
+        public RuntimeTargetDuplication()
         {
         }
-        internal void itd()
+        internal void Remove()
         {
-            itc.isn.isi._workspace.Project.RuntimeTargets.Remove(clone);
+            duplication.studioScope.studio._workspace.Project.RuntimeTargets.Remove(clone);
         }
-        internal void ite()
+        internal void Add()
         {
-            itc.isn.isi._workspace.Project.RuntimeTargets.Add(clone);
+            duplication.studioScope.studio._workspace.Project.RuntimeTargets.Add(clone);
         }
     }
-    private sealed class zn
+    private sealed class TagDuplication
     {
         public TagDefinition clone;
-        public StudioViewModel.zi itf;
-        public zn()
+        public StudioViewModel.TreeItemDuplication duplication;
+        public TagDuplication()
         {
         }
-        internal void itg()
+        internal void Remove()
         {
-            itf.isn.isi._workspace.Project.Tags.Remove(clone);
+            duplication.studioScope.studio._workspace.Project.Tags.Remove(clone);
         }
-        internal void ith()
+        internal void Add()
         {
-            itf.isn.isi._workspace.Project.Tags.Add(clone);
+            duplication.studioScope.studio._workspace.Project.Tags.Add(clone);
         }
     }
-    private sealed class zo
+    private sealed class ScreenDuplication
     {
         public DocumentViewModel document;
-        public StudioViewModel.zi iti;
-        public zo()
+        public StudioViewModel.TreeItemDuplication duplication;
+        public ScreenDuplication()
         {
         }
-        internal void itj()
+        internal void Remove()
         {
-            iti.isn.isi.Documents.Remove(document);
+            duplication.studioScope.studio.Documents.Remove(document);
         }
-        internal void itk()
+        internal void Add()
         {
-            iti.isn.isi.Documents.Add(document);
+            duplication.studioScope.studio.Documents.Add(document);
         }
     }
-    private sealed class zp
+    private sealed class NavigationMenuDuplication
     {
         public NavigationMenuDefinition clone;
-        public StudioViewModel.zi itl;
-        public zp()
+        public StudioViewModel.TreeItemDuplication duplication;
+        public NavigationMenuDuplication()
         {
         }
-        internal void itm()
+        internal void Remove()
         {
-            itl.isn.isi._workspace.Project.NavigationMenus.Remove(clone);
+            duplication.studioScope.studio._workspace.Project.NavigationMenus.Remove(clone);
         }
-        internal void itn()
+        internal void Add()
         {
-            itl.isn.isi._workspace.Project.NavigationMenus.Add(clone);
+            duplication.studioScope.studio._workspace.Project.NavigationMenus.Add(clone);
         }
     }
-    private sealed class zq
+    private sealed class ComponentDuplication
     {
         public ComponentDefinition clone;
-        public StudioViewModel.zi ito;
-        public zq()
+        public StudioViewModel.TreeItemDuplication duplication;
+        public ComponentDuplication()
         {
         }
-        internal void itp()
+        internal void Remove()
         {
-            ito.isn.isi._workspace.Project.Components.Remove(clone);
+            duplication.studioScope.studio._workspace.Project.Components.Remove(clone);
         }
-        internal void itq()
+        internal void Add()
         {
-            ito.isn.isi._workspace.Project.Components.Add(clone);
+            duplication.studioScope.studio._workspace.Project.Components.Add(clone);
         }
     }
-    private sealed class zr
+    private sealed class FaceplateDuplication
     {
         public FaceplateDefinition clone;
-        public StudioViewModel.zi itr;
-        public zr()
+        public StudioViewModel.TreeItemDuplication duplication;
+        public FaceplateDuplication()
         {
         }
-        internal void its()
+        internal void Remove()
         {
-            itr.isn.isi._workspace.Project.Faceplates.Remove(clone);
+            duplication.studioScope.studio._workspace.Project.Faceplates.Remove(clone);
         }
-        internal void itt()
+        internal void Add()
         {
-            itr.isn.isi._workspace.Project.Faceplates.Add(clone);
+            duplication.studioScope.studio._workspace.Project.Faceplates.Add(clone);
         }
     }
     private sealed class zs
@@ -860,25 +860,25 @@ public sealed partial class StudioViewModel : ObservableObject
         }
     }
     // Declarations of the compiler-generated closure state the classes above use (their other halves were lost).
-    private sealed class zh
+    private sealed class StudioScope
     {
-        public StudioViewModel isi = null!;
+        public StudioViewModel studio = null!;
     }
-    private sealed class zi
+    private sealed class TreeItemDuplication
     {
-        public zh isn = null!;
+        public StudioScope studioScope = null!;
     }
-    private sealed class zk
+    private sealed class DeviceDuplicationScope
     {
-        public DeviceDefinition isl = null!;
-        public zh isn = null!;
+        public DeviceDefinition device = null!;
+        public StudioScope studioScope = null!;
     }
-    private sealed partial class zl
+    private sealed partial class DeviceDuplication
     {
         public string[] tagIds = [];
         public DeviceDefinition clone = null!;
         public Dictionary<string, string> channelMap = new(StringComparer.Ordinal);
-        public zk isy = null!;
+        public DeviceDuplicationScope deviceScope = null!;
         public TagDefinition[] clonedTags = [];
         public ConnectionDefinition[] clonedConnections = [];
     }

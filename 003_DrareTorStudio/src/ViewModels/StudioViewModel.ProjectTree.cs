@@ -209,7 +209,7 @@ public sealed partial class StudioViewModel
         var clone = new DeviceDefinition(UniqueId(device.Id + "_copy", project.Devices.Select(item => item.Id)), device.Name + " (copy)");
         CopyDevice(device, clone);
         clone.Name = device.Name + " (copy)";
-        var state = new zl { clone = clone, isy = new zk { isl = device, isn = new zh { isi = this } } };
+        var state = new DeviceDuplication { clone = clone, deviceScope = new DeviceDuplicationScope { device = device, studioScope = new StudioScope { studio = this } } };
         var connectionIds = project.Connections.Select(item => item.Id).ToList();
         var channels = project.Connections.Where(connection => connection.DeviceId == device.Id || connection.Id == device.ConnectionId).ToArray();
         state.clonedConnections = channels.Select(channel =>
@@ -231,9 +231,9 @@ public sealed partial class StudioViewModel
             tagIds.Add(newId);
             return newId;
         }).ToArray();
-        state.clonedTags = sourceTags.Select(state.isz).ToArray();
-        state.itb();
-        RecordProjectChange("Duplicate device " + device.Name, state.ita, state.itb);
+        state.clonedTags = sourceTags.Select(state.CloneTagForCopy).ToArray();
+        state.Add();
+        RecordProjectChange("Duplicate device " + device.Name, state.Remove, state.Add);
     }
 
     // ---- delete ----
