@@ -166,209 +166,209 @@ public sealed partial class StudioViewModel : ObservableObject
             duplication.studioScope.studio._workspace.Project.Faceplates.Add(clone);
         }
     }
-    private sealed class zs
+    private sealed class TreeItemDeletion
     {
-        public StudioViewModel itu;
+        public StudioViewModel studio;
         public ProjectTreeItemViewModel item;
-        public zs()
+        public TreeItemDeletion()
         {
         }
-        internal (ConnectionDefinition Connection, int Index) itv(ConnectionDefinition connection)
+        internal (ConnectionDefinition Connection, int Index) PairWithIndex(ConnectionDefinition connection)
         {
-            return (connection, itu._workspace.Project.Connections.IndexOf(connection));
+            return (connection, studio._workspace.Project.Connections.IndexOf(connection));
         }
-        internal bool itw(DocumentViewModel document)
+        internal bool ShowsItemScreen(DocumentViewModel document)
         {
             return document.ScreenId == item.ReferenceId;
         }
-        internal bool itx(ProjectAssetDefinition candidate)
+        internal bool IsItemAsset(ProjectAssetDefinition candidate)
         {
             return candidate.Id == item.ReferenceId;
         }
     }
-    private sealed class zt
+    private sealed class DeletedItem
     {
-        public ConnectionDefinition ity;
-        public DeviceDefinition itz;
-        public RuntimeTargetDefinition iua;
-        public ProjectFolderDefinition iub;
-        public TagDefinition iuc;
-        public DocumentViewModel iud;
-        public ComponentDefinition iue;
-        public FaceplateDefinition iuf;
-        public ProjectAssetDefinition iug;
-        public StudioViewModel.zs iuh;
-        public zt()
+        public ConnectionDefinition connection;
+        public DeviceDefinition device;
+        public RuntimeTargetDefinition runtimeTarget;
+        public ProjectFolderDefinition folder;
+        public TagDefinition tag;
+        public DocumentViewModel document;
+        public ComponentDefinition component;
+        public FaceplateDefinition faceplate;
+        public ProjectAssetDefinition asset;
+        public StudioViewModel.TreeItemDeletion deletion;
+        public DeletedItem()
         {
         }
-        internal bool iui(TagDefinition tag)
+        internal bool IsTagOfConnection(TagDefinition tag)
         {
-            return string.Equals(tag.ConnectionId, ity.Id, StringComparison.Ordinal)
+            return string.Equals(tag.ConnectionId, connection.Id, StringComparison.Ordinal)
                                     || (string.IsNullOrWhiteSpace(tag.ConnectionId)
-                                        && iuh.itu._workspace.Project.FindDevice(tag.DeviceId ?? string.Empty)?.ConnectionId == ity.Id);
+                                        && deletion.studio._workspace.Project.FindDevice(tag.DeviceId ?? string.Empty)?.ConnectionId == connection.Id);
         }
-        internal bool iuj(DeviceDefinition device)
+        internal bool IsDeviceOfConnection(DeviceDefinition device)
         {
-            return device.ConnectionId == ity.Id;
+            return device.ConnectionId == connection.Id;
         }
-        internal bool iuk(TagDefinition tag)
+        internal bool IsTagOfDevice(TagDefinition tag)
         {
-            return tag.DeviceId == itz.Id;
+            return tag.DeviceId == device.Id;
         }
-        internal bool iul(ConnectionDefinition connection)
+        internal bool IsConnectionOfDevice(ConnectionDefinition connection)
         {
-            return connection.DeviceId == itz.Id || connection.Id == itz.ConnectionId;
+            return connection.DeviceId == device.Id || connection.Id == device.ConnectionId;
         }
-        internal void ium()
+        internal void RemoveRuntimeTarget()
         {
-            iuh.itu._workspace.Project.RuntimeTargets.Remove(iua);
+            deletion.studio._workspace.Project.RuntimeTargets.Remove(runtimeTarget);
         }
-        internal bool iun(ProjectFolderDefinition candidate)
+        internal bool IsChildFolder(ProjectFolderDefinition candidate)
         {
-            return candidate.ParentId == iub.Id;
+            return candidate.ParentId == folder.Id;
         }
-        internal bool iuo(TagDefinition candidate)
+        internal bool IsTagInFolder(TagDefinition candidate)
         {
-            return candidate.FolderId == iub.Id;
+            return candidate.FolderId == folder.Id;
         }
-        internal bool iup(DocumentViewModel candidate)
+        internal bool IsScreenInFolder(DocumentViewModel candidate)
         {
-            return candidate.Screen.FolderId == iub.Id;
+            return candidate.Screen.FolderId == folder.Id;
         }
-        internal bool iuq(ComponentDefinition candidate)
+        internal bool IsComponentInFolder(ComponentDefinition candidate)
         {
-            return candidate.FolderId == iub.Id;
+            return candidate.FolderId == folder.Id;
         }
-        internal bool iur(FaceplateDefinition candidate)
+        internal bool IsFaceplateInFolder(FaceplateDefinition candidate)
         {
-            return candidate.FolderId == iub.Id;
+            return candidate.FolderId == folder.Id;
         }
-        internal bool ius(ProjectAssetDefinition candidate)
+        internal bool IsAssetInFolder(ProjectAssetDefinition candidate)
         {
-            return candidate.FolderId == iub.Id;
+            return candidate.FolderId == folder.Id;
         }
-        internal void iut()
+        internal void RemoveTag()
         {
-            iuh.itu._workspace.Project.Tags.Remove(iuc);
+            deletion.studio._workspace.Project.Tags.Remove(tag);
         }
-        internal bool iuu(ComponentInstanceNode candidate)
+        internal bool IsInstanceOfComponent(ComponentInstanceNode candidate)
         {
-            return candidate.DefinitionId == iue.Id;
+            return candidate.DefinitionId == component.Id;
         }
-        internal void iuv()
+        internal void RemoveComponent()
         {
-            iuh.itu._workspace.Project.Components.Remove(iue);
+            deletion.studio._workspace.Project.Components.Remove(component);
         }
-        internal bool iuw(ComponentInstanceNode candidate)
+        internal bool IsInstanceOfFaceplate(ComponentInstanceNode candidate)
         {
-            return candidate.DefinitionId == iuf.Id;
+            return candidate.DefinitionId == faceplate.Id;
         }
-        internal bool iux(ButtonNode candidate)
+        internal bool OpensFaceplate(ButtonNode candidate)
         {
             return candidate.ActionType == ButtonActionType.OpenFaceplate
-                                    && candidate.ActionTarget == iuf.Id;
+                                    && candidate.ActionTarget == faceplate.Id;
         }
-        internal void iuy()
+        internal void RemoveFaceplate()
         {
-            iuh.itu._workspace.Project.Faceplates.Remove(iuf);
+            deletion.studio._workspace.Project.Faceplates.Remove(faceplate);
         }
-        internal void iuz()
+        internal void RemoveAsset()
         {
-            iuh.itu._workspace.Project.Assets.Remove(iug);
+            deletion.studio._workspace.Project.Assets.Remove(asset);
         }
     }
-    private sealed class zu
+    private sealed class AssetDeletion
     {
         public int index;
-        public StudioViewModel.zt iva;
-        public zu()
+        public StudioViewModel.DeletedItem deleted;
+        public AssetDeletion()
         {
         }
-        internal void ivb()
+        internal void Restore()
         {
-            iva.iuh.itu._workspace.Project.Assets.Insert(
-                                                    Math.Min(index, iva.iuh.itu._workspace.Project.Assets.Count),
-                                                    iva.iug);
+            deleted.deletion.studio._workspace.Project.Assets.Insert(
+                                                    Math.Min(index, deleted.deletion.studio._workspace.Project.Assets.Count),
+                                                    deleted.asset);
         }
     }
-    private sealed class zv
+    private sealed class ConnectionDeletion
     {
         public DeviceDefinition owner;
         public string nextDefault;
         public int index;
         public string previousDefault;
-        public StudioViewModel.zt ivc;
-        public zv()
+        public StudioViewModel.DeletedItem deleted;
+        public ConnectionDeletion()
         {
         }
-        internal bool ivd(ConnectionDefinition candidate)
+        internal bool IsOtherChannelOfOwner(ConnectionDefinition candidate)
         {
-            return candidate.Id != ivc.ity.Id
+            return candidate.Id != deleted.connection.Id
                                         && candidate.DeviceId == owner.Id;
         }
-        internal void ive()
+        internal void Remove()
         {
-            ivc.iuh.itu._workspace.Project.Connections.Remove(ivc.ity);
-            if (owner?.ConnectionId == ivc.ity.Id)
+            deleted.deletion.studio._workspace.Project.Connections.Remove(deleted.connection);
+            if (owner?.ConnectionId == deleted.connection.Id)
             {
                 owner.ConnectionId = nextDefault;
             }
         }
-        internal void ivf()
+        internal void Restore()
         {
-            ivc.iuh.itu._workspace.Project.Connections.Insert(
-                                                    Math.Min(index, ivc.iuh.itu._workspace.Project.Connections.Count),
-                                                    ivc.ity);
+            deleted.deletion.studio._workspace.Project.Connections.Insert(
+                                                    Math.Min(index, deleted.deletion.studio._workspace.Project.Connections.Count),
+                                                    deleted.connection);
             if (owner is not null)
             {
                 owner.ConnectionId = previousDefault ?? string.Empty;
             }
         }
     }
-    private sealed class zw
+    private sealed class DeviceDeletion
     {
         public (ConnectionDefinition Connection, int Index)[] channels;
         public int index;
-        public StudioViewModel.zt ivg;
-        public zw()
+        public StudioViewModel.DeletedItem deleted;
+        public DeviceDeletion()
         {
         }
-        internal void ivh()
+        internal void Remove()
         {
             foreach (var channel in channels)
             {
-                ivg.iuh.itu._workspace.Project.Connections.Remove(channel.Connection);
+                deleted.deletion.studio._workspace.Project.Connections.Remove(channel.Connection);
             }
-            ivg.iuh.itu._workspace.Project.Devices.Remove(ivg.itz);
+            deleted.deletion.studio._workspace.Project.Devices.Remove(deleted.device);
         }
-        internal void ivi()
+        internal void Restore()
         {
-            ivg.iuh.itu._workspace.Project.Devices.Insert(
-                                                    Math.Min(index, ivg.iuh.itu._workspace.Project.Devices.Count),
-                                                    ivg.itz);
+            deleted.deletion.studio._workspace.Project.Devices.Insert(
+                                                    Math.Min(index, deleted.deletion.studio._workspace.Project.Devices.Count),
+                                                    deleted.device);
             foreach (var channel in channels.OrderBy(item => item.Index))
             {
-                ivg.iuh.itu._workspace.Project.Connections.Insert(
-                                                        Math.Min(channel.Index, ivg.iuh.itu._workspace.Project.Connections.Count),
+                deleted.deletion.studio._workspace.Project.Connections.Insert(
+                                                        Math.Min(channel.Index, deleted.deletion.studio._workspace.Project.Connections.Count),
                                                         channel.Connection);
             }
         }
     }
-    private sealed class zx
+    private sealed class RuntimeTargetDeletion
     {
         public int index;
-        public StudioViewModel.zt ivj;
-        public zx()
+        public StudioViewModel.DeletedItem deleted;
+        public RuntimeTargetDeletion()
         {
         }
-        internal void ivk()
+        internal void Restore()
         {
-            ivj.iuh.itu._workspace.Project.RuntimeTargets.Insert(
-                                                    Math.Min(index, ivj.iuh.itu._workspace.Project.RuntimeTargets.Count),
-                                                    ivj.iua);
+            deleted.deletion.studio._workspace.Project.RuntimeTargets.Insert(
+                                                    Math.Min(index, deleted.deletion.studio._workspace.Project.RuntimeTargets.Count),
+                                                    deleted.runtimeTarget);
         }
     }
-    private sealed class zy
+    private sealed class FolderDeletion
     {
         public ProjectFolderDefinition[] childFolders;
         public TagDefinition[] tagItems;
@@ -376,236 +376,236 @@ public sealed partial class StudioViewModel : ObservableObject
         public ComponentDefinition[] components;
         public FaceplateDefinition[] faceplates;
         public ProjectAssetDefinition[] assets;
-        public StudioViewModel.zt ivl;
-        public zy()
+        public StudioViewModel.DeletedItem deleted;
+        public FolderDeletion()
         {
         }
-        internal void ivm()
+        internal void Remove()
         {
             foreach (var child in childFolders)
             {
-                child.ParentId = ivl.iub.ParentId;
+                child.ParentId = deleted.folder.ParentId;
             }
             foreach (var tag in tagItems)
             {
-                tag.FolderId = ivl.iub.ParentId;
+                tag.FolderId = deleted.folder.ParentId;
             }
             foreach (var screen in screens)
             {
-                screen.Screen.FolderId = ivl.iub.ParentId;
+                screen.Screen.FolderId = deleted.folder.ParentId;
             }
             foreach (var component in components)
             {
-                component.FolderId = ivl.iub.ParentId;
+                component.FolderId = deleted.folder.ParentId;
             }
             foreach (var faceplate in faceplates)
             {
-                faceplate.FolderId = ivl.iub.ParentId;
+                faceplate.FolderId = deleted.folder.ParentId;
             }
             foreach (var asset in assets)
             {
-                asset.FolderId = ivl.iub.ParentId;
+                asset.FolderId = deleted.folder.ParentId;
             }
-            ivl.iuh.itu._workspace.Project.Folders.Remove(ivl.iub);
+            deleted.deletion.studio._workspace.Project.Folders.Remove(deleted.folder);
         }
-        internal void ivn()
+        internal void Restore()
         {
-            ivl.iuh.itu._workspace.Project.Folders.Add(ivl.iub);
+            deleted.deletion.studio._workspace.Project.Folders.Add(deleted.folder);
             foreach (var child in childFolders)
             {
-                child.ParentId = ivl.iub.Id;
+                child.ParentId = deleted.folder.Id;
             }
             foreach (var tag in tagItems)
             {
-                tag.FolderId = ivl.iub.Id;
+                tag.FolderId = deleted.folder.Id;
             }
             foreach (var screen in screens)
             {
-                screen.Screen.FolderId = ivl.iub.Id;
+                screen.Screen.FolderId = deleted.folder.Id;
             }
             foreach (var component in components)
             {
-                component.FolderId = ivl.iub.Id;
+                component.FolderId = deleted.folder.Id;
             }
             foreach (var faceplate in faceplates)
             {
-                faceplate.FolderId = ivl.iub.Id;
+                faceplate.FolderId = deleted.folder.Id;
             }
             foreach (var asset in assets)
             {
-                asset.FolderId = ivl.iub.Id;
+                asset.FolderId = deleted.folder.Id;
             }
         }
     }
-    private sealed class zz
+    private sealed class TagDeletion
     {
         public int index;
-        public StudioViewModel.zt ivo;
-        public zz()
+        public StudioViewModel.DeletedItem deleted;
+        public TagDeletion()
         {
         }
-        internal void ivp()
+        internal void Restore()
         {
-            ivo.iuh.itu._workspace.Project.Tags.Insert(
-                                                                Math.Min(index, ivo.iuh.itu._workspace.Project.Tags.Count),
-                                                                ivo.iuc);
+            deleted.deletion.studio._workspace.Project.Tags.Insert(
+                                                                Math.Min(index, deleted.deletion.studio._workspace.Project.Tags.Count),
+                                                                deleted.tag);
         }
     }
-    private sealed class aaa
+    private sealed class ScreenDeletion
     {
         public bool wasDefault;
         public int index;
-        public StudioViewModel.zt ivq;
-        public aaa()
+        public StudioViewModel.DeletedItem deleted;
+        public ScreenDeletion()
         {
         }
-        internal void ivr()
+        internal void Remove()
         {
-            ivq.iuh.itu.Documents.Remove(ivq.iud);
+            deleted.deletion.studio.Documents.Remove(deleted.document);
             if (wasDefault)
             {
-                ivq.iuh.itu._workspace.Project.DefaultScreenId = ivq.iuh.itu.Documents[ 0 ].ScreenId;
+                deleted.deletion.studio._workspace.Project.DefaultScreenId = deleted.deletion.studio.Documents[ 0 ].ScreenId;
             }
-            ivq.iuh.itu.SelectedDocument = ivq.iuh.itu.Documents.FirstOrDefault();
+            deleted.deletion.studio.SelectedDocument = deleted.deletion.studio.Documents.FirstOrDefault();
         }
-        internal void ivs()
+        internal void Restore()
         {
-            ivq.iuh.itu.Documents.Insert(
-                                                            Math.Min(index, ivq.iuh.itu.Documents.Count),
-                                                            ivq.iud);
+            deleted.deletion.studio.Documents.Insert(
+                                                            Math.Min(index, deleted.deletion.studio.Documents.Count),
+                                                            deleted.document);
             if (wasDefault)
             {
-                ivq.iuh.itu._workspace.Project.DefaultScreenId = ivq.iud.ScreenId;
+                deleted.deletion.studio._workspace.Project.DefaultScreenId = deleted.document.ScreenId;
             }
-            ivq.iuh.itu.SelectedDocument = ivq.iud;
+            deleted.deletion.studio.SelectedDocument = deleted.document;
         }
     }
-    private sealed class aab
+    private sealed class ComponentDeletion
     {
         public int index;
-        public StudioViewModel.zt ivt;
-        public aab()
+        public StudioViewModel.DeletedItem deleted;
+        public ComponentDeletion()
         {
         }
-        internal void ivu()
+        internal void Restore()
         {
-            ivt.iuh.itu._workspace.Project.Components.Insert(
-                                                                Math.Min(index, ivt.iuh.itu._workspace.Project.Components.Count),
-                                                                ivt.iue);
+            deleted.deletion.studio._workspace.Project.Components.Insert(
+                                                                Math.Min(index, deleted.deletion.studio._workspace.Project.Components.Count),
+                                                                deleted.component);
         }
     }
-    private sealed class aac
+    private sealed class FaceplateDeletion
     {
         public int index;
-        public StudioViewModel.zt ivv;
-        public aac()
+        public StudioViewModel.DeletedItem deleted;
+        public FaceplateDeletion()
         {
         }
-        internal void ivw()
+        internal void Restore()
         {
-            ivv.iuh.itu._workspace.Project.Faceplates.Insert(
-                                                                Math.Min(index, ivv.iuh.itu._workspace.Project.Faceplates.Count),
-                                                                ivv.iuf);
+            deleted.deletion.studio._workspace.Project.Faceplates.Insert(
+                                                                Math.Min(index, deleted.deletion.studio._workspace.Project.Faceplates.Count),
+                                                                deleted.faceplate);
         }
     }
-    private sealed class aam
+    private sealed class DeletionFilter
     {
         public TreeDeletionTargets targets;
-        public Func<NavigationItemDefinition, bool> iyp;
-        public Func<NavigationMenuDefinition, bool> iyq;
-        public Func<DocumentViewModel, bool> iyr;
-        public Func<TagDefinition, bool> iys;
-        public Func<ConnectionDefinition, bool> iyt;
-        public Func<DeviceDefinition, bool> iyu;
-        public Func<RuntimeTargetDefinition, bool> iyv;
-        public Func<DeviceDefinition, bool> iyw;
-        public Func<ComponentDefinition, bool> iyx;
-        public Func<FaceplateDefinition, bool> iyy;
-        public Func<ProjectAssetDefinition, bool> iyz;
-        public Func<ProjectFolderDefinition, bool> iza;
-        public aam()
+        public Func<NavigationItemDefinition, bool> entryToDeletedScreenFilter;
+        public Func<NavigationMenuDefinition, bool> deletedNavigationMenuFilter;
+        public Func<DocumentViewModel, bool> deletedScreenFilter;
+        public Func<TagDefinition, bool> deletedTagFilter;
+        public Func<ConnectionDefinition, bool> deletedConnectionFilter;
+        public Func<DeviceDefinition, bool> deletedDeviceFilter;
+        public Func<RuntimeTargetDefinition, bool> deletedRuntimeTargetFilter;
+        public Func<DeviceDefinition, bool> deviceOfDeletedConnectionFilter;
+        public Func<ComponentDefinition, bool> deletedComponentFilter;
+        public Func<FaceplateDefinition, bool> deletedFaceplateFilter;
+        public Func<ProjectAssetDefinition, bool> deletedAssetFilter;
+        public Func<ProjectFolderDefinition, bool> deletedFolderFilter;
+        public DeletionFilter()
         {
         }
-        internal bool izb(NavigationItemDefinition item)
+        internal bool IsEntryToDeletedScreen(NavigationItemDefinition item)
         {
             return item.Kind is NavigationItemKind.Screen or NavigationItemKind.Popup
                                         && targets.ScreenIds.Contains(item.Target);
         }
-        internal bool izc(NavigationMenuDefinition item)
+        internal bool IsDeletedNavigationMenu(NavigationMenuDefinition item)
         {
             return targets.NavigationMenuIds.Contains(item.Id);
         }
-        internal bool izd(DocumentViewModel document)
+        internal bool IsDeletedScreen(DocumentViewModel document)
         {
             return targets.ScreenIds.Contains(document.ScreenId);
         }
-        internal bool ize(TagDefinition item)
+        internal bool IsDeletedTag(TagDefinition item)
         {
             return targets.TagIds.Contains(item.Id);
         }
-        internal bool izf(ConnectionDefinition item)
+        internal bool IsDeletedConnection(ConnectionDefinition item)
         {
             return targets.ConnectionIds.Contains(item.Id);
         }
-        internal bool izg(DeviceDefinition item)
+        internal bool IsDeletedDevice(DeviceDefinition item)
         {
             return targets.DeviceIds.Contains(item.Id);
         }
-        internal bool izh(RuntimeTargetDefinition item)
+        internal bool IsDeletedRuntimeTarget(RuntimeTargetDefinition item)
         {
             return targets.RuntimeTargetIds.Contains(item.Id);
         }
-        internal bool izi(DeviceDefinition device)
+        internal bool HasDeletedConnection(DeviceDefinition device)
         {
             return targets.ConnectionIds.Contains(device.ConnectionId);
         }
-        internal bool izj(ComponentDefinition item)
+        internal bool IsDeletedComponent(ComponentDefinition item)
         {
             return targets.ComponentIds.Contains(item.Id);
         }
-        internal bool izk(FaceplateDefinition item)
+        internal bool IsDeletedFaceplate(FaceplateDefinition item)
         {
             return targets.FaceplateIds.Contains(item.Id);
         }
-        internal bool izl(ProjectAssetDefinition item)
+        internal bool IsDeletedAsset(ProjectAssetDefinition item)
         {
             return targets.AssetIds.Contains(item.Id);
         }
-        internal bool izm(ProjectFolderDefinition item)
+        internal bool IsDeletedFolder(ProjectFolderDefinition item)
         {
             return targets.FolderIds.Contains(item.Id);
         }
     }
 
-    private sealed class aan
+    private sealed class ChannelOwner
     {
         public DeviceDefinition device;
-        internal bool izn(ConnectionDefinition connection)
+        internal bool IsChannelOfDevice(ConnectionDefinition connection)
         {
             return connection.DeviceId == device.Id;
         }
     }
 
-    private sealed class aaq
+    private sealed class TagReferenceReplacement
     {
         public IReadOnlySet<string> tagIds;
         public string replacementTagId;
-        public Func<KeyValuePair<string, string>, bool> izs;
-        public Func<KeyValuePair<string, string>, bool> izt;
-        public aaq()
+        public Func<KeyValuePair<string, string>, bool> boundToReplacedTagFilter;
+        public Func<KeyValuePair<string, string>, bool> bindingToReplacedTagFilter;
+        public TagReferenceReplacement()
         {
         }
-        internal string izu(string value)
+        internal string ReplaceTagId(string value)
         {
             return value is not null && tagIds.Contains(value)
                                     ? replacementTagId ?? string.Empty
                                     : value ?? string.Empty;
         }
-        internal bool izv(KeyValuePair<string, string> pair)
+        internal bool IsBoundToReplacedTag(KeyValuePair<string, string> pair)
         {
             return tagIds.Contains(pair.Value);
         }
-        internal bool izw(KeyValuePair<string, string> pair)
+        internal bool IsBindingToReplacedTag(KeyValuePair<string, string> pair)
         {
             return tagIds.Contains(pair.Value);
         }

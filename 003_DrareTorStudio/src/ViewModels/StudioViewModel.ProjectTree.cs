@@ -317,28 +317,28 @@ public sealed partial class StudioViewModel
 
         return ChangeProject("Delete", () =>
         {
-            var state = new aam { targets = targets };
+            var state = new DeletionFilter { targets = targets };
             foreach (var menu in project.NavigationMenus)
             {
-                foreach (var entry in menu.Items.Where(state.izb).ToArray()) menu.Items.Remove(entry);
+                foreach (var entry in menu.Items.Where(state.IsEntryToDeletedScreen).ToArray()) menu.Items.Remove(entry);
             }
-            RemoveWhere(project.NavigationMenus, state.izc);
-            foreach (var document in Documents.Where(state.izd).ToArray()) Documents.Remove(document);
+            RemoveWhere(project.NavigationMenus, state.IsDeletedNavigationMenu);
+            foreach (var document in Documents.Where(state.IsDeletedScreen).ToArray()) Documents.Remove(document);
             if (targets.ScreenIds.Contains(project.DefaultScreenId)) project.DefaultScreenId = Documents[0].ScreenId;
             if (project.CommonScreenId is { } common && targets.ScreenIds.Contains(common)) project.CommonScreenId = null!;
             if (targets.NavigationMenuIds.Contains(project.DefaultNavigationMenuId)) project.DefaultNavigationMenuId = project.NavigationMenus.FirstOrDefault()?.Id ?? string.Empty;
-            RemoveWhere(project.Tags, state.ize);
-            RemoveWhere(project.Connections, state.izf);
-            RemoveWhere(project.Devices, state.izg);
-            RemoveWhere(project.RuntimeTargets, state.izh);
-            foreach (var device in project.Devices.Where(state.izi))
+            RemoveWhere(project.Tags, state.IsDeletedTag);
+            RemoveWhere(project.Connections, state.IsDeletedConnection);
+            RemoveWhere(project.Devices, state.IsDeletedDevice);
+            RemoveWhere(project.RuntimeTargets, state.IsDeletedRuntimeTarget);
+            foreach (var device in project.Devices.Where(state.HasDeletedConnection))
             {
                 device.ConnectionId = project.Connections.FirstOrDefault(connection => connection.DeviceId == device.Id)?.Id;
             }
-            RemoveWhere(project.Components, state.izj);
-            RemoveWhere(project.Faceplates, state.izk);
-            RemoveWhere(project.Assets, state.izl);
-            var folders = project.Folders.Where(state.izm).ToArray();
+            RemoveWhere(project.Components, state.IsDeletedComponent);
+            RemoveWhere(project.Faceplates, state.IsDeletedFaceplate);
+            RemoveWhere(project.Assets, state.IsDeletedAsset);
+            var folders = project.Folders.Where(state.IsDeletedFolder).ToArray();
             string? Surviving(string? folderId)
             {
                 while (folderId is not null && folders.FirstOrDefault(folder => folder.Id == folderId) is { } deleted) folderId = deleted.ParentId;
@@ -349,7 +349,7 @@ public sealed partial class StudioViewModel
             foreach (var component in project.Components.Concat(project.Faceplates)) component.FolderId = Surviving(component.FolderId);
             foreach (var asset in project.Assets) asset.FolderId = Surviving(asset.FolderId);
             foreach (var document in Documents) document.Screen.FolderId = Surviving(document.Screen.FolderId);
-            RemoveWhere(project.Folders, state.izm);
+            RemoveWhere(project.Folders, state.IsDeletedFolder);
 
             foreach (var (screenId, nodeId) in nodeTargets)
             {
@@ -392,8 +392,8 @@ public sealed partial class StudioViewModel
         if (!withDependents) return targets;
         foreach (var device in project.Devices.Where(device => targets.DeviceIds.Contains(device.Id)))
         {
-            var owner = new aan { device = device };
-            targets.ConnectionIds.UnionWith(project.Connections.Where(owner.izn).Select(connection => connection.Id));
+            var owner = new ChannelOwner { device = device };
+            targets.ConnectionIds.UnionWith(project.Connections.Where(owner.IsChannelOfDevice).Select(connection => connection.Id));
             targets.TagIds.UnionWith(project.Tags.Where(tag => tag.DeviceId == device.Id).Select(tag => tag.Id));
         }
         targets.TagIds.UnionWith(project.Tags
@@ -416,19 +416,19 @@ public sealed partial class StudioViewModel
     /// <summary>Points every reference to one of <paramref name="tagIds"/> on the project's screens at the replacement, or clears it.</summary>
     private void ReplaceTagReferences(IReadOnlySet<string> tagIds, string? replacementTagId)
     {
-        var state = new aaq { tagIds = tagIds, replacementTagId = replacementTagId! };
+        var state = new TagReferenceReplacement { tagIds = tagIds, replacementTagId = replacementTagId! };
         foreach (var node in Documents.SelectMany(document => document.Screen.Nodes))
         {
             foreach (var descriptor in NodePropertyCatalog.Common([node]).Where(item => NodePropertyCatalog.IsTagReference(item.PropertyName)))
             {
                 var value = descriptor.Read(node);
-                if (tagIds.Contains(value)) descriptor.Write(node, state.izu(value));
+                if (tagIds.Contains(value)) descriptor.Write(node, state.ReplaceTagId(value));
             }
-            foreach (var binding in node.PropertyBindings) binding.SourceTagId = state.izu(binding.SourceTagId);
-            if (node is ButtonNode { ActionType: ButtonActionType.WriteTag } button) button.ActionTarget = state.izu(button.ActionTarget);
-            if (node is EventIndicatorNode { ClickAction: ButtonActionType.WriteTag } indicator) indicator.ActionTarget = state.izu(indicator.ActionTarget);
+            foreach (var binding in node.PropertyBindings) binding.SourceTagId = state.ReplaceTagId(binding.SourceTagId);
+            if (node is ButtonNode { ActionType: ButtonActionType.WriteTag } button) button.ActionTarget = state.ReplaceTagId(button.ActionTarget);
+            if (node is EventIndicatorNode { ClickAction: ButtonActionType.WriteTag } indicator) indicator.ActionTarget = state.ReplaceTagId(indicator.ActionTarget);
             if (node is not ComponentInstanceNode instance) continue;
-            foreach (var pair in instance.ParameterBindings.Where(state.izs ??= state.izv).ToArray())
+            foreach (var pair in instance.ParameterBindings.Where(state.boundToReplacedTagFilter ??= state.IsBoundToReplacedTag).ToArray())
             {
                 if (string.IsNullOrEmpty(replacementTagId)) instance.ParameterBindings.Remove(pair.Key);
                 else instance.ParameterBindings[pair.Key] = replacementTagId;
