@@ -610,55 +610,55 @@ public sealed partial class StudioViewModel : ObservableObject
             return tagIds.Contains(pair.Value);
         }
     }
-    private sealed class aat
+    private sealed class MovedItemFolder
     {
-        public TagDefinition jab;
-        public DocumentViewModel jac;
-        public ComponentDefinition jad;
-        public FaceplateDefinition jae;
-        public ProjectAssetDefinition jaf;
-        public aat()
+        public TagDefinition tag;
+        public DocumentViewModel document;
+        public ComponentDefinition component;
+        public FaceplateDefinition faceplate;
+        public ProjectAssetDefinition asset;
+        public MovedItemFolder()
         {
         }
-        internal string jag()
+        internal string GetTagFolder()
         {
-            return jab.FolderId;
+            return tag.FolderId;
         }
-        internal void jah(string value)
+        internal void SetTagFolder(string value)
         {
-            jab.FolderId = value;
+            tag.FolderId = value;
         }
-        internal string jai()
+        internal string GetScreenFolder()
         {
-            return jac.Screen.FolderId;
+            return document.Screen.FolderId;
         }
-        internal void jaj(string value)
+        internal void SetScreenFolder(string value)
         {
-            jac.Screen.FolderId = value;
+            document.Screen.FolderId = value;
         }
-        internal string jak()
+        internal string GetComponentFolder()
         {
-            return jad.FolderId;
+            return component.FolderId;
         }
-        internal void jal(string value)
+        internal void SetComponentFolder(string value)
         {
-            jad.FolderId = value;
+            component.FolderId = value;
         }
-        internal string jam()
+        internal string GetFaceplateFolder()
         {
-            return jae.FolderId;
+            return faceplate.FolderId;
         }
-        internal void jan(string value)
+        internal void SetFaceplateFolder(string value)
         {
-            jae.FolderId = value;
+            faceplate.FolderId = value;
         }
-        internal string jao()
+        internal string GetAssetFolder()
         {
-            return jaf.FolderId;
+            return asset.FolderId;
         }
-        internal void jap(string value)
+        internal void SetAssetFolder(string value)
         {
-            jaf.FolderId = value;
+            asset.FolderId = value;
         }
     }
 
@@ -763,66 +763,66 @@ public sealed partial class StudioViewModel : ObservableObject
             jbh(afterTags, afterDevice, afterConnection, true);
         }
     }
-    private sealed class aaz
+    private sealed class ScreenAddition
     {
         public ScreenDefinition screen;
-        public StudioViewModel jbm;
+        public StudioViewModel studio;
         public DocumentViewModel document;
         public string previousCommonScreenId;
-        public aaz()
+        public ScreenAddition()
         {
         }
-        internal bool jbn(DocumentViewModel item)
+        internal bool ShowsScreen(DocumentViewModel item)
         {
             return string.Equals(item.ScreenId, screen.Id, StringComparison.Ordinal);
         }
-        internal void jbo()
+        internal void Add()
         {
-            if (!jbm.Documents.Contains(document))
+            if (!studio.Documents.Contains(document))
             {
-                jbm.Documents.Add(document);
+                studio.Documents.Add(document);
             }
-            if (screen.Kind == ScreenKind.Common && string.IsNullOrWhiteSpace(jbm._workspace.Project.CommonScreenId))
+            if (screen.Kind == ScreenKind.Common && string.IsNullOrWhiteSpace(studio._workspace.Project.CommonScreenId))
             {
-                jbm._workspace.Project.CommonScreenId = screen.Id;
+                studio._workspace.Project.CommonScreenId = screen.Id;
             }
         }
-        internal void jbp()
+        internal void Remove()
         {
-            jbm.Documents.Remove(document);
-            if (string.Equals(jbm._workspace.Project.CommonScreenId, screen.Id, StringComparison.Ordinal))
+            studio.Documents.Remove(document);
+            if (string.Equals(studio._workspace.Project.CommonScreenId, screen.Id, StringComparison.Ordinal))
             {
-                jbm._workspace.Project.CommonScreenId = previousCommonScreenId;
+                studio._workspace.Project.CommonScreenId = previousCommonScreenId;
             }
-            if (jbm.SelectedDocument == document)
+            if (studio.SelectedDocument == document)
             {
-                jbm.SelectedDocument = jbm.Documents.FirstOrDefault();
+                studio.SelectedDocument = studio.Documents.FirstOrDefault();
             }
         }
     }
-    private sealed class abb
+    private sealed class NavigationMenuAddition
     {
-        public StudioViewModel jbr;
+        public StudioViewModel studio;
         public NavigationMenuDefinition clone;
         public string previousDefault;
-        public abb()
+        public NavigationMenuAddition()
         {
         }
-        internal void jbs()
+        internal void Add()
         {
-            if (!jbr._workspace.Project.NavigationMenus.Contains(clone))
+            if (!studio._workspace.Project.NavigationMenus.Contains(clone))
             {
-                jbr._workspace.Project.NavigationMenus.Add(clone);
+                studio._workspace.Project.NavigationMenus.Add(clone);
             }
-            if (string.IsNullOrWhiteSpace(jbr._workspace.Project.DefaultNavigationMenuId))
+            if (string.IsNullOrWhiteSpace(studio._workspace.Project.DefaultNavigationMenuId))
             {
-                jbr._workspace.Project.DefaultNavigationMenuId = clone.Id;
+                studio._workspace.Project.DefaultNavigationMenuId = clone.Id;
             }
         }
-        internal void jbt()
+        internal void Remove()
         {
-            jbr._workspace.Project.NavigationMenus.Remove(clone);
-            jbr._workspace.Project.DefaultNavigationMenuId = previousDefault;
+            studio._workspace.Project.NavigationMenus.Remove(clone);
+            studio._workspace.Project.DefaultNavigationMenuId = previousDefault;
         }
     }
     private sealed class abm

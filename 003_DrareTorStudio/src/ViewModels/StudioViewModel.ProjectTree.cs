@@ -76,25 +76,25 @@ public sealed partial class StudioViewModel
     /// <summary>Adds <paramref name="screen"/> as a new document; undo removes it again.</summary>
     private DocumentViewModel AddScreenDocument(ScreenDefinition screen)
     {
-        var state = new aaz { screen = screen, jbm = this, document = CreateDocument(screen), previousCommonScreenId = _workspace.Project.CommonScreenId };
-        state.jbo();
+        var state = new ScreenAddition { screen = screen, studio = this, document = CreateDocument(screen), previousCommonScreenId = _workspace.Project.CommonScreenId };
+        state.Add();
         state.document.IsOpen = true;
         SelectedDocument = state.document;
-        RecordProjectChange("Add screen " + screen.Name, state.jbp, state.jbo);
+        RecordProjectChange("Add screen " + screen.Name, state.Remove, state.Add);
         return state.document;
     }
 
     private void AddNavigationMenu(ProjectTreeItemViewModel? at)
     {
         var project = _workspace.Project;
-        var state = new abb
+        var state = new NavigationMenuAddition
         {
-            jbr = this,
+            studio = this,
             clone = new NavigationMenuDefinition(UniqueId("menu", project.NavigationMenus.Select(menu => menu.Id)), "Menu " + (project.NavigationMenus.Count + 1)),
             previousDefault = project.DefaultNavigationMenuId
         };
-        state.jbs();
-        RecordProjectChange("Add navigation menu", state.jbt, state.jbs);
+        state.Add();
+        RecordProjectChange("Add navigation menu", state.Remove, state.Add);
     }
 
     private void AddTag(ProjectTreeItemViewModel? at)
@@ -445,15 +445,15 @@ public sealed partial class StudioViewModel
     public bool MoveTreeItem(ProjectTreeItemViewModel item, ProjectTreeItemViewModel target)
     {
         var project = _workspace.Project;
-        var state = new aat();
+        var state = new MovedItemFolder();
         (Func<string?> Get, Action<string?> Set, ProjectFolderArea Area, ProjectTreeItemRole Root)? access = item.Role switch
         {
-            ProjectTreeItemRole.Tag when (state.jab = project.FindTag(item.ReferenceId)) is not null => (state.jag, state.jah, ProjectFolderArea.Tags, ProjectTreeItemRole.TagsFolder),
-            ProjectTreeItemRole.Screen when (state.jac = Documents.FirstOrDefault(document => document.ScreenId == item.ReferenceId)!) is not null =>
-                (state.jai, value => { state.jaj(value!); state.jac.RefreshFromModel(); }, ProjectFolderArea.Screens, ProjectTreeItemRole.ScreensFolder),
-            ProjectTreeItemRole.Component when (state.jad = project.FindComponent(item.ReferenceId)) is not null => (state.jak, state.jal, ProjectFolderArea.Components, ProjectTreeItemRole.ComponentsFolder),
-            ProjectTreeItemRole.Faceplate when (state.jae = project.FindFaceplate(item.ReferenceId)) is not null => (state.jam, state.jan, ProjectFolderArea.Faceplates, ProjectTreeItemRole.FaceplatesFolder),
-            ProjectTreeItemRole.Asset when (state.jaf = project.Assets.FirstOrDefault(asset => asset.Id == item.ReferenceId)!) is not null => (state.jao, state.jap, ProjectFolderArea.Assets, ProjectTreeItemRole.AssetsFolder),
+            ProjectTreeItemRole.Tag when (state.tag = project.FindTag(item.ReferenceId)) is not null => (state.GetTagFolder, state.SetTagFolder, ProjectFolderArea.Tags, ProjectTreeItemRole.TagsFolder),
+            ProjectTreeItemRole.Screen when (state.document = Documents.FirstOrDefault(document => document.ScreenId == item.ReferenceId)!) is not null =>
+                (state.GetScreenFolder, value => { state.SetScreenFolder(value!); state.document.RefreshFromModel(); }, ProjectFolderArea.Screens, ProjectTreeItemRole.ScreensFolder),
+            ProjectTreeItemRole.Component when (state.component = project.FindComponent(item.ReferenceId)) is not null => (state.GetComponentFolder, state.SetComponentFolder, ProjectFolderArea.Components, ProjectTreeItemRole.ComponentsFolder),
+            ProjectTreeItemRole.Faceplate when (state.faceplate = project.FindFaceplate(item.ReferenceId)) is not null => (state.GetFaceplateFolder, state.SetFaceplateFolder, ProjectFolderArea.Faceplates, ProjectTreeItemRole.FaceplatesFolder),
+            ProjectTreeItemRole.Asset when (state.asset = project.Assets.FirstOrDefault(asset => asset.Id == item.ReferenceId)!) is not null => (state.GetAssetFolder, state.SetAssetFolder, ProjectFolderArea.Assets, ProjectTreeItemRole.AssetsFolder),
             _ => null
         };
         if (access is not { } folder || !CanModifyActiveProjectContext) return false;
