@@ -662,12 +662,12 @@ public sealed partial class StudioViewModel : ObservableObject
         }
     }
 
-    private sealed class aay
+    private sealed class DeviceWorkbookImport
     {
         public string deviceId;
         public HashSet<string> outsideIds;
         public IReadOnlyList<ProjectFolderDefinition> additionalFolders;
-        public StudioViewModel jaz;
+        public StudioViewModel studio;
         public DeviceDefinition device;
         public ConnectionDefinition connection;
         public TagDefinition[] beforeTags;
@@ -676,62 +676,62 @@ public sealed partial class StudioViewModel : ObservableObject
         public TagDefinition[] afterTags;
         public DeviceDefinition afterDevice;
         public ConnectionDefinition afterConnection;
-        public Func<TagDefinition, bool> jba;
-        public Func<ConnectionDefinition, bool> jbb;
-        public aay()
+        public Func<TagDefinition, bool> replacedTagFilter;
+        public Func<ConnectionDefinition, bool> deviceEndpointFilter;
+        public DeviceWorkbookImport()
         {
         }
-        internal bool jbc(TagDefinition tag)
+        internal bool IsOtherDeviceTag(TagDefinition tag)
         {
             return !string.Equals(tag.DeviceId, deviceId, StringComparison.Ordinal);
         }
-        internal bool jbd(TagDefinition tag)
+        internal bool IsDeviceTag(TagDefinition tag)
         {
             return tag.DeviceId == deviceId;
         }
-        internal bool jbe(TagDefinition tag)
+        internal bool IsNotDeviceTag(TagDefinition tag)
         {
             return tag.DeviceId != deviceId;
         }
-        internal bool jbf(TagDefinition tag)
+        internal bool IsInvalidOrOutsideTag(TagDefinition tag)
         {
             return !IsTagId(tag.Id) || outsideIds.Contains(tag.Id);
         }
-        internal bool jbg(TagDefinition tag)
+        internal bool HasInvalidOrOutsideId(TagDefinition tag)
         {
             return !IsTagId(tag.Id) || outsideIds.Contains(tag.Id);
         }
-        internal void jbh(IReadOnlyList<TagDefinition> tags, DeviceDefinition deviceState,
+        internal void ApplyState(IReadOnlyList<TagDefinition> tags, DeviceDefinition deviceState,
                         ConnectionDefinition connectionState, bool includeAdditionalFolders)
         {
             foreach (var folder in additionalFolders)
             {
                 if (includeAdditionalFolders)
                 {
-                    if (jaz._workspace.Project.FindFolder(folder.Id) is null)
+                    if (studio._workspace.Project.FindFolder(folder.Id) is null)
                     {
-                        jaz._workspace.Project.Folders.Add(folder);
+                        studio._workspace.Project.Folders.Add(folder);
                     }
                 }
                 else
                 {
-                    jaz._workspace.Project.Folders.Remove(folder);
+                    studio._workspace.Project.Folders.Remove(folder);
                 }
             }
-            foreach (var tag in jaz._workspace.Project.Tags.Where(jba ??= jbi).ToArray())
+            foreach (var tag in studio._workspace.Project.Tags.Where(replacedTagFilter ??= IsReplacedDeviceTag).ToArray())
             {
-                jaz._workspace.Project.Tags.Remove(tag);
+                studio._workspace.Project.Tags.Remove(tag);
             }
-            foreach (var tag in tags.Select(xz.iew ??= xz.hyz.imn))
+            foreach (var tag in tags.Select(TagCloner.cloneKeepingId ??= TagCloner.instance.CloneKeepingId))
             {
-                jaz._workspace.Project.Tags.Add(tag);
+                studio._workspace.Project.Tags.Add(tag);
             }
             CopyDevice(deviceState, device);
             if (connection is not null && connectionState is not null)
             {
                 CopyConnection(connectionState, connection);
             }
-            foreach (var endpoint in jaz._workspace.Project.Connections.Where(jbb ??= jbj))
+            foreach (var endpoint in studio._workspace.Project.Connections.Where(deviceEndpointFilter ??= IsDeviceEndpoint))
             {
                 endpoint.Host = device.Host;
 
@@ -746,21 +746,21 @@ public sealed partial class StudioViewModel : ObservableObject
                 }
             }
         }
-        internal bool jbi(TagDefinition tag)
+        internal bool IsReplacedDeviceTag(TagDefinition tag)
         {
             return tag.DeviceId == deviceId;
         }
-        internal bool jbj(ConnectionDefinition candidate)
+        internal bool IsDeviceEndpoint(ConnectionDefinition candidate)
         {
             return candidate.DeviceId == device.Id || candidate.Id == device.ConnectionId;
         }
-        internal void jbk()
+        internal void ApplyBefore()
         {
-            jbh(beforeTags, beforeDevice, beforeConnection, false);
+            ApplyState(beforeTags, beforeDevice, beforeConnection, false);
         }
-        internal void jbl()
+        internal void ApplyAfter()
         {
-            jbh(afterTags, afterDevice, afterConnection, true);
+            ApplyState(afterTags, afterDevice, afterConnection, true);
         }
     }
     private sealed class ScreenAddition
@@ -825,38 +825,38 @@ public sealed partial class StudioViewModel : ObservableObject
             studio._workspace.Project.DefaultNavigationMenuId = previousDefault;
         }
     }
-    private sealed class abm
+    private sealed class PaletteCategoryOrder
     {
         public string[] categoryOrder;
-        public abm()
+        public PaletteCategoryOrder()
         {
         }
-        internal int jda(string category)
+        internal int RankCategory(string category)
         {
             var index = Array.IndexOf(categoryOrder, category);
             return index < 0 ? categoryOrder.Length : index;
         }
-        internal int jdb(PaletteItemViewModel item)
+        internal int RankItem(PaletteItemViewModel item)
         {
-            return jda(item.Category);
+            return RankCategory(item.Category);
         }
     }
-    private sealed partial class abn
+    private sealed partial class GlobalSearchQuery
     {
         public string query;
-        public Func<SceneNode, bool> jdc;
-        public Func<TagDefinition, bool> jdd;
-        public Func<ComponentDefinition, bool> jde;
-        public abn()
+        public Func<SceneNode, bool> nodeFilter;
+        public Func<TagDefinition, bool> tagFilter;
+        public Func<ComponentDefinition, bool> componentFilter;
+        public GlobalSearchQuery()
         {
         }
-        internal bool jdf(params string[] values)
+        internal bool Matches(params string[] values)
         {
             return values.Any(value => value?.Contains(query, StringComparison.CurrentCultureIgnoreCase) == true);
         }
-        internal bool jdh(SceneNode node)
+        internal bool NodeMatches(SceneNode node)
         {
-            return jdf(node.Id, node.Kind);
+            return Matches(node.Id, node.Kind);
         }
     }
     // Declarations of the compiler-generated closure state the classes above use (their other halves were lost).
@@ -882,10 +882,10 @@ public sealed partial class StudioViewModel : ObservableObject
         public TagDefinition[] clonedTags = [];
         public ConnectionDefinition[] clonedConnections = [];
     }
-    private sealed class xz
+    private sealed class TagCloner
     {
-        public static readonly xz hyz = new();
-        public static Func<TagDefinition, TagDefinition>? iew;
-        internal TagDefinition imn(TagDefinition tag) => CloneTag(tag, tag.Id);
+        public static readonly TagCloner instance = new();
+        public static Func<TagDefinition, TagDefinition>? cloneKeepingId;
+        internal TagDefinition CloneKeepingId(TagDefinition tag) => CloneTag(tag, tag.Id);
     }
 }
