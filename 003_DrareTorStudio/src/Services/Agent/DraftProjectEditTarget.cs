@@ -849,7 +849,7 @@ public sealed class DraftProjectEditTarget : IProjectEditTarget
                 }
             }
 
-            foreach (var (_, node) in Nodes(project))
+            foreach (var (_, node) in ProjectReferenceIndex.Nodes(project))
             {
                 ReplaceTagReferences(node, deletedTags, replacement.Id);
             }
@@ -891,35 +891,6 @@ public sealed class DraftProjectEditTarget : IProjectEditTarget
         }
 
         return true;
-    }
-
-    private static System.Collections.Generic.IEnumerable<(string ResourceId, SceneNode Node)> Nodes(MetaProject project)
-    {
-        foreach (var screen in project.Screens)
-        {
-            foreach (var node in screen.Nodes)
-            {
-                yield return (screen.Id, node);
-            }
-        }
-
-        // A component definition is a drawing too: its nodes lose a deleted tag's reference just
-        // as a screen's nodes do.
-        foreach (var component in project.Components)
-        {
-            foreach (var node in component.Nodes)
-            {
-                yield return (component.Id, node);
-            }
-        }
-
-        foreach (var faceplate in project.Faceplates)
-        {
-            foreach (var node in faceplate.Nodes)
-            {
-                yield return (faceplate.Id, node);
-            }
-        }
     }
 
     /// <summary>Mirrors the properties the impact analysis of tag references enumerates, so every

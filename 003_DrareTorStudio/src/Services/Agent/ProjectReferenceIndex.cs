@@ -24,19 +24,11 @@ public static class ProjectReferenceIndex
             }
         }
 
-        foreach (ComponentDefinition component in project.Components)
+        foreach (ComponentDefinition component in project.Components.Concat(project.Faceplates))
         {
             foreach (SceneNode node in component.Nodes)
             {
                 yield return (component.Id, node);
-            }
-        }
-
-        foreach (FaceplateDefinition faceplate in project.Faceplates)
-        {
-            foreach (SceneNode node in faceplate.Nodes)
-            {
-                yield return (faceplate.Id, node);
             }
         }
     }
@@ -59,22 +51,11 @@ public static class ProjectReferenceIndex
             }
         }
 
-        foreach (ComponentDefinition component in project.Components)
+        foreach (ComponentDefinition component in project.Components.Concat(project.Faceplates))
         {
             foreach (SceneNode node in component.Nodes)
             {
                 foreach (var entry in Flatten(node.EventHandlers, component.Id + "/" + node.Id))
-                {
-                    yield return entry;
-                }
-            }
-        }
-
-        foreach (FaceplateDefinition faceplate in project.Faceplates)
-        {
-            foreach (SceneNode node in faceplate.Nodes)
-            {
-                foreach (var entry in Flatten(node.EventHandlers, faceplate.Id + "/" + node.Id))
                 {
                     yield return entry;
                 }
