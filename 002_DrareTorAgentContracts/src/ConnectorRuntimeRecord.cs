@@ -98,7 +98,7 @@ public sealed record ConnectorRuntimeRecord(
             return process.StartTime.ToUniversalTime() <= StartedAtUtc.UtcDateTime + PidReuseSlack;
         }
         catch (Exception exception) when (exception is ArgumentException or InvalidOperationException
-                                          or NotSupportedException)
+                                          or NotSupportedException or System.ComponentModel.Win32Exception)
         {
             return false;
         }

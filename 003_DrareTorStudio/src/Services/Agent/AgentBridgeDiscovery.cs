@@ -82,7 +82,8 @@ public static class AgentBridgeDiscovery
             using var process = Process.GetProcessById(record.ProcessId);
             return process.StartTime.ToUniversalTime() <= record.StartedAtUtc.UtcDateTime + PidReuseSlack;
         }
-        catch (Exception ex) when (ex is ArgumentException or InvalidOperationException or NotSupportedException)
+        catch (Exception ex) when (ex is ArgumentException or InvalidOperationException or NotSupportedException
+                                   or System.ComponentModel.Win32Exception)
         {
             return false;
         }
