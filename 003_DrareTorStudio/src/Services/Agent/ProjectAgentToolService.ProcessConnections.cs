@@ -94,8 +94,8 @@ public sealed partial class ProjectAgentToolService : IProjectAgentToolService
             from = new { nodeId = connection.From.NodeId, portId = connection.From.PortId },
             to = new { nodeId = connection.To.NodeId, portId = connection.To.PortId },
             routeMode = connection.RouteMode.ToString().ToLowerInvariant(),
-            resolvedAnchors = ResolvedAnchors(screen, connection),
-            resolvedRoute = ResolvedRoute(screen, connection),
+            resolvedAnchors = ResolvedAnchors(ProjectFor(session), screen, connection),
+            resolvedRoute = ResolvedRoute(ProjectFor(session), screen, connection),
             visual = VisualParameters(connection),
             entry = applied.Data!.Value.GetProperty("entry"),
             note = "The connection stores which ports are joined, not where the pipe runs. Moving, resizing or turning either component updates the route; the connection itself stays the same.",
@@ -118,12 +118,12 @@ public sealed partial class ProjectAgentToolService : IProjectAgentToolService
     /// <summary>
     /// Where the connection's ends resolve to on the screen.
     /// </summary>
-    private static object ResolvedAnchors(ScreenDefinition screen, ProcessConnectionDefinition connection)
+    private static object ResolvedAnchors(MetaProject project, ScreenDefinition screen, ProcessConnectionDefinition connection)
     {
         var resolved = ProcessConnectionResolver.Resolve(
             screen,
             connection,
-            id => IndustrialComponentLibrary.Find(id));
+            id => IndustrialComponentLibrary.Find(project, id));
 
         return new
         {
@@ -149,12 +149,12 @@ public sealed partial class ProjectAgentToolService : IProjectAgentToolService
     /// <summary>
     /// The points the pipe runs through on the screen.
     /// </summary>
-    private static object? ResolvedRoute(ScreenDefinition screen, ProcessConnectionDefinition connection)
+    private static object? ResolvedRoute(MetaProject project, ScreenDefinition screen, ProcessConnectionDefinition connection)
     {
         var resolved = ProcessConnectionResolver.Resolve(
             screen,
             connection,
-            id => IndustrialComponentLibrary.Find(id));
+            id => IndustrialComponentLibrary.Find(project, id));
 
         return resolved?.Route.Select(point => new { x = point.X, y = point.Y }).ToArray();
     }
