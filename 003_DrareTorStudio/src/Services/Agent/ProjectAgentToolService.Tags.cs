@@ -38,12 +38,12 @@ public sealed partial class ProjectAgentToolService : IProjectAgentToolService
         var deletions = new List<AgentDeletion>();
         var report = new List<object>();
         var refused = false;
+        var batch = request.Entities.Select(entity => new AgentDeletion(AgentEntityTypes.Canonical(entity.Type),
+            (entity.Id ?? string.Empty).Trim(), entity.ScreenId, entity.ComponentId, entity.FaceplateId)).ToArray();
 
-        foreach (var entity in request.Entities)
+        foreach (var target in batch)
         {
-            var type = AgentEntityTypes.Canonical(entity.Type);
-            var target = new AgentDeletion(type, (entity.Id ?? string.Empty).Trim(),
-                entity.ScreenId, entity.ComponentId, entity.FaceplateId);
+            var type = target.Type;
             if (!ProjectReferenceIndex.SupportedTypes.Contains(type, StringComparer.Ordinal))
             {
                 refused = true;
@@ -58,8 +58,9 @@ public sealed partial class ProjectAgentToolService : IProjectAgentToolService
             }
 
             var exists = ProjectReferenceIndex.Exists(project, target);
-            var references = exists
-                ? ProjectReferenceIndex.For(project, target)
+            // References held by entities deleted in the same batch go with them.
+            IReadOnlyList<ProjectReference> references = exists
+                ? ProjectReferenceIndex.For(project, target).Where(reference => !DeletedInBatch(reference, target, batch)).ToArray()
                 : Array.Empty<ProjectReference>();
             // A tag that is repointed at a replacement may still be referenced: its references move to the replacement tag.
             var repointed = !string.IsNullOrWhiteSpace(request.ReplacementTagId) && type == "tag";
@@ -133,6 +134,24 @@ public sealed partial class ProjectAgentToolService : IProjectAgentToolService
             message = "Recorded in the draft. Nothing changes in the engineer's project until it is applied.",
         });
     }
+
+    /// <summary>Whether the reference's owner, or the screen, component or faceplate holding it, is in the batch.</summary>
+    private static bool DeletedInBatch(ProjectReference reference, AgentDeletion target, IReadOnlyList<AgentDeletion> batch) =>
+        batch.Any(deletion => reference.ReferenceType switch
+        {
+            "tag" or "device" or "component" => deletion.Type == reference.ReferenceType && deletion.Id == reference.Owner,
+            // A node's process connections are on the node's own screen.
+            "processConnection" => deletion.Type == reference.ReferenceType && deletion.Id == reference.Owner && deletion.ScreenId == target.ScreenId,
+            "binding" or "propertyBinding" or "action" or "componentInstance" or "groupMember" => deletion.Type switch
+            {
+                "screen" or "component" or "faceplate" => reference.Owner == deletion.Id || reference.Owner.StartsWith(deletion.Id + "/", StringComparison.Ordinal),
+                "node" => reference.Owner == deletion.ScreenId + "/" + deletion.Id,
+                "componentNode" => reference.Owner == deletion.ComponentId + "/" + deletion.Id,
+                "faceplateNode" => reference.Owner == deletion.FaceplateId + "/" + deletion.Id,
+                _ => false
+            },
+            _ => false
+        });
 
     private async Task<ProjectAgentToolResult> RenderScreenPreviewAsync(
         AgentSession session, RenderScreenPreviewRequest request, CancellationToken cancellationToken)
