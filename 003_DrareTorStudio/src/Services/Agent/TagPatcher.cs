@@ -88,6 +88,28 @@ public static class TagPatchWriter
             tag.Protocol = protocol;
         }
 
+        if (patch.Has("byteOrder"))
+        {
+            if (!Enum.TryParse(patch.Value("byteOrder"), ignoreCase: true, out ModbusByteOrder byteOrder) || !Enum.IsDefined(byteOrder))
+            {
+                error = $"'{patch.Value("byteOrder")}' is not a byte order.";
+                return false;
+            }
+
+            tag.ByteOrder = byteOrder;
+        }
+
+        if (patch.Has("wordOrder"))
+        {
+            if (!Enum.TryParse(patch.Value("wordOrder"), ignoreCase: true, out ModbusWordOrder wordOrder) || !Enum.IsDefined(wordOrder))
+            {
+                error = $"'{patch.Value("wordOrder")}' is not a word order.";
+                return false;
+            }
+
+            tag.WordOrder = wordOrder;
+        }
+
         if (patch.Has("address")) tag.Address = Blank(patch.Value("address"));
         if (patch.Has("testValue")) tag.TestValue = Blank(patch.Value("testValue"));
 
