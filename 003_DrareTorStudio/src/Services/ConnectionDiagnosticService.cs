@@ -27,6 +27,7 @@ public static class ConnectionDiagnosticService
         var stopwatch = Stopwatch.StartNew();
         try
         {
+            cts.CancelAfter(connection.ConnectTimeoutMs);
             using (var tcpClient = new TcpClient())
             {
                 await tcpClient.ConnectAsync(host, port, cts.Token);
