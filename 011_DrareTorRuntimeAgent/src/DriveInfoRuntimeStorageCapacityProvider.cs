@@ -12,6 +12,7 @@ internal sealed class DriveInfoRuntimeStorageCapacityProvider : IRuntimeStorageC
                 $"Could not resolve the storage volume for '{path}'.");
         }
 
-        return new DriveInfo(root).AvailableFreeSpace;
+        // Windows names a volume by its root; elsewhere the path itself finds its mounted filesystem.
+        return new DriveInfo(OperatingSystem.IsWindows() ? root : full).AvailableFreeSpace;
     }
 }
