@@ -120,7 +120,8 @@ public sealed class RuntimeBindingTests
     {
         using var env = new RuntimeCoreEnvironment();
         (RuntimeActionExecutor executor, _, RuntimeValueHub hub) = Executor(env, Scene(
-            Node("button", events: [Click(Action(HmiActionType.SetValue, "Pump.Missing", "1"))])));
+            Node("button", events: [Click(Action(HmiActionType.SetValue, "Pump.Missing", "1"))]),
+            Node("wait", events: [Click(new HmiActionDefinition { Id = "a1", ActionType = HmiActionType.Delay, DurationMs = 10000 })])));
         using RuntimeValueHub ownedHub = hub;
         CommandContext context = env.Context(CommandKind.HmiAction, "Click");
 
@@ -130,6 +131,11 @@ public sealed class RuntimeBindingTests
         Assert.Equal(CommandStatus.Rejected, (await env.StatusesAsync(context.OperationId)).Last());
         Assert.Equal("ScreenRequired",
             (await executor.ExecuteAsync(env.Context(CommandKind.HmiAction, "Click"), new RuntimeActionRequest(null, "button", "Click"))).Code);
+
+        CommandContext cancelled = env.Context(CommandKind.HmiAction, "Click");
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => executor.ExecuteAsync(cancelled,
+            new RuntimeActionRequest("main", "wait", "Click"), new CancellationTokenSource(200).Token));
+        Assert.Equal(CommandStatus.Failed, (await env.StatusesAsync(cancelled.OperationId)).Last());
     }
 
     [Fact]
